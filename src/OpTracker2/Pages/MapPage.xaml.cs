@@ -1,0 +1,474 @@
+using System;
+using System.ComponentModel;
+using System.Linq;
+using Esri.ArcGISRuntime.Data;
+using Esri.ArcGISRuntime.Geometry;
+using Esri.ArcGISRuntime.Location;
+using Esri.ArcGISRuntime.Mapping;
+using Esri.ArcGISRuntime.Symbology;
+using Esri.ArcGISRuntime.UI;
+using Esri.ArcGISRuntime.Xamarin.Forms;
+using Xamarin.Forms;
+using OpTracker2.Models;
+using OpTracker2.ViewModel;
+using OpTracker2.Enums;
+using VALNENO.TorteVo.Communication.Data;
+using OpTracker2.Services;
+using Beldalor.Utils;
+
+using OpTracker2.Internationalization.Resources;
+using Plugin.Connectivity;
+
+namespace OpTracker2.Pages
+{
+    public partial class MapPage : ContentPage, IDisposable
+    {
+        /// <summary>
+		/// To detect redundant calls
+		/// </summary>
+		protected bool disposedValue = false;
+        private MapViewModel _mapViewModel;
+
+        private MeasureType _currentMeasureType;
+        private MeasureMode _currentMeasureMode;
+
+        ~MapPage()
+        {
+            // Keyed by runtime type name, so each page class keeps its own live-instance count;
+            // the finalizer lowers it and the private constructor raises it.
+            String lPageName = this.GetType().ToString();
+            if (sPagesInstanceCount.ContainsKey(lPageName))
+            {
+                sPagesInstanceCount[lPageName] = sPagesInstanceCount[lPageName] - 1;
+            }
+            // The finalizer drops the stop-code subscription as well, but only once the page has
+            // been collected.
+            MessagingCenter.Unsubscribe<TorteVoService, StopCodeGetData>(this, TorteVoService.STOP_CODE_REQUESTED);
+            Dispose(false);
+        }
+
+        protected virtual void Dispose(bool disposing)
+        {
+        	if (!disposedValue)
+        	{
+        		if (disposing)
+        		{
+                    if (BindingContext != null)
+                    {
+                        BindingContext = null;
+                    }
+        		}
+
+        		disposedValue = true;
+        	}
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+        }
+
+        private bool firsTime = true;
+
+        /// <summary>
+        /// Every public constructor must chain here so the instance count stays paired with the
+        /// decrement in the finalizer.
+        /// </summary>
+        private MapPage()
+        {
+            String lPageName = this.GetType().ToString();
+            if (sPagesInstanceCount.ContainsKey(lPageName))
+            {
+                sPagesInstanceCount[lPageName] = sPagesInstanceCount[lPageName] + 1;
+            }
+            else
+            {
+                sPagesInstanceCount[lPageName] = 1;
+            }
+        }
+
+        public MapPage(BlockModel aBlock)
+            : this()
+        {
+            Metrics.TrackEvent("MapPage Called");
+            
+            InitializeComponent();
+
+            _mapViewModel = new MapViewModel(aBlock);
+            _mapViewModel.PropertyChanged += _mapViewModel_PropertyChanged;
+
+            _mapView.Map = _mapViewModel.Map;
+            _mapView.ViewpointChanged += _mapView_ViewpointChanged;
+            
+            //Add all GraphicOverLays to Map View
+            foreach (var graphicLayer in _mapViewModel.GraphicLayers)
+            {
+                _mapView.GraphicsOverlays.Add(graphicLayer.Value);
+            }
+
+
+            _mapView.GeoViewTapped += _mapView_GeoViewTapped;
+            BindingContext = _mapViewModel;
+            // The bottom bar is shown only when a logger network name is configured;
+            // OnHideMenuTapped applies the same rule again when the menu closes.
+            _bottomView.IsVisible = !string.IsNullOrWhiteSpace(AppModel.Instance.Settings.TORTEVO_II_SSID);
+
+            // **************************************************************************************
+            //  restore the color theme for this device
+            _mapViewModel.CurrentColorTheme=DefinedColorModel.Instance.ColorThemeModels.FirstOrDefault(x => x.Name == AppModel.Instance.Settings.COLOR_THEME);
+            // FirstOrDefault yields null when the saved theme name matches no defined theme, and
+            // this line then throws; the track display mode below guards against that case and
+            // falls back to the first entry.
+            _mapViewModel.CurrentColorTheme.Selected=true;
+            // **************************************************************************************
+            //  restore the track display modes for this device
+            //  (IsSelected property is not 2-way bound...must do it manually)
+            _mapViewModel.CurrentTrackDisplayMode = DefinedColorModel.Instance.TrackDisplayModeModels.FirstOrDefault(x => x.DisplayBy == AppModel.Instance.Settings.TRACK_DISPLAY_MODE);
+            if (_mapViewModel.CurrentTrackDisplayMode != null) _mapViewModel.CurrentTrackDisplayMode.Selected = true;
+            else _mapViewModel.CurrentTrackDisplayMode = DefinedColorModel.Instance.TrackDisplayModeModels[0];
+            
+            // LocationDisplay may not exist yet when the page is built; setup is then postponed
+            // until the view raises a change for that property.
+            if (_mapView.LocationDisplay == null)
+            {
+                //if The LocationDisplay identifying LocationDisplay is NULL, we will subscribe to 
+                //OnMapViewPropertyChanged method which executes when _mapView property changes
+                _mapView.PropertyChanged += OnMapViewPropertyChanged;
+            }
+            else
+            {
+                SetupLocationDisplay();
+            }
+
+            MessagingCenter.Subscribe<TorteVoService, StopCodeGetData>(this, TorteVoService.STOP_CODE_REQUESTED, StopCodeRequested);
+        }
+
+        private void OnMapViewPropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEvent)
+        {
+            if (propertyChangedEvent.PropertyName == "LocationDisplay")
+            {
+                if (_mapView.LocationDisplay != null)
+                {
+                    //when the LocationDisplayIs not null, unsubscribe to OnMapViewPropertyChanged method
+                    _mapView.PropertyChanged -= OnMapViewPropertyChanged;
+
+                    //run the setupLocationDisplay method
+                    SetupLocationDisplay();
+                }
+            }
+        }
+
+        /// <summary>
+        /// SetupLocationDisplay is responsible for all gps pinpoint display of the current locatoin
+        ///     in the map including but not limited to:
+        ///     - Sets the location data
+        ///     - Display accuracy
+        ///     - Location location pane direction pin
+        /// </summary>
+        private void SetupLocationDisplay()
+        {
+            // With no logger network name configured the map keeps its default location source.
+            if (!string.IsNullOrWhiteSpace(AppModel.Instance.Settings.TORTEVO_II_SSID))
+            {
+                //Gets the location from TORTEVO when available otherwise it defaults to  our GPS location
+                _mapView.LocationDisplay.DataSource = new TorteVoLocationDataSource();
+            }
+
+            //subscribe events just for the LocationDisplay Element
+            _mapView.LocationDisplay.LocationChanged += LocationDisplay_LocationChanged;
+            _mapView.LocationDisplay.AutoPanModeChanged += LocationDisplay_AutoPanModeChanged;
+
+            // A factor of 0 makes the view recenter on every location update while auto-pan is on,
+            // instead of waiting for the symbol to leave an inner extent.
+            _mapView.LocationDisplay.WanderExtentFactor = 0;
+
+            _mapView.LocationDisplay.UseCourseSymbolOnMovement = true;
+            _mapView.LocationDisplay.ShowAccuracy = false;
+            _mapView.LocationDisplay.ShowLocation = false;
+            // The display starts disabled; OnAppearing switches it on, so nothing is tracked
+            // before the page is visible.
+            _mapView.LocationDisplay.IsEnabled = false;
+        }
+
+        private void LocationDisplay_LocationChanged(object sender, Location locationEvent)
+        {
+            _mapViewModel.Location = locationEvent;
+        }
+
+        private void LocationDisplay_AutoPanModeChanged(object sender, LocationDisplayAutoPanMode autoPanModeEvent)
+        {
+            _mapViewModel.LocationDisplayAutoPanMode = autoPanModeEvent;
+        }
+
+        private void _mapViewModel_PropertyChanged(object sender, PropertyChangedEventArgs propertyChangedEvent)
+        {
+            if (propertyChangedEvent.PropertyName == "LocationDisplayAutoPanMode")
+            {
+                // This mirrors the view model's pan mode back into the map view, while
+                // LocationDisplay_AutoPanModeChanged copies the other way; assigning an unchanged
+                // value is expected to raise no further event, or the two would keep feeding each
+                // other.
+                _mapView.LocationDisplay.AutoPanMode = _mapViewModel.LocationDisplayAutoPanMode;
+            }
+        }
+
+        private async void _mapView_GeoViewTapped(object sender, GeoViewInputEventArgs e)
+        {
+            if (_mapViewModel.MeasuringSwitch)
+            {
+                // Measuring from the current position needs a fix; without one the tap is rejected
+                // and no measure event is sent.
+                if (_mapViewModel.MeasuringMode == MeasureMode.FromMe && _mapViewModel.Location == null)
+                {
+                    await Application.Current.MainPage.DisplayAlert(AppResources.Message,
+                        AppResources.AllowGPSToLoadLocation, AppResources.OK);
+                    return;
+                }
+                _mapViewModel.TriggerMeasureEvent(e);
+            }
+        }
+
+        private async void LocationSource_DisplayErrorWhenNoGPS(object sender, EventArgs e)
+        {
+            // The flag makes the GPS warning and the return to the block page happen only on the
+            // first failure, even when the source reports repeatedly.
+            if (firsTime)
+            {
+                firsTime = false;
+                // Both calls are queued to the main thread in this order, and the pop does not
+                // wait for the alert to be closed.
+                Device.BeginInvokeOnMainThread(async () => {
+                    await DisplayAlert(
+                        AppResources.Warning, AppResources.GPSDisabledMsg, AppResources.OK);
+                });
+                Device.BeginInvokeOnMainThread(() => {
+                    ReturnToMyBlockPage();
+                });
+            }
+        }
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+            Metrics.TrackEvent("On Appearing Called",
+                "Allocated memory",
+                GC.GetTotalMemory(false).ToString("0,0", System.Globalization.CultureInfo.InvariantCulture) + " bytes");
+            _mapView.LocationDisplay.IsEnabled = true;
+        }
+
+        protected override void OnDisappearing()
+        {
+            // The child views are disposed together with the rest of the page on each
+            // disappearance, not only when the page leaves the stack.
+            _geoNotesView.Dispose();
+            _warningPopUpView.Dispose();
+            _mapViewModel.PropertyChanged -= _mapViewModel_PropertyChanged;
+            _mapView.ViewpointChanged -= _mapView_ViewpointChanged;
+            _mapView.GeoViewTapped -= _mapView_GeoViewTapped;
+            // LocationDisplay is turned off before its events are unhooked so no location update
+            // arrives into a view model that is disposed a few lines further down.
+            _mapView.LocationDisplay.IsEnabled = false;
+            _mapView.LocationDisplay.AutoPanModeChanged -= LocationDisplay_AutoPanModeChanged;
+            _mapView.LocationDisplay.LocationChanged -= LocationDisplay_LocationChanged;
+            _mapView.GraphicsOverlays.Clear();
+            // The view model is disposed on every disappearance, yet the page keeps its reference;
+            // showing this page again without building a new instance would use a disposed view
+            // model and a null map view.
+            _mapViewModel.Dispose();
+            // Nulling the view here means any later handler that still dereferences _mapView would
+            // throw, so every subscription on the map view and its LocationDisplay must be removed
+            // above this line, not after it.
+            _mapView = null;
+            BindingContext = null;
+            // A forced collection followed by a wait for finalizers runs finalizers still pending,
+            // including those of unreferenced pages, so their instance counts fall at this point.
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+
+            base.OnDisappearing();
+        }
+
+        private void _mapView_ViewpointChanged(object sender, EventArgs e)
+        {
+            _mapViewModel.MapRotation = _mapView.MapRotation;
+        }
+
+        private void OnMenuTapped(Object sender, EventArgs e)
+        {
+            _menuView.IsVisible = true;
+            _bottomView.IsVisible = false;
+        }
+
+        private async void OnExitTapped(Object sender, EventArgs args)
+        {
+            var answer = await DisplayAlert(AppResources.Exit, AppResources.ExitConfirmationMsg, AppResources.Yes, AppResources.No);
+            if (answer)
+            {
+                ReturnToMyBlockPage();
+                Metrics.TrackEvent("On Exit Tapped Called and Exit Yes");
+            }
+        }
+
+        private void OnLayerTapped(Object sender, EventArgs args)
+        {
+            _infoView.IsVisible = false;
+            _measureView.IsVisible = false;
+            _mapViewModel.MeasuringSwitch = false;
+
+            _layerView.IsVisible = !_layerView.IsVisible;
+            _alarmView.IsVisible = false;
+            _legendView.IsVisible = false;
+        }
+
+        private void OnGeoNotesTapped(Object sender, EventArgs args)
+        {
+            _infoView.IsVisible = false;
+            _measureView.IsVisible = false;
+            _mapViewModel.MeasuringSwitch = false;
+            _layerView.IsVisible = false;
+            _alarmView.IsVisible = false;
+            _legendView.IsVisible = false;
+            _geoNotesView.IsVisible = true;
+            if (string.IsNullOrWhiteSpace(AppModel.Instance.Settings.GEONOTES_POINT_URL))
+            {
+                (BindingContext as MapViewModel).GeoNotesViewModel.GeoNotesMode = GeoNotesMode.Disabled;
+            }
+            else
+            {
+                (BindingContext as MapViewModel).GeoNotesViewModel.GeoNotesMode = GeoNotesMode.Main;
+            }
+        }
+
+        private void OnOperatorTapped(object sender, EventArgs e)
+        {
+            _infoView.IsVisible = false;
+            _layerView.IsVisible = false;
+            _measureView.IsVisible = false;
+            _mapViewModel.MeasuringSwitch = false;
+            _alarmView.IsVisible = false;
+            _legendView.IsVisible = false;
+            _operatorView.IsVisible = true;
+        }
+
+        private void OnMeasureTapped(Object sender, EventArgs e)
+        {
+            _infoView.IsVisible = false;
+            // The type and mode are saved before the panel toggles, so closing the panel resets
+            // both to None and reopening restores the saved values.
+            _currentMeasureType = (BindingContext as MapViewModel).MeasuringType;
+            _currentMeasureMode = (BindingContext as MapViewModel).MeasuringMode;
+            _measureView.IsVisible = !_measureView.IsVisible;
+            _mapViewModel.MeasuringType = _measureView.IsVisible ? _currentMeasureType : MeasureType.None;
+            _mapViewModel.MeasuringMode = _measureView.IsVisible ? _currentMeasureMode : MeasureMode.None;
+            _mapViewModel.MeasuringSwitch = _measureView.IsVisible;
+            _layerView.IsVisible = false;
+            _alarmView.IsVisible = false;
+            _legendView.IsVisible = false;
+        }
+
+        private void OnLegendTapped(object sender, EventArgs e)
+        {
+            _infoView.IsVisible = false;
+            _layerView.IsVisible = false;
+            _measureView.IsVisible = false;
+            _mapViewModel.MeasuringSwitch = false;
+            _alarmView.IsVisible = false;
+            _legendView.IsVisible = !_legendView.IsVisible;
+        }
+
+        private void OnInfoTapped(Object sender, EventArgs e)
+        {
+            _infoView.IsVisible = !_infoView.IsVisible;
+            _measureView.IsVisible = false;
+            _mapViewModel.MeasuringSwitch = false;
+            _layerView.IsVisible = false;
+            _alarmView.IsVisible = false;
+            _legendView.IsVisible = false;
+        }
+
+        private void OnHideMenuTapped(Object sender, EventArgs e)
+        {
+            _menuView.IsVisible = false;
+            _infoView.IsVisible = false;
+            _measureView.IsVisible = false;
+            _mapViewModel.MeasuringSwitch = false;
+            _layerView.IsVisible = false;
+            _alarmView.IsVisible = false;
+            _legendView.IsVisible = false;
+            _bottomView.IsVisible = !string.IsNullOrWhiteSpace(AppModel.Instance.Settings.TORTEVO_II_SSID);
+        }
+
+        private void OnAlarmsTapped(Object sender, EventArgs e)
+        {
+            _infoView.IsVisible = false;
+            _measureView.IsVisible = false;
+            _mapViewModel.MeasuringSwitch = false;
+            _layerView.IsVisible = false;
+            _alarmView.IsVisible = !_alarmView.IsVisible;
+            _legendView.IsVisible = false;
+        }
+
+        private void OnZoomToBlockTapped(Object sender, EventArgs e)
+        {
+            // Zooming returns the view to the map's initial viewpoint.
+            _mapView.SetViewpoint(_mapView.Map.InitialViewpoint);
+        }
+
+        public void ToggleOperatorView()
+        {
+            _operatorView.IsVisible = !_operatorView.IsVisible;
+        }
+
+        private async void ReturnToMyBlockPage()
+        {
+            await Navigation.PopModalAsync();
+        }
+
+        public async System.Threading.Tasks.Task ToggleASCodeView(String codeType = "")
+        {
+            // An empty or blank code type hides the code panel; any other value asks the view
+            // model for codes and shows the panel only when that succeeds.
+            if (!string.IsNullOrWhiteSpace(codeType))
+            {
+                if (!_mapViewModel.ActivityStopCodeViewModel.SetMode(codeType, false))
+                {
+                    await DisplayAlert("Device Failure", "Failed to get codes from device." , AppResources.OK);
+                }
+                else
+                {
+                    _activityStopCodeView.IsVisible = true;
+                }
+            }
+            else
+            {
+                _activityStopCodeView.IsVisible = false;
+            }
+        }
+
+        private void StopCodeRequested(TorteVoService sender, StopCodeGetData args)
+        {
+            // Stop prompts are shown only when stop codes are enabled in the settings; otherwise
+            // the request is ignored.
+            if (AppModel.Instance.Settings.ENABLE_STOP_CODES)
+            {
+                // The message can arrive off the UI thread, so the view change and any alert are
+                // moved onto the main thread.
+                Device.BeginInvokeOnMainThread(async () =>
+                {
+                    if (!_mapViewModel.ActivityStopCodeViewModel.SetMode("Stop" ,true))
+                    {
+                        await DisplayAlert("Device Failure", "Failed to get codes from device.", AppResources.OK);
+                    }
+                    else
+                    {
+                        _activityStopCodeView.IsVisible = true;
+                        // StoppedSince and StopID are set only once the codes have loaded, right
+                        // after the panel is shown.
+                        _mapViewModel.ActivityStopCodeViewModel.StoppedSince = args.StoppedSince;
+                        _mapViewModel.ActivityStopCodeViewModel.StopID = args.StopID;
+                    }
+                });
+            }
+        }
+    }
+}
