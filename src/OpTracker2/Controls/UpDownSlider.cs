@@ -4,6 +4,7 @@ using Xamarin.Forms;
 
 namespace OpTracker2.Controls
 {
+    using Beldalor = global::Beldalor;
     public partial class UpDownSlider : Grid
     {
 

@@ -16,6 +16,7 @@ using OpTracker2.Services;
 
 namespace OpTracker2.Pages
 {
+    using Beldalor = global::Beldalor;
 	public partial class MyBlocksPage : ContentPage
 	{
 		private async void OnLoadBlockTapped(object sender, EventArgs args)

@@ -2,7 +2,7 @@ using VALNENO.TorteVo.Communication.Data;
 using VALNENO.TorteVo.Core.Business.TES.Configuration;
 using VALNENO.TorteVo.Core.Enums.TES;
 using VALNENO.TorteVo.DataManager.Business.TCP;
-using Lim.Utils;
+using Beldalor.Utils;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -14,6 +14,7 @@ using Xamarin.Forms;
 
 namespace OpTracker2.ViewModel
 {
+    using Beldalor = global::Beldalor;
     /// <summary>
     /// Holds one set of note graphics split across three overlays, one each for points, lines and
     /// areas, plus the fields behind the note info panel and the new or edit form. All three

@@ -18,6 +18,7 @@ using Xamarin.Forms;
 
 namespace OpTracker2.ViewModel
 {
+    using Beldalor = global::Beldalor;
     /// <summary>
     /// The operator either picks an entry read from operators.xml or keys a three-digit code. The
     /// shift prompt, the start code, the block load and the map then follow in that order.

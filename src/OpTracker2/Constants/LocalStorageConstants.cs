@@ -1,0 +1,25 @@
+using System;
+using System.IO;
+
+namespace OpTracker2.Constants
+{
+    public static class LocalStorageConstants
+    {
+        /// <summary>
+        /// The app's own data folder: settings and block databases, logs.
+        /// </summary>
+        public static string PrivateFolderPath => CreateIfMissing(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OpTracker2"));
+
+        /// <summary>
+        /// The shared folder where tile packs and operators.xml are dropped and troubleshooting
+        /// copies are written.
+        /// </summary>
+        public static string PublicFolderPath => CreateIfMissing(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "OpTracker2"));
+
+        private static string CreateIfMissing(string path)
+        {
+            Directory.CreateDirectory(path);
+            return path;
+        }
+    }
+}
