@@ -1,0 +1,30 @@
+using System;
+using System.Linq;
+using Esri.ArcGISRuntime.Geometry;
+
+namespace Beldalor.Utils
+{
+    /// <summary>
+    /// Turns the length unit names the settings hold (for example "Meters" or "Feet", or their symbols "m" and
+    /// "ft") into ArcGIS linear units and their symbols. A missing or unknown name counts as meters.
+    /// </summary>
+    public static class UnitUtility
+    {
+        private static readonly LinearUnit[] _units =
+        {
+            LinearUnits.Meters, LinearUnits.Feet, LinearUnits.Kilometers, LinearUnits.Miles, LinearUnits.Yards,
+            LinearUnits.NauticalMiles, LinearUnits.Centimeters, LinearUnits.Inches
+        };
+
+        public static LinearUnit GetLinearUnit(string unitName)
+        {
+            string name = unitName?.Trim();
+            return _units.FirstOrDefault(u => string.Equals(u.Name, name, StringComparison.OrdinalIgnoreCase) || u.Abbreviation == name) ?? LinearUnits.Meters;
+        }
+
+        public static string GetUnitSymbol(string unitName)
+        {
+            return GetLinearUnit(unitName).Abbreviation;
+        }
+    }
+}
