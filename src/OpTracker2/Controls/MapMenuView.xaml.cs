@@ -3,7 +3,7 @@ namespace OpTracker2.Controls
 
 	using System.Timers;
 	using Xamarin.Forms;
-	using Beldalor.Utils;
+	using global::Beldalor.Utils;
 
 	public partial class MapMenuView : ContentView
 	{

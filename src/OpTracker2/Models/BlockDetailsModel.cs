@@ -6,7 +6,6 @@ using Microsoft.Data.Sqlite;
 using Serilog;
 using OpTracker2.Converters;
 using System.Runtime.CompilerServices;
-using OpTracker2.Repositories;
 using OpTracker2.Constants;
 using OpTracker2.Services;
 

@@ -483,7 +483,7 @@ namespace OpTracker2.Services
                     {
                         timer.Restart();
                         // get all unsynced tracks
-                        command.CommandText = $"SELECT SQLiteID,X,Y,Z,UserID,TrackID,PointIndex,DateUTC,TimeUTC,Course,Velocity,MinHeading,MaxHeading,MeanHeading,DeltaHeading,MinVelocity,MaxVelocity,MeanVelocity,DeltaVelocity,AccelerometerXCount,AccelerometerXMin,AccelerometerXMax,AccelerometerXAverage,AccelerometerXSD,AccelerometerXDelta,AccelerometerYCount,AccelerometerYMin,AccelerometerYMax,AccelerometerYAverage,AccelerometerYSD,AccelerometerYDelta,AccelerometerZCount,AccelerometerZMin,AccelerometerZMax,AccelerometerZAverage,AccelerometerZSD,AccelerometerZDelta,GyroscopeXCount,GyroscopeXMin,GyroscopeXMax,GyroscopeXAverage,GyroscopeXSD,GyroscopeXDelta,GyroscopeYCount,GyroscopeYMin,GyroscopeYMax,GyroscopeYAverage,GyroscopeYSD,GyroscopeYDelta,GyroscopeZCount,GyroscopeZMin,GyroscopeZMax,GyroscopeZAverage,GyroscopeZSD,GyroscopeZDelta,MagnetometerXCount,MagnetometerXMin,MagnetometerXMax,MagnetometerXAverage,MagnetometerXSD,MagnetometerXDelta,MagnetometerYCount,MagnetometerYMin,MagnetometerYMax,MagnetometerYAverage,MagnetometerYSD,MagnetometerYDelta,MagnetometerZCount,MagnetometerZMin,MagnetometerZMax,MagnetometerZAverage,MagnetometerZSD,MagnetometerZDelta,CompassMegHCount,CompassMegHMin,CompassMegHMax,CompassMegHAverage,CompassMegHSD,CompassMegHDelta, MachineSwath FROM {nameof(UnsyncedTrackFeatureModel)}";
+                        command.CommandText = $"SELECT SQLiteID,X,Y,Z,UserID,TrackID,PointIndex,DateUTC,TimeUTC,Course,Velocity,MinHeading,MaxHeading,MeanHeading,DeltaHeading,MinVelocity,MaxVelocity,MeanVelocity,DeltaVelocity,AccelerometerXCount,AccelerometerXMin,AccelerometerXMax,AccelerometerXAverage,AccelerometerXSD,AccelerometerXDelta,AccelerometerYCount,AccelerometerYMin,AccelerometerYMax,AccelerometerYAverage,AccelerometerYSD,AccelerometerYDelta,AccelerometerZCount,AccelerometerZMin,AccelerometerZMax,AccelerometerZAverage,AccelerometerZSD,AccelerometerZDelta,GyroscopeXCount,GyroscopeXMin,GyroscopeXMax,GyroscopeXAverage,GyroscopeXSD,GyroscopeXDelta,GyroscopeYCount,GyroscopeYMin,GyroscopeYMax,GyroscopeYAverage,GyroscopeYSD,GyroscopeYDelta,GyroscopeZCount,GyroscopeZMin,GyroscopeZMax,GyroscopeZAverage,GyroscopeZSD,GyroscopeZDelta,MagnetometerXCount,MagnetometerXMin,MagnetometerXMax,MagnetometerXAverage,MagnetometerXSD,MagnetometerXDelta,MagnetometerYCount,MagnetometerYMin,MagnetometerYMax,MagnetometerYAverage,MagnetometerYSD,MagnetometerYDelta,MagnetometerZCount,MagnetometerZMin,MagnetometerZMax,MagnetometerZAverage,MagnetometerZSD,MagnetometerZDelta,CompassMegHCount,CompassMegHMin,CompassMegHMax,CompassMegHAverage,CompassMegHSD,CompassMegHDelta, MachineSwath,HeadingCount,VelocityCount FROM {nameof(UnsyncedTrackFeatureModel)}";
                         command.CommandType = System.Data.CommandType.Text;
                         using (var reader = command.ExecuteReader())
                         {
@@ -575,7 +575,9 @@ namespace OpTracker2.Services
                                     CompassMegHAverage = reader.IsDBNull(76) ? 0.0f : reader.GetFloat(76),
                                     CompassMegHSD = reader.IsDBNull(77) ? 0.0f : reader.GetFloat(77),
                                     CompassMegHDelta = reader.IsDBNull(78) ? 0.0f : reader.GetFloat(78),
-                                    MachineSwath = reader.IsDBNull(79) ? -1.0f : reader.GetFloat(79)
+                                    MachineSwath = reader.IsDBNull(79) ? -1.0f : reader.GetFloat(79),
+                                    HeadingCount = reader.GetInt32(80),
+                                    VelocityCount = reader.GetInt32(81)
                                 });
                             }
                         }

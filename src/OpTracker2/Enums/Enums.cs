@@ -1,0 +1,11 @@
+namespace OpTracker2.Enums
+{
+    public enum DeviceOrientations
+    {
+        Portrait,
+        Landscape,
+        PortraitFlipped,
+        LandscapeFlipped,
+        Undefined
+    }
+}
