@@ -16,7 +16,7 @@ namespace Xamarin.Essentials
         {
             get
             {
-                var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OpTracker2");
+                var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "OpTracker2");
                 Directory.CreateDirectory(folder);
                 return Path.Combine(folder, "SecureStorage.json");
             }

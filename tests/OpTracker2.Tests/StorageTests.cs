@@ -46,11 +46,12 @@ namespace OpTracker2.Tests
         [Fact]
         public void SettingsSurviveSaveAndLoadAndAStoredRowMissingNewerFieldsGetsTheirDefaults()
         {
-            _app.Settings.COMPANY = "Ransby Skog";
+            SettingsModel before = _app.Settings;
             _app.Settings.ALARM_BUFFER = 75;
             _app.SaveSettings();
             _app.LoadSettings();
-            Assert.Equal(("Ransby Skog", 75.0), (_app.Settings.COMPANY, _app.Settings.ALARM_BUFFER));
+            Assert.NotSame(before, _app.Settings);
+            Assert.Equal((before.COMPANY, 75.0), (_app.Settings.COMPANY, _app.Settings.ALARM_BUFFER));
 
             string path = Path.Combine(LocalStorageConstants.PrivateFolderPath, "ellevik_op_tracker_config.db");
             using (var db = new SQLite.SQLiteConnection(path))
@@ -68,6 +69,9 @@ namespace OpTracker2.Tests
             Assert.Equal(defaults.AUTOSYNC_UNSYNCED_ONLY, _app.Settings.AUTOSYNC_UNSYNCED_ONLY);
             Assert.Equal(defaults.MIN_ACCURACY, _app.Settings.MIN_ACCURACY);
             Assert.Equal(defaults.ALARM_REPEAT_WARNING, _app.Settings.ALARM_REPEAT_WARNING);
+
+            _app.DatabaseAccessService.SaveSettings(before);
+            _app.LoadSettings();
         }
 
         [Fact]

@@ -8,13 +8,13 @@ namespace OpTracker2.Constants
         /// <summary>
         /// The app's own data folder: settings and block databases, logs.
         /// </summary>
-        public static string PrivateFolderPath => CreateIfMissing(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "OpTracker2"));
+        public static string PrivateFolderPath => CreateIfMissing(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "OpTracker2"));
 
         /// <summary>
         /// The shared folder where tile packs and operators.xml are dropped and troubleshooting
         /// copies are written.
         /// </summary>
-        public static string PublicFolderPath => CreateIfMissing(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "OpTracker2"));
+        public static string PublicFolderPath => CreateIfMissing(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.Create), "OpTracker2"));
 
         private static string CreateIfMissing(string path)
         {

@@ -137,7 +137,7 @@ namespace OpTracker2.Pages
                 // registration needs it.
                 if (string.IsNullOrWhiteSpace(AppModel.Instance.Settings.AGOL_ORGANIZATION_ID))
                 {
-                    ArcGISPortal tmpPortal = await ArcGISPortal.CreateAsync(new Uri("https://www.arcgis.com/sharing/rest"), true);
+                    ArcGISPortal tmpPortal = await ArcGISPortal.CreateAsync(new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL + "/sharing/rest"), true);
                     AppModel.Instance.Settings.AGOL_ORGANIZATION_ID = tmpPortal.PortalInfo.OrganizationId;
                     AppModel.Instance.Settings.AGOL_ORGANIZATION_NAME = tmpPortal.PortalInfo.OrganizationName;
                     AppModel.Instance.SaveSettings();
@@ -268,7 +268,7 @@ namespace OpTracker2.Pages
 
             try
             {
-                var portal = await ArcGISPortal.CreateAsync(new Uri("https://www.arcgis.com/sharing/rest"));
+                var portal = await ArcGISPortal.CreateAsync(new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL + "/sharing/rest"));
 
                 _appModel.Settings.AGOL_ORGANIZATION_ID = portal.PortalInfo.OrganizationId;
                 _appModel.Settings.AGOL_ORGANIZATION_NAME = portal.PortalInfo.OrganizationName;
@@ -368,7 +368,7 @@ namespace OpTracker2.Pages
 
 
                 // Get User Profile Information
-                ArcGISPortal portal = await ArcGISPortal.CreateAsync(new Uri("https://www.arcgis.com/sharing/rest"));
+                ArcGISPortal portal = await ArcGISPortal.CreateAsync(new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL + "/sharing/rest"));
 
                 // Device must be registered to User Account
                 var response = await DeviceRegistration.RegisterDevice(portal.User.UserName, portal.PortalInfo.OrganizationId, portal.PortalInfo.OrganizationName, false);

@@ -124,7 +124,7 @@ namespace OpTracker2.Pages
                     // Renewal is tried only within fifteen days of expiry and only when arcgis.com
                     // answers on port 80 within CONNECTION_TIMEOUT seconds, converted to
                     // milliseconds. Offline, the current licence is checked as it stands.
-                    if (lic.Expiry - DateTime.Now < new TimeSpan(15, 0, 0, 0, 0) && await CrossConnectivity.Current.IsRemoteReachable("arcgis.com", 80, (AppModel.Instance.Settings.CONNECTION_TIMEOUT * 1000)))
+                    if (lic.Expiry - DateTime.Now < new TimeSpan(15, 0, 0, 0, 0) && await CrossConnectivity.Current.IsRemoteReachable(new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL).Host, new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL).Port, (AppModel.Instance.Settings.CONNECTION_TIMEOUT * 1000)))
                     {
                         ProgressBarOverlay.IsVisible = true;
                         PrimaryProgressMessage.Text = AppResources.RenewLicense;
@@ -190,7 +190,7 @@ namespace OpTracker2.Pages
             // syncs skip the portal call.
             if (String.IsNullOrWhiteSpace(AppModel.Instance.Settings.AGOL_ORGANIZATION_ID) == true)
             {
-                ArcGISPortal serverPortal = await ArcGISPortal.CreateAsync(new Uri("https://www.arcgis.com/sharing/rest"), true);
+                ArcGISPortal serverPortal = await ArcGISPortal.CreateAsync(new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL + "/sharing/rest"), true);
                 AppModel.Instance.Settings.AGOL_ORGANIZATION_ID = serverPortal.PortalInfo.OrganizationId;
                 AppModel.Instance.Settings.AGOL_ORGANIZATION_NAME = serverPortal.PortalInfo.OrganizationName;
                 AppModel.Instance.SaveSettings();
@@ -271,7 +271,7 @@ namespace OpTracker2.Pages
                     PrimaryProgressMessage.Text = AppResources.AutoSyncInitializeMsg;
                     SecondaryProgressMessage.Text = "";
 
-                    if (await CrossConnectivity.Current.IsRemoteReachable("arcgis.com", 80, _appModel.Settings.CONNECTION_TIMEOUT * 1000))
+                    if (await CrossConnectivity.Current.IsRemoteReachable(new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL).Host, new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL).Port, _appModel.Settings.CONNECTION_TIMEOUT * 1000))
                     {
                         string result = AppResources.AutoSyncSuccess;
 

@@ -73,7 +73,7 @@ namespace OpTracker2.Services
 
             ServerInfo info = new ServerInfo
             {
-                ServerUri = new Uri("https://www.arcgis.com/sharing/rest"),
+                ServerUri = new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL + "/sharing/rest"),
                 OAuthClientInfo = oAuthInfo
             };
             
@@ -107,7 +107,7 @@ namespace OpTracker2.Services
         {
             Metrics.LogEvent("GetCredentials Called");
 
-            Uri uri = new Uri("https://www.arcgis.com/sharing/rest");
+            Uri uri = new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL + "/sharing/rest");
             // This cast throws if the stored credential for this URI is not a TokenCredential. A
             // missing credential yields null.
             TokenCredential credential = (TokenCredential)AuthenticationManager.Current.FindCredential(uri);
@@ -158,7 +158,7 @@ namespace OpTracker2.Services
             Metrics.LogEvent("UpdateAndSaveLicense Called");
             
             // Launch a query on ArcGIS server to retrieve the updated license.
-            ArcGISPortal portal = await ArcGISPortal.CreateAsync(new Uri("https://www.arcgis.com/sharing/rest"));
+            ArcGISPortal portal = await ArcGISPortal.CreateAsync(new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL + "/sharing/rest"));
             
             // Apply this license to the application at runtime.
             LicenseResult lr = ArcGISRuntimeEnvironment.SetLicense(portal.PortalInfo.LicenseInfo);
@@ -268,7 +268,7 @@ namespace OpTracker2.Services
 
                 // The token is always generated against the ArcGIS Online sharing URI, whatever
                 // service info describes.
-                credential = await AuthenticationManager.Current.GenerateCredentialAsync(new Uri("https://www.arcgis.com/sharing/rest"), info.GenerateTokenOptions);
+                credential = await AuthenticationManager.Current.GenerateCredentialAsync(new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL + "/sharing/rest"), info.GenerateTokenOptions);
             }
             catch (Exception)
             {
@@ -337,7 +337,7 @@ namespace OpTracker2.Services
             string redirectUri = Uri.EscapeDataString("https://www.mobileapp.example/wp-content/uploads/2019/07/MobileAppLoading.html");
 
             string authorizeUri =
-                $"https://www.arcgis.com/sharing/oauth2/authorize?client_id={clientId}&redirect_uri={redirectUri}&response_type=code&state={_stateCode}&expiration=-1";
+                $"{AppModel.Instance.Settings.ARCGIS_PORTAL_URL}/sharing/oauth2/authorize?client_id={clientId}&redirect_uri={redirectUri}&response_type=code&state={_stateCode}&expiration=-1";
 
             IronIcon loginIcon = new IronIcon
             {
@@ -474,7 +474,7 @@ namespace OpTracker2.Services
             {
                 // The authorize page loading is only logged. The task is completed only when the
                 // redirect URI is reached or a navigation fails.
-                if (e.Result == WebNavigationResult.Success && e.Url.Contains("https://www.arcgis.com/sharing/oauth2/authorize"))
+                if (e.Result == WebNavigationResult.Success && e.Url.Contains(AppModel.Instance.Settings.ARCGIS_PORTAL_URL + "/sharing/oauth2/authorize"))
                 {
                     Metrics.TrackEvent("Login page loaded successfully");
                 }
@@ -600,7 +600,7 @@ namespace OpTracker2.Services
             
             // A new HttpClient is created for every token request.
             HttpClient client = new HttpClient();
-            HttpResponseMessage response = await client.PostAsync(new Uri($"https://www.arcgis.com/sharing/oauth2/token"), content).ConfigureAwait(false);
+            HttpResponseMessage response = await client.PostAsync(new Uri($"{AppModel.Instance.Settings.ARCGIS_PORTAL_URL}/sharing/oauth2/token"), content).ConfigureAwait(false);
             String authenticationResponse = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
             
             // Only a flat JSON object of string values can deserialize into this dictionary.

@@ -42,7 +42,7 @@ namespace OpTracker2.Services
         public async Task CreateNewBlock(BlockDetailsModel blockDetails, IProgress<string> progessReporter)
         {
             // CONNECTION_TIMEOUT is in seconds and the check takes milliseconds: 10 becomes 10000.
-            if (!await CrossConnectivity.Current.IsRemoteReachable("arcgis.com", 80, AppModel.Instance.Settings.CONNECTION_TIMEOUT * 1000))
+            if (!await CrossConnectivity.Current.IsRemoteReachable(new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL).Host, new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL).Port, AppModel.Instance.Settings.CONNECTION_TIMEOUT * 1000))
             {
                 throw new Exception(AppResources.ArcGISConnectionError);
             }
@@ -77,7 +77,7 @@ namespace OpTracker2.Services
         {
             Metrics.LogEvent("GetAllBlockDetailsFromServer Called", "companyName", companyName);
 
-            if (!await CrossConnectivity.Current.IsRemoteReachable("arcgis.com", 80, AppModel.Instance.Settings.CONNECTION_TIMEOUT * 1000))
+            if (!await CrossConnectivity.Current.IsRemoteReachable(new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL).Host, new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL).Port, AppModel.Instance.Settings.CONNECTION_TIMEOUT * 1000))
             {
                 throw new Exception(AppResources.ArcGISConnectionError);
             }
@@ -607,7 +607,7 @@ namespace OpTracker2.Services
             EntireProcecss.Start();
             Metrics.LogEvent("SyncBlock Called", "details.BlockID", details.BlockID);
 
-            if (!await CrossConnectivity.Current.IsRemoteReachable("arcgis.com", 80, AppModel.Instance.Settings.CONNECTION_TIMEOUT * 1000))
+            if (!await CrossConnectivity.Current.IsRemoteReachable(new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL).Host, new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL).Port, AppModel.Instance.Settings.CONNECTION_TIMEOUT * 1000))
             {
                 throw new Exception(AppResources.ArcGISConnectionError);
             }
@@ -635,6 +635,7 @@ namespace OpTracker2.Services
             int geoNotesRetry = 0;
             int geoNotesMaxRetry = 3;
             int geoNotesSent = 0;
+            List<GeoNotesFeatureModel> sentGeoNotes = new List<GeoNotesFeatureModel>();
 
             if (block.GeoNotes.Count > 0)
             {
@@ -662,6 +663,7 @@ namespace OpTracker2.Services
                             await SendGeoNotesToServer(geoNotesToSync, geoType);
                             Metrics.LogEvent("SyncBlock - Done SendGeoNotesToServer");
                             block.GeoNotes.RemoveAll(x => geoNotesToSync.Contains(x));
+                            sentGeoNotes.AddRange(geoNotesToSync);
                         }
 
                         geoNotesRetry = 0;
@@ -686,7 +688,7 @@ namespace OpTracker2.Services
                 _appModel.DatabaseAccessService.SaveBlockDetails(details);
 
 
-                _appModel.DatabaseAccessService.DeleteLocalGeoNotes(block, block.GeoNotes);
+                _appModel.DatabaseAccessService.DeleteLocalGeoNotes(block, sentGeoNotes);
                 block.GeoNotes.Clear();
             }
 
@@ -795,7 +797,7 @@ namespace OpTracker2.Services
             long entire = EntireProcecss.ElapsedMilliseconds;
             DebugMessageEntire = "Time used entire process :" + entire.ToString();
             // The job service is told only after the block has been saved locally.
-            Uri url = new Uri("https://jobs.notify.example/NotifyBlocksSynchronized?code=YOUR_FUNCTION_KEY&blocksUrl=" + _appModel.Settings.SERVER_REST_URL + "&blockIds=" + details.BlockID);
+            Uri url = new Uri(_appModel.Settings.FUNCTIONS_URL + "/NotifyBlocksSynchronized?code=YOUR_FUNCTION_KEY&blocksUrl=" + _appModel.Settings.SERVER_REST_URL + "&blockIds=" + details.BlockID);
             var response = await _httpClient.GetAsync(url);
             string content = await response.Content.ReadAsStringAsync();
             Metrics.LogEvent("NotifyBlocksSynchronized: " + content);

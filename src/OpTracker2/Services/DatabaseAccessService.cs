@@ -440,8 +440,9 @@ namespace OpTracker2.Services
                 var dbp = GetBlockModelPath(blockDetails.BlockID);
                 // This second connection opens the same file after the sqlite-net connection has
                 // been closed. It still runs inside the map model lock, so no save can rewrite the
-                // file while rows are streamed.
-                using (var connection = new SqliteConnection($"Data Source={dbp}"))
+                // file while rows are streamed. It is not pooled: a pooled connection would keep
+                // reading a file that SaveBlock has since deleted and written anew.
+                using (var connection = new SqliteConnection($"Data Source={dbp};Pooling=False"))
                 {
                     connection.Open();
 
