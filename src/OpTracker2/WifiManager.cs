@@ -13,6 +13,8 @@ using Application = Android.App.Application;
 using Timer = System.Timers.Timer;
 using AndroidWifiManager = Android.Net.Wifi.WifiManager;
 
+[assembly: Dependency(typeof(OpTracker2.WifiManager))]
+
 namespace OpTracker2
 {
 	public class WifiManager : IWifiManager

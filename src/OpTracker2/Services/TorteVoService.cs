@@ -69,7 +69,7 @@ namespace OpTracker2.Services
 
                 if (deviceIP != null)
                 {
-                    var gateway = System.Net.IPAddress.Parse("192.168.2.20");
+                    var gateway = System.Net.IPAddress.Parse(Models.AppModel.Instance.Settings.TORTEVO_II_IP);
                     InitSocketManager(deviceIP, gateway);
                 }
                 else
@@ -141,6 +141,12 @@ namespace OpTracker2.Services
             WifiService.ConnectToNetwork(ssid, GetTorteVoNetworkKey(ssid));
         }
 
+        /// <summary>
+        /// The first three parts of the device's address, which the phone's address on the
+        /// device's network shares.
+        /// </summary>
+        private static string DeviceNetwork => Models.AppModel.Instance.Settings.TORTEVO_II_IP.Substring(0, Models.AppModel.Instance.Settings.TORTEVO_II_IP.LastIndexOf('.'));
+
         private static string GetTorteVoNetworkKey(string ssid)
         {
             using (var alg = MD5.Create())
@@ -177,7 +183,7 @@ namespace OpTracker2.Services
                     {
                         ipDebug += $"{ipInfo.Address.ToString()}, ";
 
-                        if (ipInfo.Address.ToString().Contains("192.168.2"))
+                        if (ipInfo.Address.ToString().Contains(DeviceNetwork))
                         {
                             deviceIP = ipInfo.Address;
                         }
@@ -227,7 +233,7 @@ namespace OpTracker2.Services
                 _toTesMessageSender.DebugPrint("blackBox Ip Address=" + ipep2Client.Address.ToString());
                 _toTesMessageSender.DebugPrint("local Ip Address=" + ipep2bb.Address.ToString());
 
-                if (ipep2bb.Address.ToString().StartsWith("192.168.2") && ipep2Client.Address.ToString().StartsWith("192.168.2"))
+                if (ipep2bb.Address.ToString().StartsWith(DeviceNetwork) && ipep2Client.Address.ToString().StartsWith(DeviceNetwork))
                 {
                     if (_toTesMessageSender.Connect2BlackBox(ipep2Client, ipep2bb, true, 5000))
                     {
