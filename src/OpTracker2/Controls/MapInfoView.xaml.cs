@@ -1,9 +1,16 @@
-namespace OpTracker2.Controls {
-    public partial class MapInfoView : global::Xamarin.Forms.ContentView {
-        
-        public MapInfoView() {
-            // Named child elements from the XAML layout stay null until this runs.
-            this.InitializeComponent();
+using Xamarin.Essentials;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace OpTracker2.Controls
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class MapInfoView : ContentView
+    {
+        public MapInfoView()
+        {
+            // Creates ConnectionInfoStack from the XAML; the field is null before this.
+            InitializeComponent();
         }
     }
 }

@@ -8,4 +8,44 @@ namespace OpTracker2.Enums
         LandscapeFlipped,
         Undefined
     }
+
+    public enum MeasureType
+    {
+        None,
+        Line,
+        Area
+    }
+
+    public enum MeasureMode
+    {
+        None,
+        FromMe,
+        AddPoint
+    }
+
+    public enum GeoNotesMode
+    {
+        None,
+        Main,
+        Disabled,
+        DrawPoint,
+        DrawLine,
+        DrawPolygon,
+        DrawFinish,
+        EditPoint,
+        EditLine,
+        EditPolygon,
+        Delete,
+        Cancel
+    }
+
+    /// <summary>
+    /// The values are the ones the XAML triggers compare ("1", "2", "4").
+    /// </summary>
+    public enum AlarmStatus
+    {
+        Clear = 1,
+        Warning = 2,
+        Alert = 4
+    }
 }

@@ -20,7 +20,7 @@ namespace OpTracker2.ViewModel
     /// areas, plus the fields behind the note info panel and the new or edit form. All three
     /// overlays start hidden.
     /// </summary>
-    class GeoNotesViewModel : INotifyPropertyChanged
+    public class GeoNotesViewModel : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
 
