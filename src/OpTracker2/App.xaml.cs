@@ -14,6 +14,8 @@ namespace OpTracker2
 {
     public partial class App : Application
     {
+        public static ILogger AppLog => Log.Logger;
+
         public App()
         {
             Metrics.TrackEvent("App Constructor");

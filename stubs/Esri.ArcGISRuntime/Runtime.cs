@@ -24,15 +24,18 @@ namespace Esri.ArcGISRuntime
 
     public static class ArcGISRuntimeEnvironment
     {
+        private static LicenseLevel _level = LicenseLevel.Developer;
+
         public static void Initialize()
         {
         }
 
         /// <summary>
-        /// No licence is accepted, whatever it holds.
+        /// No licence is accepted, whatever it holds; only its level is kept.
         /// </summary>
         public static LicenseResult SetLicense(LicenseInfo licenseInfo)
         {
+            _level = licenseInfo.Level;
             return new LicenseResult();
         }
 
@@ -42,23 +45,25 @@ namespace Esri.ArcGISRuntime
         }
 
         /// <summary>
-        /// Always the unlicensed runtime: Developer level, invalid, expired since DateTime.MinValue.
+        /// Never a valid licence: the level of the last licence set (Developer before any), invalid,
+        /// expired since DateTime.MinValue.
         /// </summary>
         public static License GetLicense()
         {
-            return new License();
+            return new License(_level);
         }
     }
 
     public class License
     {
-        internal License()
+        internal License(LicenseLevel level)
         {
+            LicenseLevel = level;
         }
 
         public DateTime Expiry => DateTime.MinValue;
 
-        public LicenseLevel LicenseLevel => LicenseLevel.Developer;
+        public LicenseLevel LicenseLevel { get; }
 
         public LicenseStatus LicenseStatus => LicenseStatus.Invalid;
     }
@@ -93,6 +98,8 @@ namespace Esri.ArcGISRuntime
         {
             return _json.ToString(Formatting.None);
         }
+
+        internal LicenseLevel Level => Enum.TryParse((string)_json["level"], true, out LicenseLevel level) ? level : LicenseLevel.Developer;
     }
 
     /// <summary>

@@ -48,4 +48,25 @@ namespace OpTracker2.Enums
         Warning = 2,
         Alert = 4
     }
+
+    public enum BoundaryBuffer
+    {
+        Orange,
+        Green
+    }
+
+    /// <summary>
+    /// Whether an external GNSS receiver is selected for a receiver port.
+    /// </summary>
+    public enum TelenavSelection
+    {
+        NotSelected,
+        Selected
+    }
+
+    public enum UserLicenseType
+    {
+        None,
+        Licensed
+    }
 }

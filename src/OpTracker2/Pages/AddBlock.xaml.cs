@@ -7,18 +7,22 @@ using System.Collections.ObjectModel;
 using Serilog;
 using Beldalor.Utils;
 using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
 using Esri.ArcGISRuntime;
 using Esri.ArcGISRuntime.Security;
 using Esri.ArcGISRuntime.Portal;
 using Microsoft.AppCenter;
 
 using OpTracker2.Beldalor.Utils;
+using OpTracker2.Controls;
+using OpTracker2.Extensions;
 using OpTracker2.Models;
 using OpTracker2.Services;
 using OpTracker2.Internationalization.Resources;
 
 namespace OpTracker2.Pages
 {
+    [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class AddBlock : ContentPage
     {
         private AppModel _appModel;
@@ -39,6 +43,7 @@ namespace OpTracker2.Pages
 
             _appModel = AppModel.Instance;
             _sortByColumnHeader = _blockIdHeader;
+            _availableBlocksListView.ItemTemplate = new DataTemplate(CreateBlockRowCell);
         }
 
 
@@ -480,5 +485,185 @@ namespace OpTracker2.Pages
             _addBlockButton.Active = num > 0;
         }
         #endregion
+
+        private void _firstRunCancelButtonTapped(object sender, EventArgs e)
+        {
+            AuthenticationService.Instance.ClearCredentialsAsync();
+
+            _appModel.Settings.ResetDefaults(true);
+            _appModel.SaveSettings();
+
+            _firstRunOverlay.IsVisible = false;
+            _loginOrDemoOverlay.IsVisible = true;
+        }
+
+        private void ColumnTapped(object sender, EventArgs e)
+        {
+            var newSortByColumnHeader = (StackLayout)sender;
+            // Each header must hold a StackLayout as its first child, with the IronIcon as that
+            // layout's second child. The previous header is read the same way.
+            var newIcon = (IronIcon)((StackLayout)newSortByColumnHeader.Children[0]).Children[1];
+
+            // Tapping the current header flips the direction, while tapping a different header
+            // always starts ascending.
+            _sortIsAscending = newSortByColumnHeader != _sortByColumnHeader ? true : !_sortIsAscending;
+
+            ((IronIcon)((StackLayout)_sortByColumnHeader.Children[0]).Children[1]).IsVisible = false;
+
+            newIcon.IsVisible = true;
+            newIcon.Icon = _sortIsAscending ? "sort-list-a" : "sort-list-d";
+
+            _sortByColumnHeader = newSortByColumnHeader;
+            SortBlocks();
+        }
+
+        private void SortBlocks()
+        {
+            // The list is detached while it is sorted in place and then reattached, so the view
+            // rebinds to the new order.
+            _availableBlocksListView.ItemsSource = null;
+
+            if (_sortByColumnHeader == _blockIdHeader)
+                _availableBlocks.Sort((a, b) =>
+                {
+                    return a.BlockID.CompareTo(b.BlockID);
+                }, _sortIsAscending);
+            else if (_sortByColumnHeader == _dateBlockPrepHeader)
+                _availableBlocks.Sort((a, b) =>
+                {
+                    // Dates compare as text, so the order follows the string form rather than the
+                    // date value.
+                    return a.DatePreparedAsString.CompareTo(b.DatePreparedAsString);
+                }, _sortIsAscending);
+            else if (_sortByColumnHeader == _statusHeader)
+                _availableBlocks.Sort((a, b) =>
+                {
+                    return a.Status.CompareTo(b.Status);
+                }, _sortIsAscending);
+
+            // Loop through sorted blocks and assign each block to ListIndex
+            for (int i = 0; i < _availableBlocks.Count; i++)
+            {
+                // Keeps each block's ListIndex equal to its position after sorting.
+                _availableBlocks[i].ListIndex = i;
+            }
+
+            _availableBlocksListView.ItemsSource = _availableBlocks;
+        }
+
+
+		/// <summary>
+		/// Builds one row template with a data-bound ID, date and status separated by thin
+		/// dividers.
+		/// </summary>
+		private ViewCell CreateBlockRowCell ()
+		{
+			var rowLayout = new StackLayout
+			{
+				Margin = new Thickness (0),
+				Padding = new Thickness (0),
+				Orientation = StackOrientation.Vertical,
+				Spacing = 0
+			};
+			// The row colour is bound to the item's BackgroundColor, so the item decides how the
+			// row is highlighted.
+			rowLayout.SetBinding (VisualElement.BackgroundColorProperty, "BackgroundColor");
+
+			var rowTap = new TapGestureRecognizer ();
+			// The tap is attached to the row layout, so taps anywhere on the row, dividers
+			// included, reach the handler.
+			rowTap.Tapped += BlockListViewItemTapped;
+			rowLayout.GestureRecognizers.Add (rowTap);
+
+			var rowGrid = new Grid
+			{
+				Margin = new Thickness (0),
+				Padding = new Thickness (0),
+				HeightRequest = 65,
+				VerticalOptions = LayoutOptions.FillAndExpand
+			};
+			// The star column takes whatever is left after the fixed 175 and 165 date and status
+			// columns, so long IDs are truncated at the tail.
+			rowGrid.ColumnDefinitions.Add (new ColumnDefinition { Width = GridLength.Star });
+			// The 0.5 columns hold the divider BoxViews, so each divider's width matches its
+			// column exactly.
+			rowGrid.ColumnDefinitions.Add (new ColumnDefinition { Width = new GridLength (0.5) });
+			rowGrid.ColumnDefinitions.Add (new ColumnDefinition { Width = new GridLength (175) });
+			rowGrid.ColumnDefinitions.Add (new ColumnDefinition { Width = new GridLength (0.5) });
+			rowGrid.ColumnDefinitions.Add (new ColumnDefinition { Width = new GridLength (165) });
+
+			var blockIdLabel = new Label
+			{
+				Padding = new Thickness (10),
+				HorizontalOptions = LayoutOptions.FillAndExpand,
+				LineBreakMode = LineBreakMode.TailTruncation
+			};
+			Grid.SetColumn (blockIdLabel, 0);
+			// Dynamic resources keep the labels and dividers in step with theme changes without
+			// rebuilding the cell.
+			blockIdLabel.SetDynamicResource (VisualElement.StyleProperty, "myBlocksRowLabelStyle");
+			blockIdLabel.SetBinding (Label.TextProperty, "BlockID");
+			rowGrid.Children.Add (blockIdLabel);
+
+			var firstDivider = new BoxView
+			{
+				Margin = new Thickness (0),
+				VerticalOptions = LayoutOptions.FillAndExpand,
+				WidthRequest = 0.5
+			};
+			Grid.SetColumn (firstDivider, 1);
+			firstDivider.SetDynamicResource (VisualElement.BackgroundColorProperty, "foregroundColor");
+			rowGrid.Children.Add (firstDivider);
+
+			var datePreparedLabel = new Label
+			{
+				Padding = new Thickness (10),
+				HorizontalOptions = LayoutOptions.Center
+			};
+			Grid.SetColumn (datePreparedLabel, 2);
+			datePreparedLabel.SetDynamicResource (VisualElement.StyleProperty, "myBlocksRowLabelStyle");
+			datePreparedLabel.SetBinding (Label.TextProperty, "DatePreparedAsString");
+			rowGrid.Children.Add (datePreparedLabel);
+
+			var secondDivider = new BoxView
+			{
+				Margin = new Thickness (0),
+				VerticalOptions = LayoutOptions.FillAndExpand,
+				WidthRequest = 0.5
+			};
+			Grid.SetColumn (secondDivider, 3);
+			secondDivider.SetDynamicResource (VisualElement.BackgroundColorProperty, "foregroundColor");
+			rowGrid.Children.Add (secondDivider);
+
+			var statusLabel = new Label
+			{
+				Padding = new Thickness (10),
+				HorizontalOptions = LayoutOptions.Center
+			};
+			Grid.SetColumn (statusLabel, 4);
+			statusLabel.SetDynamicResource (VisualElement.StyleProperty, "myBlocksRowLabelStyle");
+			object stringCaseConverter;
+			// The converter is looked up on the page first and falls back to the application
+			// resources; a missing key in both throws when indexing Application.Current.Resources.
+			if (!Resources.TryGetValue ("StringCaseConverter", out stringCaseConverter))
+				stringCaseConverter = Application.Current.Resources ["StringCaseConverter"];
+			// Parameter "T" is passed to the converter as is; the status shows in capitals only if
+			// that converter maps "T" to upper case.
+			statusLabel.SetBinding (Label.TextProperty, new Binding ("Status", converter: (IValueConverter)stringCaseConverter, converterParameter: "T"));
+			rowGrid.Children.Add (statusLabel);
+
+			rowLayout.Children.Add (rowGrid);
+
+			// The row divider sits below the grid inside the vertical stack, drawing a line
+			// between rows.
+			var rowDivider = new BoxView
+			{
+				HeightRequest = 0.5
+			};
+			rowDivider.SetDynamicResource (VisualElement.BackgroundColorProperty, "foregroundColor");
+			rowLayout.Children.Add (rowDivider);
+
+			return new ViewCell { View = rowLayout };
+		}
     }
 }

@@ -1,9 +1,17 @@
+using OpTracker2.ViewModel;
 using Xamarin.Forms;
 
 namespace OpTracker2.Pages
 {
-    public partial class LoginPage
+    public partial class LoginPage : ContentPage
     {
+        public LoginPage(LoginViewModel viewModel)
+        {
+            InitializeComponent();
+            BindingContext = viewModel;
+            BindableLayout.SetItemTemplate(_operatorList, CreateOperatorItemTemplate());
+        }
+
         DataTemplate CreateOperatorItemTemplate()
         {
             return new DataTemplate(() =>

@@ -7,6 +7,8 @@ using Esri.ArcGISRuntime.Portal;
 using Esri.ArcGISRuntime.UI;
 using OpTracker2.Internationalization.Resources;
 using OpTracker2.Beldalor.Utils;
+using OpTracker2.Controls;
+using OpTracker2.Extensions;
 using OpTracker2.Models;
 using OpTracker2.Services;
 using Plugin.Connectivity;
@@ -18,6 +20,7 @@ using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
 using Beldalor.Utils;
+using License = Esri.ArcGISRuntime.License;
 
 namespace OpTracker2.Pages
 {

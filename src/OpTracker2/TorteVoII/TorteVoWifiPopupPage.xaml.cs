@@ -1,4 +1,3 @@
-using OpTracker2.Resources;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -74,7 +74,11 @@ namespace OpTracker2.ViewModel
         public string OperatorCode
         {
             get => _operatorCode;
-            set => SetProperty(ref _operatorCode, value);
+            set
+            {
+                SetProperty(ref _operatorCode, value);
+                (OkCommand as Command)?.ChangeCanExecute();
+            }
         }
 
         public List<string> OperatorList
