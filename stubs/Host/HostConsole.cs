@@ -27,6 +27,7 @@ namespace OpTracker2.Host
         private readonly HostPlatform _platform;
         private readonly List<AlertArguments> _alerts = new List<AlertArguments>();
         private readonly List<ActionSheetArguments> _sheets = new List<ActionSheetArguments>();
+        private static HostConsole _current;
         private Page _shownPage;
         private Timer _pageTimer;
 
@@ -45,7 +46,9 @@ namespace OpTracker2.Host
         /// </summary>
         public static HostConsole Start(params string[] args)
         {
+            _current?.Stop();
             var host = new HostConsole(HostPlatform.Init());
+            _current = host;
             for (int i = 0; i + 1 < args.Length; i += 2)
             {
                 if (args[i] == "--set")
@@ -87,6 +90,25 @@ namespace OpTracker2.Host
                 }
             }
             Ui.Invoke(() => App.SendSleep());
+        }
+
+        /// <summary>
+        /// Ends this run of the app, so that another can start in the same process: its pages let go
+        /// of what they are bound to and stop listening.
+        /// </summary>
+        public void Stop()
+        {
+            _pageTimer.Dispose();
+            Ui.Invoke(() =>
+            {
+                MessagingCenter.Unsubscribe<Page, AlertArguments>(this, "Xamarin.SendAlert");
+                MessagingCenter.Unsubscribe<Page, ActionSheetArguments>(this, "Xamarin.ShowActionSheet");
+                foreach (Page page in App.MainPage.Navigation.ModalStack.Concat(App.MainPage.Navigation.NavigationStack).Append(App.MainPage))
+                {
+                    page.SendDisappearing();
+                    page.BindingContext = null;
+                }
+            });
         }
 
         public string Execute(string line)
@@ -360,7 +382,8 @@ namespace OpTracker2.Host
         }
 
         /// <summary>
-        /// The visible element of the current page with that field name, else the one showing that text.
+        /// The visible element of the current page with that field name, else the one showing that text,
+        /// else the first of that type (as "ListView").
         /// </summary>
         private Element Find(string nameOrText)
         {
@@ -369,7 +392,8 @@ namespace OpTracker2.Host
             List<Element> shown = Elements(page).ToList();
             return shown.FirstOrDefault(e => names.TryGetValue(e, out string name) && name == nameOrText)
                 ?? names.FirstOrDefault(n => n.Value == nameOrText).Key
-                ?? shown.FirstOrDefault(e => Text(e) == nameOrText);
+                ?? shown.FirstOrDefault(e => Text(e) == nameOrText)
+                ?? shown.FirstOrDefault(e => e.GetType().Name == nameOrText);
         }
 
         private static void Tap(Element element)
