@@ -1,7 +1,10 @@
+using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using OpTracker2.Constants;
 using OpTracker2.Host;
+using OpTracker2.Internationalization.Resources;
 using OpTracker2.Models;
 using OpTracker2.Pages;
 using Xamarin.Forms;
@@ -66,6 +69,56 @@ namespace OpTracker2.Tests
 
             Assert.DoesNotContain(_app.BlockDetails, b => b.BlockID == "X-1");
             Assert.False(File.Exists(Path.Combine(LocalStorageConstants.PrivateFolderPath, "ellevik_op_tracker_data_X-1.db")));
+        }
+
+        private static void RecordTrackOn(string blockId, string trackId)
+        {
+            BlockDetailsModel details = _app.BlockManagementService.GetBlockDetailsFromServer(_app.Settings.COMPANY).Result.Single(b => b.BlockID == blockId);
+            _app.BlockManagementService.CreateNewBlock(details, null).Wait();
+            _app.BlockManagementService.SaveUnsyncedTracksToLocalDB(details, new UnsyncedTrackFeatureModel
+            {
+                X = 1470900, Y = 8376400, UserID = "anna", TrackID = trackId, PointIndex = 0, DateUTC = DateTime.UtcNow, TimeUTC = "10:00:00"
+            });
+        }
+
+        private static bool ServerHasTrack(string blockId, string trackId)
+        {
+            return TestServer.Instance.Layer("Tracks_" + blockId.Replace("-", ""), 0)["features"].Any(f => (string)f["attributes"]["TrackID"] == trackId);
+        }
+
+        [Fact]
+        public void SyncSendsTheSelectedBlocksDespiteTheDeactivatedRegistration()
+        {
+            _ = TestServer.Instance;
+            RecordTrackOn("VRM-101", "T-button");
+            HostConsole host = TestApp.Start(s => s.AGOL_USERNAME = "forester");
+
+            host.Execute("row ListView " + _app.BlockDetails.IndexOf(_app.BlockDetails.First(b => b.BlockID == "VRM-101")));
+            host.Execute("tap _syncBlockButton");
+
+            TestApp.WaitFor(host, "_statusLabel \"" + AppResources.SyncSuccessMsg, okAlerts: true);
+            Assert.True(ServerHasTrack("VRM-101", "T-button"));
+        }
+
+        [Fact]
+        public void AutoSyncSendsPendingBlocksWhenTheTimeoutHasPassed()
+        {
+            _ = TestServer.Instance;
+            RecordTrackOn("VRM-102", "T-auto");
+
+            HostConsole host = TestApp.Start(s =>
+            {
+                s.AGOL_USERNAME = "forester";
+                s.AUTOSYNC_FOREGROUND_TIMEOUT = 12;
+                s.LAST_SUCCESSFULY_SYNC = DateTime.UtcNow.AddHours(-13).ToBinary();
+            });
+
+            for (int i = 0; i < 300 && DateTime.FromBinary(_app.Settings.LAST_SUCCESSFULY_SYNC) < DateTime.UtcNow.AddMinutes(-1); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.True(ServerHasTrack("VRM-102", "T-auto"));
+            Assert.Contains("_statusLabel \"Auto sync", host.Show());
         }
 
         [Fact]

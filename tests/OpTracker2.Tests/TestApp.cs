@@ -1,7 +1,9 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Threading;
 using OpTracker2.Host;
 using OpTracker2.Models;
+using Xunit;
 
 namespace OpTracker2.Tests
 {
@@ -20,6 +22,26 @@ namespace OpTracker2.Tests
             settings?.Invoke(AppModel.Instance.Settings);
             AppModel.Instance.SaveSettings();
             return HostConsole.Start();
+        }
+
+        /// <summary>
+        /// Shows the page until it holds the text, for up to the given seconds; with okAlerts,
+        /// alerts that only inform (an OK button) are answered on the way.
+        /// </summary>
+        public static string WaitFor(HostConsole host, string text, int seconds = 20, bool okAlerts = false)
+        {
+            string page = host.Show();
+            for (int i = 0; i < seconds * 10 && !page.Contains(text); i++)
+            {
+                if (okAlerts && page.Contains("ALERT") && page.Contains("[OK]"))
+                {
+                    host.Execute("answer OK");
+                }
+                Thread.Sleep(100);
+                page = host.Show();
+            }
+            Assert.True(page.Contains(text), page);
+            return page;
         }
     }
 }
