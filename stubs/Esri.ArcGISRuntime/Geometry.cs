@@ -1,11 +1,13 @@
 // Stands in for the ArcGIS Runtime 100.x geometry API (Esri.ArcGISRuntime.Geometry): points, lines, polygons and
-// envelopes with their Esri JSON, projection between WGS84 (4326) and Web Mercator (3857/102100), and the
-// engine operations, computed with NetTopologySuite.
+// envelopes with their Esri JSON, projection between WGS84 (4326) and Web Mercator (3857/102100) and from either to
+// the WGS84 UTM zones (326xx/327xx, with ProjNET), and the engine operations, computed with NetTopologySuite.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using NetTopologySuite.Algorithm;
 using NetTopologySuite.Geometries;
+using ProjNet.CoordinateSystems;
+using ProjNet.CoordinateSystems.Transformations;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NtsEnvelope = NetTopologySuite.Geometries.Envelope;
@@ -455,8 +457,8 @@ namespace Esri.ArcGISRuntime.Geometry
         private const double EarthRadius = 6378137;
 
         /// <summary>
-        /// Projects between WGS84 and Web Mercator (closed form); a geometry without a spatial reference, or already
-        /// in the wanted one, comes back as it is.
+        /// Projects between WGS84 and Web Mercator (closed form), and from either to a WGS84 UTM zone; a geometry
+        /// without a spatial reference, or already in the wanted one, comes back as it is.
         /// </summary>
         public static Geometry Project(Geometry geometry, SpatialReference outputSpatialReference)
         {
@@ -464,6 +466,18 @@ namespace Esri.ArcGISRuntime.Geometry
             if (from == null || outputSpatialReference == null || from.Wkid == outputSpatialReference.Wkid)
             {
                 return geometry;
+            }
+            int zone = outputSpatialReference.Wkid % 100;
+            if (outputSpatialReference.Wkid / 100 is 326 or 327 && zone >= 1 && zone <= 60)
+            {
+                var utm = new CoordinateTransformationFactory().CreateFromCoordinateSystems(GeographicCoordinateSystem.WGS84,
+                    ProjectedCoordinateSystem.WGS84_UTM(zone, outputSpatialReference.Wkid / 100 == 326)).MathTransform;
+                return Project(geometry, SpatialReferences.Wgs84).Transform(v =>
+                {
+                    double[] r = (double[])v.Clone();
+                    (r[0], r[1]) = utm.Transform(v[0], v[1]);
+                    return r;
+                }, outputSpatialReference);
             }
             if (from.IsWebMercator && outputSpatialReference.IsWebMercator)
             {

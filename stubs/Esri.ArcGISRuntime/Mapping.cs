@@ -1,5 +1,5 @@
-// Stands in for the ArcGIS Runtime 100.x mapping API (Esri.ArcGISRuntime.Mapping): the map, basemap, layers,
-// viewpoint and label definitions hold their data; nothing is drawn.
+// Stands in for the ArcGIS Runtime 100.x mapping API (Esri.ArcGISRuntime.Mapping): the map, basemap, layers (incl.
+// tiled layers over local tile packages), viewpoint and label definitions hold their data; nothing is drawn.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -77,6 +77,46 @@ namespace Esri.ArcGISRuntime.Mapping
                 LabelDefinitions.Add(LabelDefinition.FromJson(label.ToString()));
             }
         }
+    }
+
+    public class TileCache
+    {
+        public TileCache(string path)
+        {
+            Path = path;
+        }
+
+        public string Path { get; }
+    }
+
+    public class VectorTileCache
+    {
+        public VectorTileCache(string path)
+        {
+            Path = path;
+        }
+
+        public string Path { get; }
+    }
+
+    public class ArcGISTiledLayer : Layer
+    {
+        public ArcGISTiledLayer(TileCache tileCache)
+        {
+            TileCache = tileCache;
+        }
+
+        public TileCache TileCache { get; }
+    }
+
+    public class ArcGISVectorTiledLayer : Layer
+    {
+        public ArcGISVectorTiledLayer(VectorTileCache vectorTileCache)
+        {
+            VectorTileCache = vectorTileCache;
+        }
+
+        public VectorTileCache VectorTileCache { get; }
     }
 
     public class LabelDefinition

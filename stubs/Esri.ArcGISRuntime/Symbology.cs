@@ -55,7 +55,7 @@ namespace Esri.ArcGISRuntime.Symbology
             switch ((string)json["type"])
             {
                 case "esriSMS":
-                    return new SimpleMarkerSymbol { Color = ReadColor(json["color"]), Style = Style<SimpleMarkerSymbolStyle>(json["style"], "esriSMS"), Size = (double?)json["size"] ?? 8 };
+                    return new SimpleMarkerSymbol { Color = ReadColor(json["color"]), Style = Style<SimpleMarkerSymbolStyle>(json["style"], "esriSMS"), Size = (double?)json["size"] ?? 8, Outline = Read(json["outline"]) as SimpleLineSymbol };
                 case "esriSLS":
                     return new SimpleLineSymbol { Color = ReadColor(json["color"]), Style = Style<SimpleLineSymbolStyle>(json["style"], "esriSLS"), Width = (double?)json["width"] ?? 1 };
                 case "esriSFS":
@@ -109,9 +109,11 @@ namespace Esri.ArcGISRuntime.Symbology
 
         public double Size { get; set; } = 8;
 
+        public SimpleLineSymbol Outline { get; set; }
+
         internal override JObject ToJObject()
         {
-            return new JObject { ["type"] = "esriSMS", ["style"] = "esriSMS" + Style, ["color"] = WriteColor(Color), ["size"] = Size };
+            return new JObject { ["type"] = "esriSMS", ["style"] = "esriSMS" + Style, ["color"] = WriteColor(Color), ["size"] = Size, ["outline"] = Write(Outline) };
         }
     }
 

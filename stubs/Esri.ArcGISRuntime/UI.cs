@@ -11,6 +11,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Location;
+using Esri.ArcGISRuntime.Mapping;
 using Esri.ArcGISRuntime.Symbology;
 
 namespace Esri.ArcGISRuntime.UI
@@ -78,6 +79,12 @@ namespace Esri.ArcGISRuntime.UI
         public GraphicCollection Graphics { get; } = new GraphicCollection();
 
         public bool IsVisible { get; set; } = true;
+
+        public double Opacity { get; set; } = 1;
+
+        public IList<LabelDefinition> LabelDefinitions { get; } = new List<LabelDefinition>();
+
+        public bool LabelsEnabled { get; set; }
 
         public Color SelectionColor { get; set; }
 

@@ -62,7 +62,7 @@ namespace OpTracker2.Controls
                 // is visible; First throws if none is, and Value[0] throws on an empty array.
                 if ((BindingContext as MapViewModel).TileLayers.Count > 1)
                     CurrentTilePack = (BindingContext as MapViewModel).TileLayers.Where(X => (X.Value != null) && (X.Value[0].IsVisible)).First().Key;
-                else
+                else if ((BindingContext as MapViewModel).TileLayers.Count == 1)
                 {
                     // With a single package it is selected outright, whatever its layers'
                     // visibility.

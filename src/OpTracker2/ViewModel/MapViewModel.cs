@@ -2,14 +2,23 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading;
+using Beldalor.Utils;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Location;
 using Esri.ArcGISRuntime.Mapping;
+using Esri.ArcGISRuntime.Symbology;
 using Esri.ArcGISRuntime.UI;
 using Esri.ArcGISRuntime.Xamarin.Forms;
+using OpTracker2.Constants;
 using OpTracker2.Enums;
+using OpTracker2.Internationalization.Resources;
 using OpTracker2.Models;
+using OpTracker2.Services;
+using Plugin.Connectivity;
 using Xamarin.Forms;
 
 namespace OpTracker2.ViewModel
@@ -20,10 +29,19 @@ namespace OpTracker2.ViewModel
     /// </summary>
     public class MapViewModel : INotifyPropertyChanged
     {
+        public const string SyncedTracksLayerName = "Synced Tracks";
+        public const string UnsyncedTracksLayerName = "Unsynced Tracks";
+
+        private readonly GraphicsOverlay _syncedTracks;
+        private readonly GraphicsOverlay _unsyncedTracks;
+        private readonly GraphicsOverlay _locationOverlay = new GraphicsOverlay();
+        private readonly Graphic _locationGraphic = new Graphic();
+        private readonly Timer _timer;
+        private int _timerTicks;
         private ColorThemeModel _currentColorTheme;
         private TrackDisplayModeModel _currentTrackDisplayMode;
-        private Color _locationMarkerColor;
-        private Color _locationHaloColor;
+        private Color _locationMarkerColor = Color.Red;
+        private Color _locationHaloColor = Color.White;
         private Location _location;
         private MapPoint _utmLocation;
         private string _utmZone;
@@ -33,7 +51,7 @@ namespace OpTracker2.ViewModel
         private bool _tracking;
         private bool _trackingAuto;
         private bool _internetConnected;
-        private bool _locationUnavailable;
+        private bool _locationUnavailable = true;
         private bool _torteVoEnabled;
         private bool _torteVoConnected;
         private int _alarmSnoozeCounter;
@@ -51,12 +69,68 @@ namespace OpTracker2.ViewModel
 
         public event PropertyChangedEventHandler PropertyChanged;
 
+        /// <summary>
+        /// The block's tile packs make the map's layers (only the first pack's shown); its layers,
+        /// tracks and notes become graphics overlays, drawn in the order of GraphicLayers, and the map
+        /// opens on the boundary.
+        /// </summary>
         public MapViewModel(BlockModel block)
         {
+            Metrics.LogEvent("MapViewModel Called", "block.Details.BlockID", block.Details.BlockID);
+
             Map = new Map();
-            GeoNotesViewModel = new GeoNotesViewModel();
+            foreach (TilePackModel tilePack in block.TilePacks)
+            {
+                Layer[] layers = tilePack.Paths.Select(path => Path.GetExtension(path).ToLowerInvariant() == ".vtpk"
+                    ? (Layer)new ArcGISVectorTiledLayer(new VectorTileCache(path))
+                    : new ArcGISTiledLayer(new TileCache(path))).ToArray();
+                tilePack.Selected = TileLayers.Count == 0;
+                foreach (Layer layer in layers)
+                {
+                    layer.IsVisible = tilePack.Selected;
+                    Map.OperationalLayers.Add(layer);
+                }
+                TileLayers.Add(new KeyValuePair<TilePackModel, Layer[]>(tilePack, layers));
+            }
+
+            foreach (FeatureLayerModel layer in block.SecondaryLayers.Where(x => !x.AboveBoundary))
+            {
+                AddFeatureLayer(layer);
+            }
+            AddFeatureLayer(block.Boundary);
+            foreach (FeatureLayerModel layer in block.SecondaryLayers.Where(x => x.AboveBoundary))
+            {
+                AddFeatureLayer(layer);
+            }
+            if (block.Boundary.FeatureModels.Count > 0)
+            {
+                Map.InitialViewpoint = new Viewpoint(GeometryEngine.Union(block.Boundary.FeatureModels.Select(x => x.GetGeometryAsGeometry())).Extent);
+            }
+
+            _syncedTracks = CreateTracksOverlay(block.SyncedTracks.Select(x => (x.TrackID, x.PointIndex, x.UserID, x.DateUTC, x.X, x.Y)));
+            _unsyncedTracks = CreateTracksOverlay(block.UnsyncedTracks.Select(x => (x.TrackID, x.PointIndex, x.UserID, x.DateUTC, x.X, x.Y)));
+            GraphicLayers.Add(new KeyValuePair<string, GraphicsOverlay>(SyncedTracksLayerName, _syncedTracks));
+            GraphicLayers.Add(new KeyValuePair<string, GraphicsOverlay>(UnsyncedTracksLayerName, _unsyncedTracks));
+
+            GeoNotesViewModel = new GeoNotesViewModel { BlockDetails = block.Details };
+            GeoNotesViewModel.LoadGeoNotes(block.GeoNotes);
+            GraphicLayers.Add(new KeyValuePair<string, GraphicsOverlay>(AppResources.GeoNotes + " (Polygon)", GeoNotesViewModel.GeoNotesPolygonGraphicsOverlay));
+            GraphicLayers.Add(new KeyValuePair<string, GraphicsOverlay>(AppResources.GeoNotes + " (Line)", GeoNotesViewModel.GeoNotesLineGraphicsOverlay));
+            GraphicLayers.Add(new KeyValuePair<string, GraphicsOverlay>(AppResources.GeoNotes + " (Point)", GeoNotesViewModel.GeoNotesPointGraphicsOverlay));
+
+            _locationOverlay.Graphics.Add(_locationGraphic);
+            UpdateLocationSymbol();
+            GraphicLayers.Add(new KeyValuePair<string, GraphicsOverlay>(AppResources.CurrentPosition, _locationOverlay));
+
             KPIViewModel = new KPIViewModel();
             ActivityStopCodeViewModel = new ActivityStopCodeViewModel();
+
+            TorteVoEnabled = !string.IsNullOrWhiteSpace(AppModel.Instance.Settings.TORTEVO_II_SSID);
+            TorteVoConnected = TorteVoService.Instance.Connected;
+            MessagingCenter.Subscribe<TorteVoService>(this, TorteVoService.CONNECTED, sender => TorteVoConnected = true);
+            MessagingCenter.Subscribe<TorteVoService>(this, TorteVoService.DISCONNECTED, sender => TorteVoConnected = false);
+
+            _timer = new Timer(OnTimerTick, null, 0, 1000);
         }
 
         public Map Map { get; }
@@ -77,34 +151,86 @@ namespace OpTracker2.ViewModel
 
         public ActivityStopCodeViewModel ActivityStopCodeViewModel { get; }
 
+        /// <summary>
+        /// The colours and width of the tracks; a choice is kept in the settings. The layer panel's
+        /// list hands on its empty selection when it is bound.
+        /// </summary>
         public ColorThemeModel CurrentColorTheme
         {
             get => _currentColorTheme;
-            set => SetProperty(ref _currentColorTheme, value);
+            set
+            {
+                _currentColorTheme = value;
+                if (value != null)
+                {
+                    AppModel.Instance.Settings.COLOR_THEME = value.Name;
+                    AppModel.Instance.SaveSettings();
+                }
+                UpdateTrackRenderers();
+                OnPropertyChanged();
+            }
         }
 
+        /// <summary>
+        /// How the tracks are told apart (synced or not, by operator, by date); the choice is kept in
+        /// the settings.
+        /// </summary>
         public TrackDisplayModeModel CurrentTrackDisplayMode
         {
             get => _currentTrackDisplayMode;
-            set => SetProperty(ref _currentTrackDisplayMode, value);
+            set
+            {
+                _currentTrackDisplayMode = value;
+                if (value != null)
+                {
+                    AppModel.Instance.Settings.TRACK_DISPLAY_MODE = value.DisplayBy;
+                    AppModel.Instance.SaveSettings();
+                }
+                UpdateTrackRenderers();
+                OnPropertyChanged();
+            }
         }
 
         public Color LocationMarkerColor
         {
             get => _locationMarkerColor;
-            set => SetProperty(ref _locationMarkerColor, value);
+            set
+            {
+                _locationMarkerColor = value;
+                UpdateLocationSymbol();
+                OnPropertyChanged();
+            }
         }
 
         public Color LocationHaloColor
         {
             get => _locationHaloColor;
-            set => SetProperty(ref _locationHaloColor, value);
+            set
+            {
+                _locationHaloColor = value;
+                UpdateLocationSymbol();
+                OnPropertyChanged();
+            }
         }
 
+        /// <summary>
+        /// The latest location of the page's location display; moves the location marker and gives
+        /// the UTM zone (the zone of its longitude, N or S) and position.
+        /// </summary>
         public Location Location
         {
             get => _location;
-            set => SetProperty(ref _location, value);
+            set
+            {
+                _location = value;
+                _locationGraphic.Geometry = value.Position;
+                MapPoint position = (MapPoint)GeometryEngine.Project(value.Position, SpatialReferences.Wgs84);
+                int zone = (int)Math.Floor((position.X + 180) / 6) % 60 + 1;
+                UTMZone = zone + (position.Y < 0 ? "S" : "N");
+                UTMLocation = (MapPoint)GeometryEngine.Project(position, new SpatialReference((position.Y < 0 ? 32700 : 32600) + zone));
+                LocationUnavailable = value.IsLastKnown;
+                OnPropertyChanged();
+            }
         }
 
         /// <summary>
@@ -262,6 +388,114 @@ namespace OpTracker2.ViewModel
 
         public void Dispose()
         {
+            _timer.Dispose();
+            MessagingCenter.Unsubscribe<TorteVoService>(this, TorteVoService.CONNECTED);
+            MessagingCenter.Unsubscribe<TorteVoService>(this, TorteVoService.DISCONNECTED);
+        }
+
+        /// <summary>
+        /// A layer of the block as an overlay with its stored renderer, opacity and labels.
+        /// </summary>
+        private void AddFeatureLayer(FeatureLayerModel layer)
+        {
+            GraphicsOverlay overlay = new GraphicsOverlay { Opacity = layer.Opacity };
+            if (!string.IsNullOrWhiteSpace(layer.RendererJson))
+            {
+                overlay.Renderer = Renderer.FromJson(layer.RendererJson);
+            }
+            foreach (string label in (layer.LabelJson ?? "").Split(LayerConstants.LabelDelineator, StringSplitOptions.RemoveEmptyEntries))
+            {
+                overlay.LabelDefinitions.Add(LabelDefinition.FromJson(label));
+            }
+            overlay.LabelsEnabled = overlay.LabelDefinitions.Count > 0;
+            foreach (FeatureModel feature in layer.FeatureModels)
+            {
+                overlay.Graphics.Add(new Graphic(feature.GetGeometryAsGeometry(), feature.GetAttributesAsKeyValuePair()));
+            }
+            GraphicLayers.Add(new KeyValuePair<string, GraphicsOverlay>(layer.LayerName, overlay));
+        }
+
+        /// <summary>
+        /// One line per track through its points (Web Mercator) in PointIndex order, with the track's
+        /// operator and the day of its first point.
+        /// </summary>
+        private static GraphicsOverlay CreateTracksOverlay(IEnumerable<(string TrackID, int PointIndex, string UserID, DateTime DateUTC, double X, double Y)> points)
+        {
+            GraphicsOverlay overlay = new GraphicsOverlay();
+            foreach (var track in points.GroupBy(x => x.TrackID))
+            {
+                var ordered = track.OrderBy(x => x.PointIndex).ToList();
+                overlay.Graphics.Add(new Graphic(new Polyline(ordered.Select(x => new MapPoint(x.X, x.Y)), SpatialReferences.WebMercator), new Dictionary<string, object>
+                {
+                    { "TrackID", track.Key },
+                    { "UserID", ordered[0].UserID },
+                    { "DateUTC", ordered[0].DateUTC.Date.ToOADate() }
+                }));
+            }
+            return overlay;
+        }
+
+        /// <summary>
+        /// Synced/Unsynced: the theme's first and second colour; By Operator: a colour per operator; By
+        /// Date: a colour per day. The operators and days are those of both overlays, so both share one
+        /// legend.
+        /// </summary>
+        private void UpdateTrackRenderers()
+        {
+            if (CurrentColorTheme == null || CurrentTrackDisplayMode == null)
+            {
+                return;
+            }
+            List<Graphic> tracks = _syncedTracks.Graphics.Concat(_unsyncedTracks.Graphics).ToList();
+            SimpleLineSymbol Line(int i) => new SimpleLineSymbol { Color = (System.Drawing.Color)CurrentColorTheme.Colors[i % CurrentColorTheme.Colors.Length], Width = CurrentColorTheme.TrackWidth };
+            switch (CurrentTrackDisplayMode.DisplayBy)
+            {
+                case "TRACK_THEME_BY_OPERATOR":
+                    UniqueValueRenderer byOperator = new UniqueValueRenderer();
+                    byOperator.FieldNames.Add("UserID");
+                    foreach (string user in tracks.Select(x => (string)x.Attributes["UserID"]).Distinct().OrderBy(x => x))
+                    {
+                        byOperator.UniqueValues.Add(new UniqueValue { Label = user, Symbol = Line(byOperator.UniqueValues.Count), Values = { user } });
+                    }
+                    _syncedTracks.Renderer = _unsyncedTracks.Renderer = byOperator;
+                    break;
+                case "TRACK_THEME_BY_DATE":
+                    ClassBreaksRenderer byDate = new ClassBreaksRenderer { FieldName = "DateUTC" };
+                    foreach (double day in tracks.Select(x => (double)x.Attributes["DateUTC"]).Distinct().OrderBy(x => x))
+                    {
+                        byDate.ClassBreaks.Add(new ClassBreak { Label = DateTime.FromOADate(day).ToString("yyyy-MM-dd"), Symbol = Line(byDate.ClassBreaks.Count), MinValue = day, MaxValue = day + 1 });
+                    }
+                    _syncedTracks.Renderer = _unsyncedTracks.Renderer = byDate;
+                    break;
+                default:
+                    _syncedTracks.Renderer = new SimpleRenderer(Line(0));
+                    _unsyncedTracks.Renderer = new SimpleRenderer(Line(1));
+                    break;
+            }
+        }
+
+        private void UpdateLocationSymbol()
+        {
+            _locationOverlay.Renderer = new SimpleRenderer(new SimpleMarkerSymbol
+            {
+                Color = (System.Drawing.Color)LocationMarkerColor,
+                Style = SimpleMarkerSymbolStyle.Circle,
+                Size = 16,
+                Outline = new SimpleLineSymbol { Color = (System.Drawing.Color)LocationHaloColor, Width = 4 }
+            });
+        }
+
+        /// <summary>
+        /// Every second the clock; every 30 seconds whether the portal can be reached.
+        /// </summary>
+        private async void OnTimerTick(object state)
+        {
+            CurrentTime = DateTime.Now;
+            if (_timerTicks++ % 30 == 0)
+            {
+                Uri portal = new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL);
+                InternetConnected = await CrossConnectivity.Current.IsRemoteReachable(portal.Host, portal.Port, AppModel.Instance.Settings.CONNECTION_TIMEOUT * 1000);
+            }
         }
 
         private bool SetProperty<T>(ref T dataMember, T value, [CallerMemberName] string propertyName = null)
@@ -272,8 +506,13 @@ namespace OpTracker2.ViewModel
             }
 
             dataMember = value;
-            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            OnPropertyChanged(propertyName);
             return true;
+        }
+
+        private void OnPropertyChanged([CallerMemberName] string propertyName = null)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
     }
 }
