@@ -54,7 +54,7 @@ namespace OpTracker2.Tests
             BlockModel block = await Blocks.LoadBlockModel(details, null);
             Assert.Contains(_app.BlockDetails, b => b.BlockID == "VRM-101");
             Assert.Equal("VRM-101", block.Boundary.FeatureModels.Single().GetAttributesAsKeyValuePair().First(a => a.Key == "Block_ID").Value);
-            Assert.Equal(4, block.SyncedTracks.Count);
+            Assert.Equal(4, block.SyncedTracks.Count(t => t.TrackID == "T-101-0001"));
             Assert.Subset(block.GeoNotes.Select(n => n.NoteID).ToHashSet(), new[] { "N-0001", "N-0002", "N-0003" }.ToHashSet());
             FeatureLayerModel roads = block.SecondaryLayers.Single();
             Assert.Equal(2, roads.FeatureModels.Count);

@@ -24,9 +24,7 @@ namespace OpTracker2.Tests
 
         public MapViewModelTests()
         {
-            TestPlatform.Start();
-            // The view model checks the portal's reachability; here it finds a closed local port.
-            _app.Settings.ARCGIS_PORTAL_URL = "http://127.0.0.1:9";
+            TestApp.Start();
         }
 
         /// <summary>
