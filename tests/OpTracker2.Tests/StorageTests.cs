@@ -28,7 +28,7 @@ namespace OpTracker2.Tests
             var block = new BlockModel { Details = new BlockDetailsModel { BlockID = blockId, Forest = "North", Status = "ready" } };
             block.Boundary = new FeatureLayerModel(LayerConstants.BoundaryLayerName);
             block.Boundary.FeatureModels.Add(Feature("{\"rings\":[[[0,0],[0,100],[100,100],[0,0]]],\"spatialReference\":{\"wkid\":102100}}", "{\"Block_ID\":\"" + blockId + "\"}"));
-            var roads = new FeatureLayerModel("Roads") { RendererJson = "{\"type\":\"simple\"}" };
+            var roads = new FeatureLayerModel("Roads") { RendererJson = "{\"type\":\"simple\",\"symbol\":{\"type\":\"esriSLS\",\"style\":\"esriSLSSolid\",\"color\":[120,80,40,255],\"width\":2}}" };
             roads.FeatureModels.Add(Feature("{\"paths\":[[[0,0],[50,50]]],\"spatialReference\":{\"wkid\":102100}}", "{\"Name\":\"Road 1\"}"));
             roads.FeatureModels.Add(Feature("{\"paths\":[[[50,50],[90,10]]],\"spatialReference\":{\"wkid\":102100}}", "{\"Name\":\"Road 2\"}"));
             block.SecondaryLayers.Add(roads);

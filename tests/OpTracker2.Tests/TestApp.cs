@@ -2,7 +2,9 @@ using System;
 using System.Collections.ObjectModel;
 using System.Threading;
 using OpTracker2.Host;
+using System.Linq;
 using OpTracker2.Models;
+using OpTracker2.Pages;
 using Xunit;
 
 namespace OpTracker2.Tests
@@ -22,6 +24,20 @@ namespace OpTracker2.Tests
             settings?.Invoke(AppModel.Instance.Settings);
             AppModel.Instance.SaveSettings();
             return HostConsole.Start();
+        }
+
+        /// <summary>
+        /// Opens a stored block's map as the app does behind its licence check (My Blocks' Load
+        /// Block): the block is loaded and its map page shown over the current page.
+        /// </summary>
+        public static MapPage OpenMap(HostConsole host, string blockId)
+        {
+            BlockDetailsModel details = AppModel.Instance.BlockDetails.First(b => b.BlockID == blockId);
+            BlockModel block = AppModel.Instance.BlockManagementService.LoadBlockModel(details, null).Result;
+            MapPage map = host.Ui.Invoke(() => new MapPage(block));
+            host.Ui.Invoke(() => host.App.MainPage.Navigation.PushModalAsync(map));
+            host.Settle();
+            return map;
         }
 
         /// <summary>
