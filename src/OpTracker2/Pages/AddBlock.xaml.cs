@@ -162,63 +162,70 @@ namespace OpTracker2.Pages
                 }
 
 
-                // Create New Block(s)
-                int currentBlockNum = 0;
-                // selectedBlocks is a lazy query. numSelectedBlocks was counted before the loop,
-                // so the "(n/total)" label keeps the original total while items are unselected
-                // inside the loop.
-                foreach (var blockDetails in selectedBlocks)
+                await AddBlocks(selectedBlocks, numSelectedBlocks);
+            }
+        }
+
+        /// <summary>
+        /// Downloads the selected blocks one after another, once the device registration has passed.
+        /// </summary>
+        internal async Task AddBlocks(IEnumerable<BlockDetailsModel> selectedBlocks, int numSelectedBlocks)
+        {
+            // Create New Block(s)
+            int currentBlockNum = 0;
+            // selectedBlocks is a lazy query. numSelectedBlocks was counted before the loop,
+            // so the "(n/total)" label keeps the original total while items are unselected
+            // inside the loop.
+            foreach (var blockDetails in selectedBlocks)
+            {
+                currentBlockNum++;
+                _primaryProgressLabel.Text = AppResources.AddingBlock + ": " + blockDetails.BlockID + " (" + currentBlockNum + "/" + numSelectedBlocks + ")";
+                _secondaryProgressLabel.Text = "";
+                _progressBarOverlay.IsVisible = true;
+                _statusLabel.Text = "";
+                // A new Progress is created for each block, so messages from one download
+                // never reach the label of the next. Created on the UI thread, it raises
+                // ProgressChanged on that thread, which makes setting the label safe.
+                Progress<string> progress = new Progress<string>();
+                progress.ProgressChanged += (progSender, progMessage) =>
                 {
-                    currentBlockNum++;
-                    _primaryProgressLabel.Text = AppResources.AddingBlock + ": " + blockDetails.BlockID + " (" + currentBlockNum + "/" + numSelectedBlocks + ")";
-                    _secondaryProgressLabel.Text = "";
-                    _progressBarOverlay.IsVisible = true;
-                    _statusLabel.Text = "";
-                    // A new Progress is created for each block, so messages from one download
-                    // never reach the label of the next. Created on the UI thread, it raises
-                    // ProgressChanged on that thread, which makes setting the label safe.
-                    Progress<string> progress = new Progress<string>();
-                    progress.ProgressChanged += (progSender, progMessage) =>
-                    {
-                        _secondaryProgressLabel.Text = progMessage;
-                    };
+                    _secondaryProgressLabel.Text = progMessage;
+                };
 
-                    Task taskCreateNewBlock = _appModel.BlockManagementService.CreateNewBlock(blockDetails, progress);
-                    try
+                Task taskCreateNewBlock = _appModel.BlockManagementService.CreateNewBlock(blockDetails, progress);
+                try
+                {
+                    await taskCreateNewBlock;
+                    _progressBarOverlay.IsVisible = false;
+                    _statusLabel.Text = AppResources.BlockAddSuccess;
+                    // Once the status is no longer "ready", the tap and select-all handlers
+                    // will not select this block again.
+                    blockDetails.Status = "on device";
+                    blockDetails.Selected = false;
+                    _availableBlocksListView.SelectedItem = null;
+                    Metrics.LogEvent("On Add Block Tapped Success");
+                }
+                catch (Exception e)
+                {
+                    string displayError = string.Empty;
+                    AggregateException taskException = taskCreateNewBlock.Exception;
+                    taskException.Flatten();
+                    // Handle marks every inner exception as handled and gathers their
+                    // messages, one per line, for the alert.
+                    taskException.Handle((ex) => { displayError += ex.Message + "\n"; return true; });
+                    _progressBarOverlay.IsVisible = false;
+                    _statusLabel.Text = AppResources.BlockAddFail + blockDetails.BlockID;
+                    Metrics.TrackError(e);
+                    // A message containing "Invalid URI" replaces the gathered text with the
+                    // track-URL message.
+                    if (e.Message.Contains("Invalid URI"))
                     {
-                        await taskCreateNewBlock;
-                        _progressBarOverlay.IsVisible = false;
-                        _statusLabel.Text = AppResources.BlockAddSuccess;
-                        // Once the status is no longer "ready", the tap and select-all handlers
-                        // will not select this block again.
-                        blockDetails.Status = "on device";
-                        blockDetails.Selected = false;
-                        _availableBlocksListView.SelectedItem = null;
-                        Metrics.LogEvent("On Add Block Tapped Success");
+                        displayError = AppResources.InvalidTrackURL;
                     }
-                    catch (Exception e)
-                    {
-                        string displayError = string.Empty;
-                        AggregateException taskException = taskCreateNewBlock.Exception;
-                        taskException.Flatten();
-                        // Handle marks every inner exception as handled and gathers their
-                        // messages, one per line, for the alert.
-                        taskException.Handle((ex) => { displayError += ex.Message + "\n"; return true; });
-                        _progressBarOverlay.IsVisible = false;
-                        _statusLabel.Text = AppResources.BlockAddFail + blockDetails.BlockID;
-                        Metrics.TrackError(e);
-                        // A message containing "Invalid URI" replaces the gathered text with the
-                        // track-URL message.
-                        if (e.Message.Contains("Invalid URI"))
-                        {
-                            displayError = AppResources.InvalidTrackURL;
-                        }
-                        await DisplayAlert(AppResources.BlockAddFail + blockDetails.BlockID, displayError, AppResources.OK);
-                    }
-
-                    GC.Collect();
+                    await DisplayAlert(AppResources.BlockAddFail + blockDetails.BlockID, displayError, AppResources.OK);
                 }
 
+                GC.Collect();
             }
         }
         #endregion
@@ -263,6 +270,9 @@ namespace OpTracker2.Pages
         private async void _firstRunOkButtonTapped(object sender, EventArgs e)
         {
             Metrics.TrackEvent("first Run Ok Button Tapped");
+            // Until the form is complete the tap does nothing beyond the metric.
+            if (!_firstRunOkButton.Active)
+                return;
             _primaryProgressLabel.Text = AppResources.Wait;
             _secondaryProgressLabel.Text = AppResources.GetBlockMsg;
             _progressBarOverlay.IsVisible = true;
@@ -392,33 +402,12 @@ namespace OpTracker2.Pages
                 }
 
                 // Query for block boundary REST service(s) based on current users
-                PortalQueryParameters queryParams = new PortalQueryParameters("tags:\"Op Tracker Block Boundary\"");
-                // At most 100 matching items are returned by this query.
-                queryParams.Limit = 100;
-                queryParams.CanSearchPublic = true;
-                _availableBlockBoundaryServices = await portal.FindItemsAsync(queryParams);
-
                 // When no tagged service exists at all, login fails with its own message.
-                if (_availableBlockBoundaryServices.TotalResultsCount < 1)
+                if (!await ShowBlockBoundaryServices(portal))
                 {
                     errorMessage = AppResources.BlockBoundaryServiceNotFound;
                     throw new Exception(errorMessage);
                 }
-
-                // Update valid block boundary service list
-                _blockBoundaryEntry.Items.Clear();
-                foreach (var item in _availableBlockBoundaryServices.Results)
-                {
-                    // Private items are left out of the picker, although they stay in the query
-                    // results.
-                    if (item.Access != PortalAccess.Private)
-                        _blockBoundaryEntry.Items.Add(item.Name + " by: " + item.Owner);
-                }
-
-                // First Run Setup - Let User Pick block boundary service
-                _progressBarOverlay.IsVisible = false;
-                _loginOrDemoOverlay.IsVisible = false;
-                _firstRunOverlay.IsVisible = true;
             }
             catch (Exception ex)
             {
@@ -454,6 +443,39 @@ namespace OpTracker2.Pages
 
             _addBlockButton.Active = false;
             GC.Collect();
+        }
+
+        /// <summary>
+        /// The sign-in's last step, once the licence and the device registration have passed: the
+        /// portal's block boundary services fill the first-run picker and the first-run form shows.
+        /// False when the portal has none.
+        /// </summary>
+        internal async Task<bool> ShowBlockBoundaryServices(ArcGISPortal portal)
+        {
+            PortalQueryParameters queryParams = new PortalQueryParameters("tags:\"Op Tracker Block Boundary\"");
+            // At most 100 matching items are returned by this query.
+            queryParams.Limit = 100;
+            queryParams.CanSearchPublic = true;
+            _availableBlockBoundaryServices = await portal.FindItemsAsync(queryParams);
+
+            if (_availableBlockBoundaryServices.TotalResultsCount < 1)
+                return false;
+
+            // Update valid block boundary service list
+            _blockBoundaryEntry.Items.Clear();
+            foreach (var item in _availableBlockBoundaryServices.Results)
+            {
+                // Private items are left out of the picker, although they stay in the query
+                // results.
+                if (item.Access != PortalAccess.Private)
+                    _blockBoundaryEntry.Items.Add(item.Name + " by: " + item.Owner);
+            }
+
+            // First Run Setup - Let User Pick block boundary service
+            _progressBarOverlay.IsVisible = false;
+            _loginOrDemoOverlay.IsVisible = false;
+            _firstRunOverlay.IsVisible = true;
+            return true;
         }
         #endregion
 
