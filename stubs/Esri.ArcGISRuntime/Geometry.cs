@@ -452,9 +452,42 @@ namespace Esri.ArcGISRuntime.Geometry
         public static LinearUnit NauticalMiles { get; } = new LinearUnit("NauticalMiles", "nmi", 1852);
     }
 
+    public class AreaUnit
+    {
+        private readonly double _squareMetersPerUnit;
+
+        internal AreaUnit(string name, string abbreviation, double squareMetersPerUnit)
+        {
+            Name = name;
+            Abbreviation = abbreviation;
+            _squareMetersPerUnit = squareMetersPerUnit;
+        }
+
+        public string Name { get; }
+
+        public string Abbreviation { get; }
+
+        public double FromSquareMeters(double value)
+        {
+            return value / _squareMetersPerUnit;
+        }
+    }
+
+    public static class AreaUnits
+    {
+        public static AreaUnit SquareMeters { get; } = new AreaUnit("SquareMeters", "m²", 1);
+        public static AreaUnit SquareKilometers { get; } = new AreaUnit("SquareKilometers", "km²", 1e6);
+        public static AreaUnit Hectares { get; } = new AreaUnit("Hectares", "ha", 1e4);
+        public static AreaUnit Acres { get; } = new AreaUnit("Acres", "ac", 4046.8564224);
+        public static AreaUnit SquareFeet { get; } = new AreaUnit("SquareFeet", "ft²", 0.09290304);
+        public static AreaUnit SquareYards { get; } = new AreaUnit("SquareYards", "yd²", 0.83612736);
+        public static AreaUnit SquareMiles { get; } = new AreaUnit("SquareMiles", "mi²", 2589988.110336);
+    }
+
     public static class GeometryEngine
     {
         private const double EarthRadius = 6378137;
+        private const double Flattening = 1 / 298.257223563;
 
         /// <summary>
         /// Projects between WGS84 and Web Mercator (closed form), and from either to a WGS84 UTM zone; a geometry
@@ -532,6 +565,77 @@ namespace Esri.ArcGISRuntime.Geometry
             double latitude = Math.Atan(Math.Sinh((extent.YMin + extent.YMax) / 2 / EarthRadius));
             NtsGeometry buffer = mercator.ToNts().Buffer(distanceUnit.ToMeters(distance) / Math.Cos(latitude));
             return Project(Geometry.FromNts(buffer, mercator.SpatialReference, GeometryType.Polygon), geometry.SpatialReference);
+        }
+
+        /// <summary>
+        /// The length on the WGS84 ellipsoid, each segment a geodesic (Vincenty's inverse formula); a polygon gives
+        /// the length of its rings, a point 0.
+        /// </summary>
+        public static double LengthGeodetic(Geometry geometry, LinearUnit lengthUnit = null, GeodeticCurveType curveType = GeodeticCurveType.Geodesic)
+        {
+            double meters = 0;
+            foreach (List<double[]> part in (Project(geometry, SpatialReferences.Wgs84) as Multipart)?.Parts ?? new List<List<double[]>>())
+            {
+                for (int i = 1; i < part.Count; i++)
+                {
+                    meters += GeodesicDistance(part[i - 1], part[i]);
+                }
+            }
+            return (lengthUnit ?? LinearUnits.Meters).FromMeters(meters);
+        }
+
+        /// <summary>
+        /// The area on the WGS84 ellipsoid: the rings in the equal-area cylindrical projection of the authalic
+        /// sphere (longitude, sine of the authalic latitude), so holes (counter-clockwise) count against it.
+        /// </summary>
+        public static double AreaGeodetic(Geometry geometry, AreaUnit areaUnit = null, GeodeticCurveType curveType = GeodeticCurveType.Geodesic)
+        {
+            double e = Math.Sqrt(Flattening * (2 - Flattening));
+            double Q(double latitude) => (1 - e * e) * (Math.Sin(latitude) / (1 - e * e * Math.Sin(latitude) * Math.Sin(latitude)) - Math.Log((1 - e * Math.Sin(latitude)) / (1 + e * Math.Sin(latitude))) / (2 * e));
+            double sum = 0;
+            foreach (List<double[]> ring in (Project(geometry, SpatialReferences.Wgs84) as Polygon)?.Parts ?? new List<List<double[]>>())
+            {
+                for (int i = 0; i < ring.Count; i++)
+                {
+                    double[] a = ring[i], b = ring[(i + 1) % ring.Count];
+                    sum += (b[0] - a[0]) * Math.PI / 180 * (Q(a[1] * Math.PI / 180) + Q(b[1] * Math.PI / 180)) / 2;
+                }
+            }
+            // Q(90°) / 2 * EarthRadius² is the square of the authalic radius; Q(latitude) / Q(90°) is the sine of the
+            // authalic latitude.
+            return (areaUnit ?? AreaUnits.SquareMeters).FromSquareMeters(Math.Abs(sum) * EarthRadius * EarthRadius / 2);
+        }
+
+        private static double GeodesicDistance(double[] from, double[] to)
+        {
+            double b = EarthRadius * (1 - Flattening);
+            double l = (to[0] - from[0]) * Math.PI / 180;
+            double u1 = Math.Atan((1 - Flattening) * Math.Tan(from[1] * Math.PI / 180));
+            double u2 = Math.Atan((1 - Flattening) * Math.Tan(to[1] * Math.PI / 180));
+            double lambda = l, previous, sinSigma, cosSigma, sigma, cosSqAlpha, cos2SigmaM;
+            int iterations = 0;
+            do
+            {
+                sinSigma = Math.Sqrt(Math.Pow(Math.Cos(u2) * Math.Sin(lambda), 2) + Math.Pow(Math.Cos(u1) * Math.Sin(u2) - Math.Sin(u1) * Math.Cos(u2) * Math.Cos(lambda), 2));
+                if (sinSigma == 0)
+                {
+                    return 0;
+                }
+                cosSigma = Math.Sin(u1) * Math.Sin(u2) + Math.Cos(u1) * Math.Cos(u2) * Math.Cos(lambda);
+                sigma = Math.Atan2(sinSigma, cosSigma);
+                double sinAlpha = Math.Cos(u1) * Math.Cos(u2) * Math.Sin(lambda) / sinSigma;
+                cosSqAlpha = 1 - sinAlpha * sinAlpha;
+                cos2SigmaM = cosSqAlpha == 0 ? 0 : cosSigma - 2 * Math.Sin(u1) * Math.Sin(u2) / cosSqAlpha;
+                double c = Flattening / 16 * cosSqAlpha * (4 + Flattening * (4 - 3 * cosSqAlpha));
+                previous = lambda;
+                lambda = l + (1 - c) * Flattening * sinAlpha * (sigma + c * sinSigma * (cos2SigmaM + c * cosSigma * (2 * cos2SigmaM * cos2SigmaM - 1)));
+            }
+            while (Math.Abs(lambda - previous) > 1e-12 && ++iterations < 200);
+            double uSq = cosSqAlpha * (EarthRadius * EarthRadius - b * b) / (b * b);
+            double bigA = 1 + uSq / 16384 * (4096 + uSq * (uSq * (320 - 175 * uSq) - 768));
+            double bigB = uSq / 1024 * (256 + uSq * (uSq * (74 - 47 * uSq) - 128));
+            double deltaSigma = bigB * sinSigma * (cos2SigmaM + bigB / 4 * (cosSigma * (2 * cos2SigmaM * cos2SigmaM - 1) - bigB / 6 * cos2SigmaM * (4 * sinSigma * sinSigma - 3) * (4 * cos2SigmaM * cos2SigmaM - 3)));
+            return b * bigA * (sigma - deltaSigma);
         }
 
         private static int Rank(Geometry geometry)

@@ -36,6 +36,11 @@ namespace OpTracker2.ViewModel
         private readonly GraphicsOverlay _unsyncedTracks;
         private readonly GraphicsOverlay _locationOverlay = new GraphicsOverlay();
         private readonly Graphic _locationGraphic = new Graphic();
+        private readonly GraphicsOverlay _measureOverlay = new GraphicsOverlay();
+        private readonly Graphic _lengthGraphic = new Graphic();
+        private readonly Graphic _areaGraphic = new Graphic();
+        private readonly List<MapPoint> _lengthPoints = new List<MapPoint>();
+        private readonly List<MapPoint> _areaPoints = new List<MapPoint>();
         private readonly Timer _timer;
         private int _timerTicks;
         private ColorThemeModel _currentColorTheme;
@@ -64,8 +69,10 @@ namespace OpTracker2.ViewModel
         private bool _measuringSwitch;
         private MeasureType _measuringType;
         private MeasureMode _measuringMode;
-        private Color _measuringLineColor;
-        private Color _measuringAreaColor;
+        private Color _measuringLineColor = Color.Red;
+        private Color _measuringAreaColor = Color.Red;
+        private string _measuredLength;
+        private string _measuredArea;
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -117,6 +124,10 @@ namespace OpTracker2.ViewModel
             GraphicLayers.Add(new KeyValuePair<string, GraphicsOverlay>(AppResources.GeoNotes + " (Polygon)", GeoNotesViewModel.GeoNotesPolygonGraphicsOverlay));
             GraphicLayers.Add(new KeyValuePair<string, GraphicsOverlay>(AppResources.GeoNotes + " (Line)", GeoNotesViewModel.GeoNotesLineGraphicsOverlay));
             GraphicLayers.Add(new KeyValuePair<string, GraphicsOverlay>(AppResources.GeoNotes + " (Point)", GeoNotesViewModel.GeoNotesPointGraphicsOverlay));
+
+            _measureOverlay.Graphics.Add(_areaGraphic);
+            _measureOverlay.Graphics.Add(_lengthGraphic);
+            GraphicLayers.Add(new KeyValuePair<string, GraphicsOverlay>(AppResources.Measure, _measureOverlay));
 
             _locationOverlay.Graphics.Add(_locationGraphic);
             UpdateLocationSymbol();
@@ -344,10 +355,21 @@ namespace OpTracker2.ViewModel
             set => SetProperty(ref _alarmBuffer, value);
         }
 
+        /// <summary>
+        /// Whether map taps measure; switching it off clears the measured line and area.
+        /// </summary>
         public bool MeasuringSwitch
         {
             get => _measuringSwitch;
-            set => SetProperty(ref _measuringSwitch, value);
+            set
+            {
+                SetProperty(ref _measuringSwitch, value);
+                if (!value)
+                {
+                    DeleteLengthMeasure(true);
+                    DeleteAreaMeasure(true);
+                }
+            }
         }
 
         public MeasureType MeasuringType
@@ -365,25 +387,70 @@ namespace OpTracker2.ViewModel
         public Color MeasuringLineColor
         {
             get => _measuringLineColor;
-            set => SetProperty(ref _measuringLineColor, value);
+            set
+            {
+                SetProperty(ref _measuringLineColor, value);
+                UpdateMeasures();
+            }
         }
 
         public Color MeasuringAreaColor
         {
             get => _measuringAreaColor;
-            set => SetProperty(ref _measuringAreaColor, value);
+            set
+            {
+                SetProperty(ref _measuringAreaColor, value);
+                UpdateMeasures();
+            }
         }
 
+        /// <summary>
+        /// The geodesic length of the measured line, in the unit of MeasureLength_Unit.
+        /// </summary>
+        public string MeasuredLength
+        {
+            get => _measuredLength;
+            private set => SetProperty(ref _measuredLength, value);
+        }
+
+        /// <summary>
+        /// The geodesic area of the measured polygon, in the unit of MeasureArea_Unit.
+        /// </summary>
+        public string MeasuredArea
+        {
+            get => _measuredArea;
+            private set => SetProperty(ref _measuredArea, value);
+        }
+
+        /// <summary>
+        /// A map tap adds a point to the measured area (type Area) or else to the measured line; in
+        /// From Me mode a new line starts at the current location.
+        /// </summary>
         public void TriggerMeasureEvent(GeoViewInputEventArgs e)
         {
+            List<MapPoint> points = MeasuringType == MeasureType.Area ? _areaPoints : _lengthPoints;
+            if (points == _lengthPoints && MeasuringMode == MeasureMode.FromMe && points.Count == 0)
+            {
+                points.Add((MapPoint)GeometryEngine.Project(Location.Position, e.Location.SpatialReference));
+            }
+            points.Add(e.Location);
+            UpdateMeasures();
         }
 
+        /// <summary>
+        /// Removes the line's last point, or all of them.
+        /// </summary>
         public void DeleteLengthMeasure(bool all = false)
         {
+            DeleteMeasure(_lengthPoints, all);
         }
 
+        /// <summary>
+        /// Removes the area's last point, or all of them.
+        /// </summary>
         public void DeleteAreaMeasure(bool all = false)
         {
+            DeleteMeasure(_areaPoints, all);
         }
 
         public void Dispose()
@@ -472,6 +539,30 @@ namespace OpTracker2.ViewModel
                     _unsyncedTracks.Renderer = new SimpleRenderer(Line(1));
                     break;
             }
+        }
+
+        private void DeleteMeasure(List<MapPoint> points, bool all)
+        {
+            if (points.Count > 0)
+            {
+                points.RemoveRange(all ? 0 : points.Count - 1, all ? points.Count : 1);
+            }
+            UpdateMeasures();
+        }
+
+        /// <summary>
+        /// Draws the measured line and area in their colours and gives their geodesic length and area.
+        /// </summary>
+        private void UpdateMeasures()
+        {
+            LinearUnit lengthUnit = UnitUtility.GetLinearUnit(AppModel.Instance.Settings.MeasureLength_Unit);
+            AreaUnit areaUnit = UnitUtility.GetAreaUnit(AppModel.Instance.Settings.MeasureArea_Unit);
+            _lengthGraphic.Geometry = new Polyline(_lengthPoints, SpatialReferences.WebMercator);
+            _lengthGraphic.Symbol = new SimpleLineSymbol { Color = (System.Drawing.Color)MeasuringLineColor, Width = 3 };
+            _areaGraphic.Geometry = new Polygon(_areaPoints, SpatialReferences.WebMercator);
+            _areaGraphic.Symbol = new SimpleFillSymbol { Color = (System.Drawing.Color)MeasuringAreaColor.MultiplyAlpha(0.5), Outline = new SimpleLineSymbol { Color = (System.Drawing.Color)MeasuringAreaColor, Width = 2 } };
+            MeasuredLength = $"{GeometryEngine.LengthGeodetic(_lengthGraphic.Geometry, lengthUnit):0.##} {lengthUnit.Abbreviation}";
+            MeasuredArea = $"{GeometryEngine.AreaGeodetic(_areaGraphic.Geometry, areaUnit):0.##} {areaUnit.Abbreviation}";
         }
 
         private void UpdateLocationSymbol()
