@@ -233,7 +233,8 @@ namespace Esri.ArcGISRuntime.UI
     /// <summary>
     /// A sketch runs from StartAsync until CompleteCommand (the task gives the geometry) or CancelCommand (the task
     /// is cancelled). While it runs and IsEnabled is true, each map tap adds a vertex (in Point mode it moves the
-    /// point). The geometry is cleared when the sketch ends.
+    /// point). The geometry is cleared when the sketch ends; the code awaiting StartAsync goes on after the command
+    /// has returned, as on the platform's UI thread.
     /// </summary>
     public class SketchEditor
     {
@@ -265,7 +266,7 @@ namespace Esri.ArcGISRuntime.UI
         public Task<Geometry> StartAsync(SketchCreationMode creationMode, bool drawAndEdit)
         {
             TaskCompletionSource<Geometry> previous = _sketch;
-            _sketch = new TaskCompletionSource<Geometry>();
+            _sketch = new TaskCompletionSource<Geometry>(TaskCreationOptions.RunContinuationsAsynchronously);
             _mode = creationMode;
             _points.Clear();
             Geometry = null;

@@ -377,6 +377,7 @@ namespace OpTracker2.Controls
                 _geoNotesViewModel.GeoNoteGraphic = graphic;
                 currentGraphicOverlay.Graphics.Add(graphic);
                 _geoNotesViewModel.UpdateSelectedSymbolColor();
+                _geoNotesViewModel.SaveOrUpdateAttribute();
             }
             catch (TaskCanceledException)
             {
@@ -426,6 +427,7 @@ namespace OpTracker2.Controls
                 // selected graphic.
                 var geometry = _geoNotesViewModel.NewNoteGeometry = await MapView.SketchEditor.StartAsync(arcGisMode, true);
                 (_geoNotesViewModel.GeoNoteGraphic as Graphic).Geometry = _geoNotesViewModel.NewNoteGeometry;
+                _geoNotesViewModel.SaveOrUpdateAttribute();
             }
             catch (TaskCanceledException)
             {
@@ -466,8 +468,9 @@ namespace OpTracker2.Controls
         {
             try
             {
-                // Completing the sketch ends the StartAsync awaited in DrawSymbol or EditSymbol.
-                // SaveOrUpdateAttribute runs even when the sketch cannot complete.
+                // Completing the sketch ends the StartAsync awaited in DrawSymbol or EditSymbol,
+                // which save the note once they have its graphic and geometry. When the sketch
+                // cannot complete, the note is saved here as it is.
                 if (MapView.SketchEditor.CompleteCommand.CanExecute(true))
                 {
                     MapView.SketchEditor.CompleteCommand.Execute(true);
@@ -477,12 +480,12 @@ namespace OpTracker2.Controls
                     }
 
                 }
-                _geoNotesViewModel.SaveOrUpdateAttribute();
+                else
+                {
+                    _geoNotesViewModel.SaveOrUpdateAttribute();
+                }
 
                 MapView.SketchEditor.IsEnabled = false;
-                // Every finished draw or edit counts as one pending upload, including edits of an
-                // existing note.
-                _geoNotesViewModel.BlockDetails.UnsyncedGeoNotesCount++;
             }
             catch (Exception ex)
             {
@@ -544,13 +547,13 @@ namespace OpTracker2.Controls
             (_geoNotesViewModel.GeoNoteGraphic.Attributes as IDictionary<string, object>).Add(new KeyValuePair<string, object>("Deleted",(short)1));
             _geoNotesViewModel.GeoNotesInfoIsShowing = false;
 
-            var updatedFeature= new GeoNotesFeatureModel();
-            // A full feature model is built only when both ObjectID and GlobalID are set. ObjectID
-            // must be a long and GlobalID a string. Otherwise an empty GeoNotesFeatureModel is
-            // saved.
-            if ((_geoNotesViewModel.GeoNoteGraphic.Attributes as IDictionary<string, object>)["ObjectID"] != null && (_geoNotesViewModel.GeoNoteGraphic.Attributes as IDictionary<string, object>)["GlobalID"] != null)
+            var updatedFeature= new GeoNotesFeatureModel(_geoNotesViewModel.GeoNoteGraphic, _geoNotesViewModel.GeoNotesCurrentStatus);
+            // The server's ids are kept when both OBJECTID and GlobalID are set. OBJECTID must be a
+            // long and GlobalID a string. Otherwise the note keeps -1 and no GlobalID, as a new
+            // note does.
+            if ((_geoNotesViewModel.GeoNoteGraphic.Attributes as IDictionary<string, object>)["OBJECTID"] != null && (_geoNotesViewModel.GeoNoteGraphic.Attributes as IDictionary<string, object>)["GlobalID"] != null)
             {
-                updatedFeature = new GeoNotesFeatureModel(_geoNotesViewModel.GeoNoteGraphic, _geoNotesViewModel.GeoNotesCurrentStatus, (long)(_geoNotesViewModel.GeoNoteGraphic.Attributes as IDictionary<string, object>)["ObjectID"], (string)(_geoNotesViewModel.GeoNoteGraphic.Attributes as IDictionary<string, object>)["GlobalID"]);
+                updatedFeature = new GeoNotesFeatureModel(_geoNotesViewModel.GeoNoteGraphic, _geoNotesViewModel.GeoNotesCurrentStatus, (long)(_geoNotesViewModel.GeoNoteGraphic.Attributes as IDictionary<string, object>)["OBJECTID"], (string)(_geoNotesViewModel.GeoNoteGraphic.Attributes as IDictionary<string, object>)["GlobalID"]);
             }
             AppModel.Instance.BlockManagementService.SaveGeoNotesToLocalDB(_geoNotesViewModel.BlockDetails,updatedFeature);
             _geoNotesViewModel.BlockDetails.UnsyncedGeoNotesCount++;

@@ -461,6 +461,7 @@ namespace OpTracker2.Pages
                             userlicense?.AddLicensedFeatures(configurationPath.FeatureGeonote);
                         } // if the license for this type is not set, we need to Add it
                     }
+                    SetGeoNotesLayerUrls(_settingsModel.GEONOTE_SERVICE_URL);
                     break;
                 case "BufferColor":
                     //no need to validate, just make sure the picker is set correctly
@@ -488,6 +489,25 @@ namespace OpTracker2.Pages
 
             return allGood;
 
+        }
+
+        /// <summary>
+        /// The geo-notes service's point, line and polygon layers become the three layer URLs the
+        /// notes are downloaded from and sent to; an empty service clears them.
+        /// </summary>
+        private async void SetGeoNotesLayerUrls(string serviceUrl)
+        {
+            try
+            {
+                (_settingsModel.GEONOTES_POINT_URL, _settingsModel.GEONOTES_LINE_URL, _settingsModel.GEONOTES_POLYGON_URL) = serviceUrl.Length == 0
+                    ? ("", "", "")
+                    : await AppModel.Instance.BlockManagementService.GeoNotesTypeURLValidate(serviceUrl);
+                AppModel.Instance.SaveSettings();
+            }
+            catch (Exception ex)
+            {
+                await Application.Current.MainPage.DisplayAlert(AppResources.ErrorQueryGeoNotes, serviceUrl + "\n" + ex.Message, AppResources.OK);
+            }
         }
 
         private async void OnTroubleshootBlockTapped(object sender, EventArgs e)
