@@ -400,6 +400,10 @@ namespace OpTracker2.Host
         {
             for (Element target = element; target != null; target = target.Parent)
             {
+                if (target is VisualElement { IsEnabled: false })
+                {
+                    throw new ArgumentException("that is disabled");
+                }
                 switch (target)
                 {
                     case Button button:
