@@ -522,6 +522,22 @@ namespace Esri.ArcGISRuntime.Geometry
         }
 
         /// <summary>
+        /// Whether the first geometry contains the second (taken into the first one's spatial reference).
+        /// </summary>
+        public static bool Contains(Geometry geometry1, Geometry geometry2)
+        {
+            return geometry1.ToNts().Contains(Project(geometry2, geometry1.SpatialReference).ToNts());
+        }
+
+        /// <summary>
+        /// The planar distance between the two geometries in the first one's spatial reference; 0 where they meet.
+        /// </summary>
+        public static double Distance(Geometry geometry1, Geometry geometry2)
+        {
+            return geometry1.ToNts().Distance(Project(geometry2, geometry1.SpatialReference).ToNts());
+        }
+
+        /// <summary>
         /// Buffers by a ground distance: the shape is buffered in Web Mercator with the distance scaled by
         /// 1/cos(latitude) at its centre, then returned in its own spatial reference.
         /// </summary>

@@ -330,6 +330,7 @@ namespace OpTracker2.Host
                 case Editor editor: return editor.Text;
                 case Picker picker: return picker.SelectedIndex < 0 ? "(" + string.Join(", ", picker.Items) + ")" : picker.Items[picker.SelectedIndex];
                 case Switch toggle: return toggle.IsToggled ? "on" : "off";
+                case Controls.ToggleButton toggle: return toggle.Value ? "on" : "off";
                 case WebView web: return (web.Source as UrlWebViewSource)?.Url;
                 case Controls.IronIconButton button: return button.Active ? button.Text : button.InactiveText;
                 default: return null;
@@ -363,7 +364,8 @@ namespace OpTracker2.Host
             }
             foreach (Element element in Elements(page).Where(e => !names.ContainsKey(e)))
             {
-                BindableProperty main = element is Entry || element is Editor ? InputView.TextProperty : element is Switch ? Switch.IsToggledProperty : element is Picker ? Picker.SelectedItemProperty : null;
+                BindableProperty main = element is Entry || element is Editor ? InputView.TextProperty : element is Switch ? Switch.IsToggledProperty : element is Picker ? Picker.SelectedItemProperty
+                    : element is Controls.ToggleButton ? Controls.ToggleButton.ValueProperty : null;
                 if (main != null && BindingPath(element, main) is string path)
                 {
                     names[element] = "{" + path + "}";
@@ -407,6 +409,9 @@ namespace OpTracker2.Host
                         return;
                     case Switch toggle:
                         toggle.IsToggled = !toggle.IsToggled;
+                        return;
+                    case Controls.ToggleButton toggleButton:
+                        toggleButton.Value = !toggleButton.Value;
                         return;
                     case View view when view.GestureRecognizers.OfType<TapGestureRecognizer>().Any():
                         foreach (TapGestureRecognizer tap in view.GestureRecognizers.OfType<TapGestureRecognizer>().ToList())
