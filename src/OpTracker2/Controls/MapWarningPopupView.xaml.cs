@@ -120,7 +120,12 @@ namespace OpTracker2.Controls
         {
             var viewModel = (BindingContext as MapViewModel);
 
-            if (viewModel.AlarmStatus == AlarmStatus.Warning)
+            // Muting stops a sound that is already repeating.
+            if (AppModel.Instance.Settings.ALARM_MUTE)
+            {
+                _audioTimer.Change(-1, -1);
+            }
+            else if (viewModel.AlarmStatus == AlarmStatus.Warning)
             {
                 AudioService.Instance.Play("audio-warning.mp3");
                 if (AppModel.Instance.Settings.ALARM_REPEAT_WARNING == false)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
@@ -19,6 +20,9 @@ using OpTracker2.Internationalization.Resources;
 using OpTracker2.Models;
 using OpTracker2.Services;
 using Plugin.Connectivity;
+using Xamarin.Essentials;
+using Location = Esri.ArcGISRuntime.Location.Location;
+using Map = Esri.ArcGISRuntime.Mapping.Map;
 using Xamarin.Forms;
 
 namespace OpTracker2.ViewModel
@@ -37,7 +41,16 @@ namespace OpTracker2.ViewModel
         private readonly GraphicsOverlay _locationOverlay = new GraphicsOverlay();
         private readonly Graphic _locationGraphic = new Graphic();
         private readonly Timer _timer;
+        private readonly BlockDetailsModel _blockDetails;
+        private readonly Geometry _boundary;
         private int _timerTicks;
+        private int _snoozeSeconds;
+        private string _trackId;
+        private List<MapPoint> _trackPoints;
+        private Graphic _trackGraphic;
+        private DateTime _lastPointTime;
+        private LocationStatsModel _locationStats;
+        private SensorDataModel _sensorData;
         private ColorThemeModel _currentColorTheme;
         private TrackDisplayModeModel _currentTrackDisplayMode;
         private Color _locationMarkerColor = Color.Red;
@@ -56,11 +69,7 @@ namespace OpTracker2.ViewModel
         private bool _torteVoConnected;
         private int _alarmSnoozeCounter;
         private AlarmStatus _alarmStatus = AlarmStatus.Clear;
-        private bool _alarmDisplayWindow;
-        private bool _alarmRepeatWarning;
-        private bool _alarmRepeatBoundary;
-        private bool _alarmMute;
-        private double _alarmBuffer;
+        private bool _alarmDisplayWindow = true;
         private bool _measuringSwitch;
         private MeasureType _measuringType;
         private MeasureMode _measuringMode;
@@ -104,8 +113,11 @@ namespace OpTracker2.ViewModel
             }
             if (block.Boundary.FeatureModels.Count > 0)
             {
-                Map.InitialViewpoint = new Viewpoint(GeometryEngine.Union(block.Boundary.FeatureModels.Select(x => x.GetGeometryAsGeometry())).Extent);
+                Geometry boundary = GeometryEngine.Union(block.Boundary.FeatureModels.Select(x => x.GetGeometryAsGeometry()));
+                Map.InitialViewpoint = new Viewpoint(boundary.Extent);
+                _boundary = GeometryEngine.Project(boundary, SpatialReferences.Wgs84);
             }
+            _blockDetails = block.Details;
 
             _syncedTracks = CreateTracksOverlay(block.SyncedTracks.Select(x => (x.TrackID, x.PointIndex, x.UserID, x.DateUTC, x.X, x.Y)));
             _unsyncedTracks = CreateTracksOverlay(block.UnsyncedTracks.Select(x => (x.TrackID, x.PointIndex, x.UserID, x.DateUTC, x.X, x.Y)));
@@ -126,6 +138,7 @@ namespace OpTracker2.ViewModel
             ActivityStopCodeViewModel = new ActivityStopCodeViewModel();
 
             TorteVoEnabled = !string.IsNullOrWhiteSpace(AppModel.Instance.Settings.TORTEVO_II_SSID);
+            TrackingAuto = TorteVoEnabled;
             TorteVoConnected = TorteVoService.Instance.Connected;
             MessagingCenter.Subscribe<TorteVoService>(this, TorteVoService.CONNECTED, sender => TorteVoConnected = true);
             MessagingCenter.Subscribe<TorteVoService>(this, TorteVoService.DISCONNECTED, sender => TorteVoConnected = false);
@@ -214,8 +227,10 @@ namespace OpTracker2.ViewModel
         }
 
         /// <summary>
-        /// The latest location of the page's location display; moves the location marker and gives
-        /// the UTM zone (the zone of its longitude, N or S) and position.
+        /// The latest location of the page's location display; moves the location marker, gives
+        /// the UTM zone (the zone of its longitude, N or S) and position, and the alarm status: Alert
+        /// outside the boundary, Warning inside within AlarmBuffer metres of its edge, else Clear.
+        /// While tracking, a fresh location may become a track point.
         /// </summary>
         public Location Location
         {
@@ -229,6 +244,15 @@ namespace OpTracker2.ViewModel
                 UTMZone = zone + (position.Y < 0 ? "S" : "N");
                 UTMLocation = (MapPoint)GeometryEngine.Project(position, new SpatialReference((position.Y < 0 ? 32700 : 32600) + zone));
                 LocationUnavailable = value.IsLastKnown;
+                if (_boundary != null)
+                {
+                    AlarmStatus = !GeometryEngine.Contains(_boundary, position) ? AlarmStatus.Alert
+                        : GeometryEngine.Contains(_boundary, GeometryEngine.BufferGeodetic(position, AlarmBuffer, LinearUnits.Meters)) ? AlarmStatus.Clear : AlarmStatus.Warning;
+                }
+                if (Tracking && !value.IsLastKnown)
+                {
+                    RecordTrackPoint(value);
+                }
                 OnPropertyChanged();
             }
         }
@@ -266,12 +290,30 @@ namespace OpTracker2.ViewModel
             set => SetProperty(ref _currentTime, value);
         }
 
+        /// <summary>
+        /// Each time tracking starts a new track begins: its own id, its points from index 0, the
+        /// motion sensors read from then until tracking stops.
+        /// </summary>
         public bool Tracking
         {
             get => _tracking;
-            set => SetProperty(ref _tracking, value);
+            set
+            {
+                if (SetProperty(ref _tracking, value))
+                {
+                    _trackId = Guid.NewGuid().ToString();
+                    _trackPoints = new List<MapPoint>();
+                    _locationStats = null;
+                    _sensorData = new SensorDataModel();
+                    MonitorSensors(value);
+                }
+            }
         }
 
+        /// <summary>
+        /// With a device, tracking is automatic: on while the device is connected (the Track button
+        /// then ignores taps).
+        /// </summary>
         public bool TrackingAuto
         {
             get => _trackingAuto;
@@ -299,9 +341,19 @@ namespace OpTracker2.ViewModel
         public bool TorteVoConnected
         {
             get => _torteVoConnected;
-            set => SetProperty(ref _torteVoConnected, value);
+            set
+            {
+                SetProperty(ref _torteVoConnected, value);
+                if (TrackingAuto)
+                {
+                    Tracking = value;
+                }
+            }
         }
 
+        /// <summary>
+        /// Minutes the alarms stay silent; counted down by the clock.
+        /// </summary>
         public int AlarmSnoozeCounter
         {
             get => _alarmSnoozeCounter;
@@ -320,29 +372,46 @@ namespace OpTracker2.ViewModel
             set => SetProperty(ref _alarmDisplayWindow, value);
         }
 
+        /// <summary>
+        /// The alarm panel's switches are the settings the warning popup reads; a choice is kept.
+        /// </summary>
         public bool AlarmRepeatWarning
         {
-            get => _alarmRepeatWarning;
-            set => SetProperty(ref _alarmRepeatWarning, value);
+            get => AppModel.Instance.Settings.ALARM_REPEAT_WARNING;
+            set
+            {
+                AppModel.Instance.Settings.ALARM_REPEAT_WARNING = value;
+                AppModel.Instance.SaveSettings();
+                OnPropertyChanged();
+            }
         }
 
         public bool AlarmRepeatBoundary
         {
-            get => _alarmRepeatBoundary;
-            set => SetProperty(ref _alarmRepeatBoundary, value);
+            get => AppModel.Instance.Settings.ALARM_REPEAT_BOUNDARY;
+            set
+            {
+                AppModel.Instance.Settings.ALARM_REPEAT_BOUNDARY = value;
+                AppModel.Instance.SaveSettings();
+                OnPropertyChanged();
+            }
         }
 
         public bool AlarmMute
         {
-            get => _alarmMute;
-            set => SetProperty(ref _alarmMute, value);
+            get => AppModel.Instance.Settings.ALARM_MUTE;
+            set
+            {
+                AppModel.Instance.Settings.ALARM_MUTE = value;
+                AppModel.Instance.SaveSettings();
+                OnPropertyChanged();
+            }
         }
 
-        public double AlarmBuffer
-        {
-            get => _alarmBuffer;
-            set => SetProperty(ref _alarmBuffer, value);
-        }
+        /// <summary>
+        /// The warning distance from the boundary's edge in metres, from the settings.
+        /// </summary>
+        public double AlarmBuffer => AppModel.Instance.Settings.ALARM_BUFFER;
 
         public bool MeasuringSwitch
         {
@@ -388,6 +457,7 @@ namespace OpTracker2.ViewModel
 
         public void Dispose()
         {
+            Tracking = false;
             _timer.Dispose();
             MessagingCenter.Unsubscribe<TorteVoService>(this, TorteVoService.CONNECTED);
             MessagingCenter.Unsubscribe<TorteVoService>(this, TorteVoService.DISCONNECTED);
@@ -474,6 +544,118 @@ namespace OpTracker2.ViewModel
             }
         }
 
+        /// <summary>
+        /// A location as accurate as MIN_ACCURACY becomes the track's next point when the track has
+        /// none yet or its last point lies at least MAX_DIST_BETWEEN_POINTS metres and
+        /// GEOLOCATION_TRACK_INTERVAL seconds back. The point (Web Mercator) carries the heading and
+        /// velocity of the locations and the sensor readings since that last point; it is stored,
+        /// drawn and counted on the block.
+        /// </summary>
+        private void RecordTrackPoint(Location location)
+        {
+            _locationStats?.AddLocationUpdate(location);
+            _locationStats = _locationStats ?? new LocationStatsModel(location);
+            SettingsModel settings = AppModel.Instance.Settings;
+            if (location.HorizontalAccuracy > settings.MIN_ACCURACY || _trackPoints.Count > 0
+                && (GeometryEngine.Distance(UTMLocation, GeometryEngine.Project(_trackPoints.Last(), UTMLocation.SpatialReference)) < settings.MAX_DIST_BETWEEN_POINTS
+                    || (DateTime.UtcNow - _lastPointTime).TotalSeconds < settings.GEOLOCATION_TRACK_INTERVAL))
+            {
+                return;
+            }
+
+            MapPoint point = (MapPoint)GeometryEngine.Project(location.Position, SpatialReferences.WebMercator);
+            LocationStatsModel l = _locationStats;
+            SensorStatsModel[] s = new[]
+            {
+                _sensorData.SensorAcc_X, _sensorData.SensorAcc_Y, _sensorData.SensorAcc_Z, _sensorData.SensorGyro_X, _sensorData.SensorGyro_Y,
+                _sensorData.SensorGyro_Z, _sensorData.SensorMag_X, _sensorData.SensorMag_Y, _sensorData.SensorMag_Z, _sensorData.SensorCompass_M
+            }.Select(readings => new SensorStatsModel(readings)).ToArray();
+            _lastPointTime = DateTime.UtcNow;
+            UnsyncedTrackFeatureModel track = new UnsyncedTrackFeatureModel(point.X, point.Y, double.IsNaN(point.Z) ? 0 : point.Z, settings.USER_NAME,
+                _trackId, _trackPoints.Count, _lastPointTime, _lastPointTime.ToString("HH:mm:ss", CultureInfo.InvariantCulture), location.Course, location.Velocity,
+                l.MinHeading, l.MaxHeading, l.MeanHeading, l.DeltaHeading, l._UpdateCount, l.MinVelocity, l.MaxVelocity, l.MeanVelocity, l.DeltaVelocity, l._UpdateCount,
+                s[0].SensorDataCount, s[0].SensorDataMin, s[0].SensorDataMax, s[0].SensorDataAverage, s[0].SensorDataSD, s[0].SensorDataDelta,
+                s[1].SensorDataCount, s[1].SensorDataMin, s[1].SensorDataMax, s[1].SensorDataAverage, s[1].SensorDataSD, s[1].SensorDataDelta,
+                s[2].SensorDataCount, s[2].SensorDataMin, s[2].SensorDataMax, s[2].SensorDataAverage, s[2].SensorDataSD, s[2].SensorDataDelta,
+                s[3].SensorDataCount, s[3].SensorDataMin, s[3].SensorDataMax, s[3].SensorDataAverage, s[3].SensorDataSD, s[3].SensorDataDelta,
+                s[4].SensorDataCount, s[4].SensorDataMin, s[4].SensorDataMax, s[4].SensorDataAverage, s[4].SensorDataSD, s[4].SensorDataDelta,
+                s[5].SensorDataCount, s[5].SensorDataMin, s[5].SensorDataMax, s[5].SensorDataAverage, s[5].SensorDataSD, s[5].SensorDataDelta,
+                s[6].SensorDataCount, s[6].SensorDataMin, s[6].SensorDataMax, s[6].SensorDataAverage, s[6].SensorDataSD, s[6].SensorDataDelta,
+                s[7].SensorDataCount, s[7].SensorDataMin, s[7].SensorDataMax, s[7].SensorDataAverage, s[7].SensorDataSD, s[7].SensorDataDelta,
+                s[8].SensorDataCount, s[8].SensorDataMin, s[8].SensorDataMax, s[8].SensorDataAverage, s[8].SensorDataSD, s[8].SensorDataDelta,
+                s[9].SensorDataCount, s[9].SensorDataMin, s[9].SensorDataMax, s[9].SensorDataAverage, s[9].SensorDataSD, s[9].SensorDataDelta);
+            AppModel.Instance.BlockManagementService.SaveUnsyncedTracksToLocalDB(_blockDetails, track);
+            _blockDetails.UnsyncedTrackCount++;
+            _locationStats = null;
+            _sensorData = new SensorDataModel();
+
+            if (_trackPoints.Count == 0)
+            {
+                _trackGraphic = new Graphic(null, new Dictionary<string, object>
+                {
+                    { "TrackID", _trackId },
+                    { "UserID", settings.USER_NAME },
+                    { "DateUTC", _lastPointTime.Date.ToOADate() }
+                });
+                _unsyncedTracks.Graphics.Add(_trackGraphic);
+                UpdateTrackRenderers();
+            }
+            _trackPoints.Add(point);
+            _trackGraphic.Geometry = new Polyline(_trackPoints, SpatialReferences.WebMercator);
+        }
+
+        private void MonitorSensors(bool on)
+        {
+            if (on)
+            {
+                Accelerometer.ReadingChanged += OnAccelerometerReadingChanged;
+                Gyroscope.ReadingChanged += OnGyroscopeReadingChanged;
+                Magnetometer.ReadingChanged += OnMagnetometerReadingChanged;
+                Compass.ReadingChanged += OnCompassReadingChanged;
+                Accelerometer.Start(SensorSpeed.UI);
+                Gyroscope.Start(SensorSpeed.UI);
+                Magnetometer.Start(SensorSpeed.UI);
+                Compass.Start(SensorSpeed.UI);
+            }
+            else
+            {
+                Accelerometer.ReadingChanged -= OnAccelerometerReadingChanged;
+                Gyroscope.ReadingChanged -= OnGyroscopeReadingChanged;
+                Magnetometer.ReadingChanged -= OnMagnetometerReadingChanged;
+                Compass.ReadingChanged -= OnCompassReadingChanged;
+                Accelerometer.Stop();
+                Gyroscope.Stop();
+                Magnetometer.Stop();
+                Compass.Stop();
+            }
+        }
+
+        private void OnAccelerometerReadingChanged(object sender, AccelerometerChangedEventArgs e)
+        {
+            _sensorData.SensorAcc_X.Add(e.Reading.Acceleration.X);
+            _sensorData.SensorAcc_Y.Add(e.Reading.Acceleration.Y);
+            _sensorData.SensorAcc_Z.Add(e.Reading.Acceleration.Z);
+        }
+
+        private void OnGyroscopeReadingChanged(object sender, GyroscopeChangedEventArgs e)
+        {
+            _sensorData.SensorGyro_X.Add(e.Reading.AngularVelocity.X);
+            _sensorData.SensorGyro_Y.Add(e.Reading.AngularVelocity.Y);
+            _sensorData.SensorGyro_Z.Add(e.Reading.AngularVelocity.Z);
+        }
+
+        private void OnMagnetometerReadingChanged(object sender, MagnetometerChangedEventArgs e)
+        {
+            _sensorData.SensorMag_X.Add(e.Reading.MagneticField.X);
+            _sensorData.SensorMag_Y.Add(e.Reading.MagneticField.Y);
+            _sensorData.SensorMag_Z.Add(e.Reading.MagneticField.Z);
+        }
+
+        private void OnCompassReadingChanged(object sender, CompassChangedEventArgs e)
+        {
+            _sensorData.SensorCompass_M.Add(e.Reading.HeadingMagneticNorth);
+        }
+
         private void UpdateLocationSymbol()
         {
             _locationOverlay.Renderer = new SimpleRenderer(new SimpleMarkerSymbol
@@ -486,11 +668,17 @@ namespace OpTracker2.ViewModel
         }
 
         /// <summary>
-        /// Every second the clock; every 30 seconds whether the portal can be reached.
+        /// Every second the clock; every 60 seconds of a snooze one minute less; every 30 seconds
+        /// whether the portal can be reached.
         /// </summary>
         private async void OnTimerTick(object state)
         {
             CurrentTime = DateTime.Now;
+            _snoozeSeconds = AlarmSnoozeCounter > 0 ? (_snoozeSeconds + 1) % 60 : 0;
+            if (AlarmSnoozeCounter > 0 && _snoozeSeconds == 0)
+            {
+                AlarmSnoozeCounter--;
+            }
             if (_timerTicks++ % 30 == 0)
             {
                 Uri portal = new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL);
