@@ -124,8 +124,10 @@ namespace OpTracker2.Controls
             if (AppModel.Instance.Settings.ALARM_MUTE)
             {
                 _audioTimer.Change(-1, -1);
+                return;
             }
-            else if (viewModel.AlarmStatus == AlarmStatus.Warning)
+
+            if (viewModel.AlarmStatus == AlarmStatus.Warning)
             {
                 AudioService.Instance.Play("audio-warning.mp3");
                 if (AppModel.Instance.Settings.ALARM_REPEAT_WARNING == false)
