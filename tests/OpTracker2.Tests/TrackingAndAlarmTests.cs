@@ -27,23 +27,15 @@ namespace OpTracker2.Tests
         private static readonly SettingsModel _defaults = new SettingsModel();
 
         /// <summary>
-        /// The block as stored on the device, added from the server replacement the first time.
+        /// Adds the block from the server replacement (over any stored copy), starts the app and
+        /// opens the block's map.
         /// </summary>
-        private static async Task<BlockDetailsModel> Stored(string blockId)
-        {
-            BlockDetailsModel details = _app.BlockDetails.FirstOrDefault(b => b.BlockID == blockId);
-            if (details == null)
-            {
-                details = (await _app.BlockManagementService.GetBlockDetailsFromServer(_app.Settings.COMPANY)).Single(b => b.BlockID == blockId);
-                await _app.BlockManagementService.CreateNewBlock(details, null);
-            }
-            return details;
-        }
-
         private static HostConsole OpenMap(string blockId, Action<SettingsModel> settings, out MapViewModel vm)
         {
+            _ = TestServer.Instance;
+            BlockDetailsModel details = _app.BlockManagementService.GetBlockDetailsFromServer(_app.Settings.COMPANY).Result.Single(b => b.BlockID == blockId);
+            _app.BlockManagementService.CreateNewBlock(details, null).Wait();
             HostConsole host = TestApp.Start(settings);
-            Stored(blockId).Wait();
             vm = (MapViewModel)TestApp.OpenMap(host, blockId).BindingContext;
             return host;
         }
