@@ -120,6 +120,13 @@ namespace OpTracker2.Controls
         {
             var viewModel = (BindingContext as MapViewModel);
 
+            // Muting stops a sound that is already repeating.
+            if (AppModel.Instance.Settings.ALARM_MUTE)
+            {
+                _audioTimer.Change(-1, -1);
+                return;
+            }
+
             if (viewModel.AlarmStatus == AlarmStatus.Warning)
             {
                 AudioService.Instance.Play("audio-warning.mp3");
