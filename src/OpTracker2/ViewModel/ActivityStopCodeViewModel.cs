@@ -16,7 +16,7 @@ namespace OpTracker2.ViewModel {
 	public class ActivityStopCodeViewModel : INotifyPropertyChanged {
 
 		private Timer _stopedTimer;
-		public ushort StopID { get; set; }
+		public int StopID { get; set; } = -1;
 
 		bool _isStopCode;
 
@@ -87,7 +87,7 @@ namespace OpTracker2.ViewModel {
 			PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 		}
 		public ActivityStopCodeViewModel() {
-			CodeTappedCommand = new Command<int>(CodeTapped);
+			CodeTappedCommand = new Command<uint>(code => CodeTapped((int)code));
 			CloseCommand = new Command(Close);
 
 			_stopedTimer = new Timer(1000) { AutoReset = true, Enabled = false };
@@ -136,6 +136,7 @@ namespace OpTracker2.ViewModel {
 			try {
 				if (codeType.Contains("Stop")) {
 					_isStopCode = true;
+					StopID = -1;
 					Title = Internationalization.Resources.AppResources.StopCodeSelection;
 					IsSubHeaderVisible = isAuto;
 					IsCloseVisible = !isAuto;
@@ -145,9 +146,9 @@ namespace OpTracker2.ViewModel {
 					if (CodeList == null) {
 					    return false;
                     }
-					// Duration stays TimeSpan.MinValue until the first tick, about one second
-					// after the timer starts.
-					Duration = TimeSpan.MinValue;
+					// Duration stays zero until the first tick, about one second after the timer
+					// starts.
+					Duration = TimeSpan.Zero;
 					StoppedSince = DateTime.Now;
 					_stopedTimer.Start();
 				}
