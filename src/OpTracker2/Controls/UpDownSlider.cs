@@ -111,7 +111,7 @@ namespace OpTracker2.Controls
 					{
 						var unit = Unit;
 						// Unit names containing "seconds" show the localized word instead.
-						if (unit.Contains("seconds"))
+						if (unit != null && unit.Contains("seconds"))
 						{
 							unit = Internationalization.Resources.AppResources.Seconds;
 						}

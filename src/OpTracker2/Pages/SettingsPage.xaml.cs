@@ -388,7 +388,7 @@ namespace OpTracker2.Pages
                     {
                         //The min accuracy should be 1.5 times smaller than the tracking distance or there will be no updates when working at slow speeds. Ex. Min Accuracy 3 = track at least every 2 meters.
                         allGood = false;
-                        settingsUpdate.UpdateValue("MIN_ACCURACY", ((int)_minAccuracySlider.Value).ToString()); //saves the old value to the db so we can get the latest update when navigating through the settings
+                        settingsUpdate.UpdateValue("MIN_ACCURACY", oldSettingsModel.MIN_ACCURACY.ToString()); //saves the old value to the db so we can get the latest update when navigating through the settings
                     }
                     if (settingsUpdate.MAX_DIST_BETWEEN_POINTS > 2.00 && configurationPath.Printer2 == TelenavSelection.NotSelected)
                     {
@@ -410,7 +410,7 @@ namespace OpTracker2.Pages
                     {
                         //from above. 1.5 times larger for processing purposes.
                         allGood = false;
-                        settingsUpdate.UpdateValue("MIN_ACCURACY", ((int)_minAccuracySlider.Value).ToString());//saves the old value to the db so we can get the latest update when navigating through the settings
+                        settingsUpdate.UpdateValue("MIN_ACCURACY", oldSettingsModel.MIN_ACCURACY.ToString());//saves the old value to the db so we can get the latest update when navigating through the settings
                     }
                     else
                     {

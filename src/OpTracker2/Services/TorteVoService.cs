@@ -70,7 +70,10 @@ namespace OpTracker2.Services
                 if (deviceIP != null)
                 {
                     var gateway = System.Net.IPAddress.Parse(Models.AppModel.Instance.Settings.TORTEVO_II_IP);
-                    InitSocketManager(deviceIP, gateway);
+                    if (!InitSocketManager(deviceIP, gateway))
+                    {
+                        MessagingCenter.Send(this, DISCONNECTED);
+                    }
                 }
                 else
                 {

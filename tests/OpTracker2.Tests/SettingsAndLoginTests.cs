@@ -1,0 +1,184 @@
+extern alias device;
+
+using System.IO;
+using System.Linq;
+using System.Threading;
+using device::TorteVoStandIn;
+using OpTracker2.Constants;
+using OpTracker2.Host;
+using OpTracker2.Models;
+using OpTracker2.Pages;
+using OpTracker2.Services;
+using OpTracker2.ViewModel;
+using Xunit;
+
+namespace OpTracker2.Tests
+{
+    public class SettingsAndLoginTests
+    {
+        private static readonly AppModel _app = AppModel.Instance;
+
+        /// <summary>
+        /// The app on My Blocks with the device at 127.0.0.1 and its network in reach, the phone not
+        /// on it yet.
+        /// </summary>
+        private static HostConsole StartNearTheDevice()
+        {
+            Android.Net.Wifi.WifiManager.SetVisibleNetworks("HomeNet", "TorteVo_15384");
+            new Android.Net.Wifi.WifiManager().Disconnect();
+            return TestApp.Start(s => s.TORTEVO_II_IP = "127.0.0.1");
+        }
+
+        /// <summary>
+        /// Shows the operator login for a stored block as My Blocks does once the licence lets it.
+        /// </summary>
+        private static void ShowLogin(HostConsole host, string blockId)
+        {
+            BlockDetailsModel block = _app.BlockDetails.Single(b => b.BlockID == blockId);
+            host.Ui.Invoke(() => host.App.MainPage.Navigation.PushAsync(new LoginPage(new LoginViewModel(host.App.MainPage.Navigation, block))));
+            host.Settle();
+        }
+
+        [Fact]
+        public void ABoundaryColourAndLengthUnitChangedOnThePageAreKeptAfterARestart()
+        {
+            try
+            {
+                HostConsole host = TestApp.Start();
+                host.Execute("tap Settings");
+                host.Execute("tap _boundaryRed");
+                host.Execute("pick _measureLengthUnitPicker 1");
+                Assert.Contains(" Feet\"", host.Show());
+                host.Execute("back");
+
+                _app.LoadSettings();
+                Assert.Equal(("#FFFF0000", "Feet"), (_app.Settings.BLOCK_BOUNDARY_COLOR, _app.Settings.MeasureLength_Unit));
+            }
+            finally
+            {
+                _app.Settings.BLOCK_BOUNDARY_COLOR = "#FF00FF00";
+                _app.Settings.MeasureLength_Unit = "Meters";
+                _app.SaveSettings();
+            }
+        }
+
+        [Fact]
+        public void ClosingSettingsPutsBackAMinimumAccuracyNotBelowTheTrackDistanceAndKeepsAValidOne()
+        {
+            HostConsole host = TestApp.Start(s => (s.MAX_DIST_BETWEEN_POINTS, s.MIN_ACCURACY) = (5, 6));
+            foreach ((double moved, double kept) in new[] { (8.0, 6.0), (7.0, 7.0) })
+            {
+                host.Execute("tap Settings");
+                host.Ui.Invoke(() => _app.Settings.MIN_ACCURACY = moved);
+                host.Execute("back");
+                Assert.Equal(kept, _app.DatabaseAccessService.LoadSettings().MIN_ACCURACY);
+            }
+        }
+
+        [Fact]
+        public void TroubleshootCopiesTheBlockDatabasesToTheUsersPublicFolder()
+        {
+            _app.DatabaseAccessService.SaveBlock(StorageTests.SampleBlock("TS-1"));
+            HostConsole host = TestApp.Start();
+            host.Execute("tap Settings");
+            host.Execute("tap _copyBlockDatabase");
+            host.Execute("answer Yes");
+
+            Assert.Contains("ALERT \"Troubleshoot success title\"", host.Show());
+            Assert.True(File.Exists(Path.Combine(LocalStorageConstants.PublicFolderPath, "forester-Blocks", "ellevik_op_tracker_data_TS-1.db")));
+        }
+
+        [Fact]
+        public void ThePairingPopupListsTheDevicesNetworkAndConnectsToIt()
+        {
+            var standIn = new DeviceStandIn();
+            standIn.Start();
+            try
+            {
+                HostConsole host = StartNearTheDevice();
+                host.Execute("tap Settings");
+                host.Execute("tap _tortevoConnectButton");
+                host.Execute("wait 1");
+                Assert.Contains("[0] TorteVo_15384 | Connect", host.Show());
+                Assert.DoesNotContain("HomeNet", host.Show());
+
+                host.Execute("row ListView 0");
+                Assert.True(SpinWait.SpinUntil(() => host.Show().Contains("Label \"Connected\""), 10000));
+                Assert.Equal("TorteVo_15384", _app.Settings.TORTEVO_II_SSID);
+            }
+            finally
+            {
+                TorteVoService.Instance.Disconnect();
+                standIn.Stop();
+            }
+        }
+
+        [Fact]
+        public void ThePairingPopupReportsADeviceThatDoesNotAnswer()
+        {
+            try
+            {
+                HostConsole host = StartNearTheDevice();
+                host.Execute("tap Settings");
+                host.Execute("tap _tortevoConnectButton");
+                host.Execute("wait 1");
+                host.Execute("row ListView 0");
+                Assert.True(SpinWait.SpinUntil(() => host.Show().Contains("ALERT \"Error\": \"Failed to connect to device.\""), 10000));
+            }
+            finally
+            {
+                TorteVoService.Instance.Disconnect();
+            }
+        }
+
+        [Fact]
+        public void TheLoginSendsTheTypedCodeToTheDeviceAndLoadsTheBlock()
+        {
+            string operators = Path.Combine(LocalStorageConstants.PublicFolderPath, "operators.xml");
+            File.WriteAllText(operators, "<Operators><Operator><ID>101</ID><Name>Anna</Name></Operator></Operators>");
+            _app.DatabaseAccessService.SaveBlock(StorageTests.SampleBlock("OP-1"));
+            var standIn = new DeviceStandIn();
+            standIn.Start();
+            try
+            {
+                HostConsole host = StartNearTheDevice();
+                TorteVoService.Instance.Connect("TorteVo_15384");
+                Assert.True(SpinWait.SpinUntil(() => TorteVoService.Instance.Connected, 10000));
+                ShowLogin(host, "OP-1");
+                Assert.Contains("Label \"101\nAnna\"", host.Show());
+
+                foreach (string tap in new[] { "Enter code", "4", "2", "7", "OK" })
+                {
+                    host.Execute("tap " + tap);
+                }
+                host.Execute("answer Yes");
+
+                // The block is read from its database, then the map opens (its page throws on a block
+                // without tile packs until the map part is done, leaving the last loading step shown).
+                Assert.True(SpinWait.SpinUntil(() => host.Ui.Invoke(() => host.TopPage()) is MapPage || host.Show().Contains("Loading layer: Tile sets"), 10000));
+                var login = Assert.Single(standIn.Logins);
+                Assert.Equal((427u, true), (login.OperatorCode, login.NewShift));
+            }
+            finally
+            {
+                TorteVoService.Instance.Disconnect();
+                standIn.Stop();
+                File.Delete(operators);
+            }
+        }
+
+        [Fact]
+        public void OkStaysOffUntilThreeDigitsAreTyped()
+        {
+            _app.DatabaseAccessService.SaveBlock(StorageTests.SampleBlock("OP-2"));
+            HostConsole host = TestApp.Start();
+            ShowLogin(host, "OP-2");
+
+            host.Execute("tap 4");
+            host.Execute("tap 2");
+            Assert.Contains("Button _okButton \"OK\" [disabled]", host.Show());
+            host.Execute("tap 7");
+            Assert.DoesNotContain("\"OK\" [disabled]", host.Show());
+        }
+    }
+}
