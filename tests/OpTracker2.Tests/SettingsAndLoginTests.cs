@@ -153,9 +153,7 @@ namespace OpTracker2.Tests
                 }
                 host.Execute("answer Yes");
 
-                // The block is read from its database, then the map opens (its page throws on a block
-                // without tile packs until the map part is done, leaving the last loading step shown).
-                Assert.True(SpinWait.SpinUntil(() => host.Ui.Invoke(() => host.TopPage()) is MapPage || host.Show().Contains("Loading layer: Tile sets"), 10000));
+                Assert.True(SpinWait.SpinUntil(() => host.Ui.Invoke(() => host.TopPage()) is MapPage, 10000));
                 var login = Assert.Single(standIn.Logins);
                 Assert.Equal((427u, true), (login.OperatorCode, login.NewShift));
             }
