@@ -333,6 +333,7 @@ namespace OpTracker2.Host
                 case Controls.ToggleButton toggle: return toggle.Value ? "on" : "off";
                 case WebView web: return (web.Source as UrlWebViewSource)?.Url;
                 case Controls.IronIconButton button: return button.Active ? button.Text : button.InactiveText;
+                case Controls.IronIcon icon when icon.GestureRecognizers.Count > 0: return "(" + icon.Icon + ")";
                 default: return null;
             }
         }
