@@ -83,15 +83,16 @@ namespace Esri.ArcGISRuntime.Location
     {
         private static readonly List<SystemLocationDataSource> _started = new List<SystemLocationDataSource>();
 
-        // Host feed: a GPS fix in WGS84 degrees, speed in m/s and course in degrees, raised on every started source.
-        public static void HostLocation(double longitude, double latitude, double speed, double course)
+        // Host feed: a GPS fix in WGS84 degrees, speed in m/s, course in degrees and horizontal accuracy in metres,
+        // raised on every started source.
+        public static void HostLocation(double longitude, double latitude, double speed, double course, double accuracy)
         {
             SystemLocationDataSource[] sources;
             lock (_started)
             {
                 sources = _started.ToArray();
             }
-            Location location = new Location(DateTimeOffset.Now, new MapPoint(longitude, latitude, SpatialReferences.Wgs84), 0, 0, speed, course, false);
+            Location location = new Location(DateTimeOffset.Now, new MapPoint(longitude, latitude, SpatialReferences.Wgs84), accuracy, 0, speed, course, false);
             foreach (SystemLocationDataSource source in sources)
             {
                 source.UpdateLocation(location);

@@ -189,8 +189,9 @@ namespace OpTracker2.Host
                 case "gps":
                     double speed = parts.Length > 2 ? Number(parts[2]) : 0;
                     double course = parts.Length > 3 ? Number(parts[3]) : 0;
-                    Geolocation.SetLocation(new Xamarin.Essentials.Location(Number(parts[1]), Number(parts[0])) { Speed = speed, Course = course, Accuracy = 3, Timestamp = DateTimeOffset.Now });
-                    SystemLocationDataSource.HostLocation(Number(parts[0]), Number(parts[1]), speed, course);
+                    double accuracy = parts.Length > 4 ? Number(parts[4]) : 3;
+                    Geolocation.SetLocation(new Xamarin.Essentials.Location(Number(parts[1]), Number(parts[0])) { Speed = speed, Course = course, Accuracy = accuracy, Timestamp = DateTimeOffset.Now });
+                    SystemLocationDataSource.HostLocation(Number(parts[0]), Number(parts[1]), speed, course, accuracy);
                     return "";
                 case "sensor":
                     SensorFeed.Raise(parts[0], Number(parts[1]), Number(parts[2]), Number(parts[3]));
@@ -208,7 +209,7 @@ namespace OpTracker2.Host
                     App.SendResume();
                     return "";
                 default:
-                    return "commands: show, tap NAME|TEXT, type NAME TEXT, pick NAME INDEX, row LIST INDEX, answer BUTTON, back, maptap LON LAT, gps LON LAT [SPEED COURSE], sensor KIND X Y Z, browse, wait SECONDS, sleep, resume, quit" + Environment.NewLine;
+                    return "commands: show, tap NAME|TEXT, type NAME TEXT, pick NAME INDEX, row LIST INDEX, answer BUTTON, back, maptap LON LAT, gps LON LAT [SPEED COURSE ACCURACY], sensor KIND X Y Z, browse, wait SECONDS, sleep, resume, quit" + Environment.NewLine;
             }
         }
 

@@ -121,8 +121,7 @@ namespace OpTracker2.Tests
             try
             {
                 host.Execute("tap Settings");
-                // The page has no field of its own for the service; it is set as a binding would.
-                host.Ui.Invoke(() => _app.Settings.GEONOTE_SERVICE_URL = TestServer.Services + "/GeoNotes/FeatureServer");
+                host.Execute("type {GEONOTE_SERVICE_URL} " + TestServer.Services + "/GeoNotes/FeatureServer");
                 host.Execute("back");
                 for (int i = 0; i < 100 && _app.Settings.GEONOTES_POLYGON_URL == ""; i++)
                 {

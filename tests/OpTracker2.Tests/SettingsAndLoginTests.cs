@@ -76,6 +76,35 @@ namespace OpTracker2.Tests
         }
 
         [Fact]
+        public void ThePasswordTurnedOnInSettingsIsAskedBeforeSettingsOpenAgain()
+        {
+            try
+            {
+                HostConsole host = TestApp.Start();
+                host.Execute("tap Settings");
+                host.Execute("tap _passwordToggle");
+                host.Execute("back");
+
+                host.Execute("tap Settings");
+                Assert.Contains("Entry _passwordEntry", host.Show());
+                host.Execute("type _passwordEntry 1234");
+                host.Execute("tap OK");
+                Assert.Contains("ALERT \"Incorrect password title\": \"Incorrect password\"", host.Show());
+                Assert.IsType<MyBlocksPage>(host.Ui.Invoke(() => host.TopPage()));
+                host.Execute("answer OK");
+
+                host.Execute("type _passwordEntry <SETTINGS_PASSWORD>");
+                host.Execute("tap OK");
+                Assert.IsType<SettingsPage>(host.Ui.Invoke(() => host.TopPage()));
+            }
+            finally
+            {
+                _app.Settings.SETTINGS_PASSWORD_SET = false;
+                _app.SaveSettings();
+            }
+        }
+
+        [Fact]
         public void TroubleshootCopiesTheBlockDatabasesToTheUsersPublicFolder()
         {
             _app.DatabaseAccessService.SaveBlock(StorageTests.SampleBlock("TS-1"));

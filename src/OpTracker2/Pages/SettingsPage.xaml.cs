@@ -196,6 +196,7 @@ namespace OpTracker2.Pages
             _geolocationIntervalSlider.SetBinding(UpDownSlider.ValueProperty, nameof(SettingsModel.GEOLOCATION_TRACK_INTERVAL));
             _maxDistanceBetweenPointsSlider.SetBinding(UpDownSlider.ValueProperty, nameof(SettingsModel.MAX_DIST_BETWEEN_POINTS));
             _minAccuracySlider.SetBinding(UpDownSlider.ValueProperty, nameof(SettingsModel.MIN_ACCURACY));
+            _passwordToggle.SetBinding(ToggleButton.ValueProperty, nameof(SettingsModel.SETTINGS_PASSWORD_SET));
 
             var settingsStack = new StackLayout
             {
@@ -206,6 +207,7 @@ namespace OpTracker2.Pages
                     CreateBoundEntry(nameof(SettingsModel.AGOL_USERNAME)),
                     CreateBoundEntry(nameof(SettingsModel.SERVER_REST_URL)),
                     _blockBoundaryFeatureService,
+                    CreateBoundEntry(nameof(SettingsModel.GEONOTE_SERVICE_URL)),
                     _geoNotesFeatureService,
                     _changeGeoNoteButton,
                     _esriLicenseStatus,
