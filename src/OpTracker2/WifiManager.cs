@@ -67,8 +67,8 @@ namespace OpTracker2
 			_androidWifiManager.AddNetwork(conf);
 
 			// The network id comes from the configured list, not from AddNetwork's return value;
-			// no match is reported as failure.
-			var foundNetwork = _androidWifiManager.ConfiguredNetworks.FirstOrDefault(i => i.Ssid == formattedSsid);
+			// no match, or no list while Wi-Fi is still turning on, is reported as failure.
+			var foundNetwork = _androidWifiManager.ConfiguredNetworks?.FirstOrDefault(i => i.Ssid == formattedSsid);
 
 			if (foundNetwork == null)
 			{
@@ -82,7 +82,7 @@ namespace OpTracker2
 
 			// The event's current handlers are captured now, so handlers subscribed after this
 			// call are not notified for this attempt.
-			Application.Context.RegisterReceiver(new NetworkConnectedReceiver(_androidWifiManager, WifiConnected),
+			Application.Context.RegisterReceiver(new NetworkConnectedReceiver(_androidWifiManager, WifiConnected, formattedSsid),
 				new IntentFilter("android.net.wifi.STATE_CHANGE"));
 
 			_androidWifiManager.EnableNetwork(foundNetwork.NetworkId, true);
@@ -122,15 +122,17 @@ namespace OpTracker2
 			// changes; unregistering the receiver in StopNetworkListPolling is what stops result
 			// reports.
 			_networkResultsReceiver = new NetworkResultsReceiver(_scanForWifi, _androidWifiManager, WifiNetworkResults);
+			var receiver = _networkResultsReceiver;
 
 			Application.Context.RegisterReceiver(_networkResultsReceiver,
 				new IntentFilter("android.net.wifi.SCAN_RESULTS"));
 
-			// Loop runs until StopNetworkListPolling clears the flag, starting a scan every 30
-			// seconds; results arrive through the SCAN_RESULTS broadcast.
+			// Loop runs until StopNetworkListPolling clears the flag and the receiver it started
+			// with, starting a scan every 30 seconds; results arrive through the SCAN_RESULTS
+			// broadcast.
 			Task.Run(async () =>
 			{
-				while (_scanForWifi)
+				while (_scanForWifi && _networkResultsReceiver == receiver)
 				{
 					var scanSuccess = _androidWifiManager.StartScan();
 					if (!scanSuccess)
@@ -196,22 +198,26 @@ namespace OpTracker2
 		{
 			private AndroidWifiManager _androidWifiManager;
 			private EventHandler<bool> _wifiConnectEvent;
+			private string _ssid;
 
 			private Timer connectionTimeout;
 
-			public NetworkConnectedReceiver(AndroidWifiManager androidWifiManager, EventHandler<bool> wifiConnected)
+			public NetworkConnectedReceiver(AndroidWifiManager androidWifiManager, EventHandler<bool> wifiConnected, string ssid)
 			{
 				_androidWifiManager = androidWifiManager;
 				_wifiConnectEvent = wifiConnected;
+				_ssid = ssid;
 				connectionTimeout = new Timer(60000);
 			}
 
 			public override void OnReceive(Context context, Intent intent)
 			{
 				var conMan = (Android.Net.ConnectivityManager)Application.Context.GetSystemService(Service.ConnectivityService);
-				var networkInfo = conMan.ActiveNetworkInfo;
+				// The Wi-Fi link itself, established and on the requested network; not the active
+				// network (which may be mobile data) nor a link still connecting.
+				var networkInfo = conMan.GetNetworkInfo(Android.Net.ConnectivityType.Wifi);
 
-				if (networkInfo != null && networkInfo.IsConnectedOrConnecting)
+				if (networkInfo != null && networkInfo.IsConnected && _androidWifiManager.ConnectionInfo?.SSID == _ssid)
 				{
 					// Stop and detach before reporting success so the pending timeout cannot also
 					// report failure.
@@ -225,7 +231,7 @@ namespace OpTracker2
 				}
 				else
 				{
-					// The timer starts only on the first disconnected broadcast, so repeated
+					// The timer starts only on the first broadcast without that link, so repeated
 					// broadcasts neither restart the 60-second window nor add a second Elapsed
 					// handler.
 					if (!connectionTimeout.Enabled)

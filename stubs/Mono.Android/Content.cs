@@ -88,6 +88,15 @@ namespace Android.Content
         {
         }
 
+        // Runs the action on the delivery thread once the broadcasts sent so far are delivered.
+        internal static void AfterBroadcasts(System.Action action)
+        {
+            lock (_receivers)
+            {
+                _delivery = _delivery.ContinueWith(_ => action(), TaskScheduler.Default);
+            }
+        }
+
         // Delivered in order on a background thread to the receivers registered when it was sent
         // and still registered at delivery, as Android delivers broadcasts asynchronously.
         internal static void SendBroadcast(Intent intent)

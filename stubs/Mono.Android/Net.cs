@@ -2,18 +2,29 @@
 // names and connects to them, connectivity reports that connection, the GPS provider is on.
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Android.Content;
 
 namespace Android.Net
 {
+    public enum ConnectivityType
+    {
+        Mobile = 0,
+        Wifi = 1,
+    }
+
     public class ConnectivityManager : Java.Lang.Object
     {
-        public NetworkInfo ActiveNetworkInfo => new NetworkInfo();
+        // The phone has no mobile data here; the Wi-Fi network's state as it is now.
+        public NetworkInfo GetNetworkInfo(ConnectivityType networkType)
+        {
+            return networkType == ConnectivityType.Wifi ? new NetworkInfo() : null;
+        }
     }
 
     public class NetworkInfo : Java.Lang.Object
     {
-        public bool IsConnectedOrConnecting => Wifi.WifiManager.Connected != null;
+        public bool IsConnected { get; } = Wifi.WifiManager.Connected != null;
     }
 }
 
@@ -39,21 +50,28 @@ namespace Android.Net.Wifi
 
         public WifiInfo ConnectionInfo => new WifiInfo(Connected == null ? "<unknown ssid>" : $"\"{Connected}\"");
 
+        // Null while Wi-Fi is off, as on a phone.
         public IList<WifiConfiguration> ConfiguredNetworks
         {
             get
             {
                 lock (_configured)
                 {
-                    return _configured.ToList();
+                    return _enabled ? _configured.ToList() : null;
                 }
             }
         }
 
         public IList<ScanResult> ScanResults => _enabled ? _visible.Select(s => new ScanResult(s)).ToList() : new List<ScanResult>();
 
+        // Turning Wi-Fi on takes a moment, as on a phone; turning it off is at once.
         public bool SetWifiEnabled(bool enabled)
         {
+            if (enabled && !_enabled)
+            {
+                Task.Delay(1000).ContinueWith(_ => _enabled = true);
+                return true;
+            }
             _enabled = enabled;
             if (!enabled && Connected != null)
             {
@@ -79,18 +97,21 @@ namespace Android.Net.Wifi
             return true;
         }
 
-        // Joins the network when it is in range; either way the new state is broadcast.
+        // Joins the network when it is in range. Joining takes a moment: the state while
+        // connecting is broadcast first, then the state it ends in.
         public bool EnableNetwork(int netId, bool attemptConnect)
         {
-            var config = ConfiguredNetworks.FirstOrDefault(c => c.NetworkId == netId);
+            var config = ConfiguredNetworks?.FirstOrDefault(c => c.NetworkId == netId);
             if (config == null)
             {
                 return false;
             }
             var ssid = config.Ssid.Trim('"');
-            if (_enabled && attemptConnect && _visible.Contains(ssid))
+            if (attemptConnect)
             {
-                Connected = ssid;
+                Connected = null;
+                Context.SendBroadcast(new Intent(StateChange));
+                Context.AfterBroadcasts(() => Connected = _visible.Contains(ssid) ? ssid : null);
             }
             Context.SendBroadcast(new Intent(StateChange));
             return true;

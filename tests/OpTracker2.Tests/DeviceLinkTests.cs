@@ -1,10 +1,12 @@
 extern alias device;
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Esri.ArcGISRuntime.Geometry;
 using Esri.ArcGISRuntime.Location;
 using OpTracker2.Host;
+using OpTracker2.Models;
 using OpTracker2.Services;
 using OpTracker2.ViewModel;
 using VALNENO.TorteVo.Communication.Data;
@@ -92,6 +94,36 @@ namespace OpTracker2.Tests
                 MessagingCenter.Unsubscribe<TorteVoService, StopCodeGetData>(subscriber, TorteVoService.STOP_CODE_REQUESTED);
                 TorteVoService.Instance.Disconnect();
                 device.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task TheWifiReportsOnlyAnEstablishedLinkAndDisconnectStopsReconnecting()
+        {
+            HostPlatform.Init();
+            var wifi = new Android.Net.Wifi.WifiManager();
+            var reports = new List<(bool, string)>();
+            EventHandler<bool> report = (_, ok) => reports.Add((ok, WifiService.GetSsid()));
+            WifiService.WifiConnected += report;
+            Android.Net.Wifi.WifiManager.SetVisibleNetworks("TorteVo_15384");
+            wifi.Disconnect();
+            try
+            {
+                wifi.SetWifiEnabled(false);
+                WifiService.ConnectToNetwork("TorteVo_15384", "key");
+                await Eventually(() => wifi.IsWifiEnabled && reports.Count == 1);
+
+                (AppModel.Instance.Settings.TORTEVO_II_SSID, AppModel.Instance.Settings.TORTEVO_II_IP) = ("TorteVo_15384", "127.0.0.1");
+                TorteVoService.Instance.Reconnect();
+                await Eventually(() => reports.Count == 2);
+                TorteVoService.Instance.Disconnect();
+                await Task.Delay(16000);
+                Assert.Equal(new[] { (false, "<unknown ssid>"), (true, "TorteVo_15384") }, reports);
+                Assert.Equal("TorteVo_15384", WifiService.GetSsid());
+            }
+            finally
+            {
+                WifiService.WifiConnected -= report;
             }
         }
     }

@@ -130,14 +130,14 @@ namespace OpTracker2.Services
             }
         }
 
-        public void Connect(string ssid)
+        public async void Connect(string ssid)
         {
             Metrics.LogEvent("Called", "SSID", ssid);
 
             if (_toTesMessageSender.IsConnected2BlackBox)
             {
                 _toTesMessageSender.DisconnectClientAndServer();
-                Task.Delay(2000);
+                await Task.Delay(2000);
             }
 
             TorteVo_ssid = ssid;
@@ -261,6 +261,7 @@ namespace OpTracker2.Services
             Models.AppModel.Instance.SaveSettings();
 
             TorteVo_ssid = string.Empty;
+            _reconnectTimer.Stop();
 
             if (_toTesMessageSender != null)
                 _toTesMessageSender.DisconnectClientAndServer();
