@@ -134,6 +134,7 @@ namespace OpTracker2.Tests
                 host.Execute("row ListView 0");
                 Assert.True(SpinWait.SpinUntil(() => host.Show().Contains("Label \"Connected\""), 10000));
                 Assert.Equal("TorteVo_15384", _app.Settings.TORTEVO_II_SSID);
+                host.Execute("tap OK");
             }
             finally
             {
@@ -153,6 +154,8 @@ namespace OpTracker2.Tests
                 host.Execute("wait 1");
                 host.Execute("row ListView 0");
                 Assert.True(SpinWait.SpinUntil(() => host.Show().Contains("ALERT \"Error\": \"Failed to connect to device.\""), 10000));
+                TestApp.WaitFor(host, "[0] TorteVo_15384 | Connect", 10, okAlerts: true);
+                host.Execute("tap Cancel");
             }
             finally
             {

@@ -205,8 +205,8 @@ namespace OpTracker2.TorteVoII
                 WifiService.ScanForNetworks();
             }
 
-            // Read once at construction. The list marks as connected the entry whose SSID matches
-            // this value.
+            // Read at construction and again on each connection. The list marks as connected the
+            // entry whose SSID matches this value.
             ConnectedSsid = WifiService.GetSsid();
 
             CancelCommand = new Command(Cancel);
@@ -269,6 +269,12 @@ namespace OpTracker2.TorteVoII
                 if (PopupNavigation.Instance.PopupStack.Count > 0)
                 {
                     PopupNavigation.Instance.PopAsync();
+                    WifiService.WifiManager.WifiNetworkResults -= WifiServiceReceived;
+
+                    if (IsDeviceAndroidOrUwp)
+                    {
+                        WifiService.StopScanForNetworks();
+                    }
                 }
             }
             else
@@ -311,10 +317,11 @@ namespace OpTracker2.TorteVoII
             IsOkButtonActive = true;
             // After success, Cancel stays disabled and OK becomes the way to close the popup.
             IsCancelButtonActive = false;
+            ConnectedSsid = WifiService.GetSsid();
 
             if (IsDeviceAndroidOrUwp)
             {
-                WifiService.StopScanForNetworks();
+                WifiService.ScanForNetworks();
                 WifiService.WifiManager.WifiNetworkResults += WifiServiceReceived;
 
                 IsNetworkListVisible = true;
@@ -329,6 +336,15 @@ namespace OpTracker2.TorteVoII
             if (IsConnecting)
             {
                 await Application.Current.MainPage.DisplayAlert("Error", "Failed to connect to device.", "OK");
+
+                // The list, scanning and results that the attempt stopped come back, so another
+                // network can be chosen.
+                if (IsDeviceAndroidOrUwp)
+                {
+                    WifiService.WifiManager.WifiNetworkResults += WifiServiceReceived;
+                    WifiService.ScanForNetworks();
+                    IsNetworkListVisible = true;
+                }
             }
 
             IsConnected = false;
