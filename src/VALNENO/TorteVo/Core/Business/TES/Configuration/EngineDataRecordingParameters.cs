@@ -36,12 +36,13 @@ namespace VALNENO.TorteVo.Core.Business.TES.Configuration
         }
 
         /// <summary>
-        /// Items are appended to the existing list, so calling this on an instance that already
-        /// holds items keeps the old ones.
+        /// Items are replaced by the packet's items, so an instance that already holds items
+        /// keeps none of the old ones.
         /// </summary>
         public override void FromByteArray(byte[] data)
         {
             Version = TorteVoByteConverter.ToUInt16(data, VersionDataIndex);
+            Items = new List<EngineDataItem>(data[ItemCountDataIndex]);
             for (int i = 0; i < data[ItemCountDataIndex]; i++)
             {
                 var engineDataItem = new EngineDataItem();
