@@ -73,6 +73,16 @@ namespace OpTracker2.Tests
                 host.Execute("back");
                 Assert.Equal(kept, _app.DatabaseAccessService.LoadSettings().MIN_ACCURACY);
             }
+
+            // Beside a unit change, a track distance below 0.2 m and the accuracy it fails are put back.
+            host.Execute("tap Settings");
+            host.Execute("pick _measureLengthUnitPicker 1");
+            host.Ui.Invoke(() => (_app.Settings.MAX_DIST_BETWEEN_POINTS, _app.Settings.MIN_ACCURACY) = (0, 9));
+            host.Execute("back");
+            SettingsModel stored = _app.DatabaseAccessService.LoadSettings();
+            Assert.Equal((5.0, 7.0, "Feet"), (stored.MAX_DIST_BETWEEN_POINTS, stored.MIN_ACCURACY, stored.MeasureLength_Unit));
+            _app.Settings.MeasureLength_Unit = "Meters";
+            _app.SaveSettings();
         }
 
         [Fact]

@@ -382,7 +382,7 @@ namespace OpTracker2.Pages
         /// <returns></returns>
         private bool Validation(SettingsModel settingsUpdate, string prop)
         {
-            bool allGood = false;
+            bool allGood = true;
             switch (prop)
             {
                 case nameof(settingsUpdate.MAX_DIST_BETWEEN_POINTS):
@@ -392,20 +392,20 @@ namespace OpTracker2.Pages
                         allGood = false;
                         settingsUpdate.UpdateValue("MIN_ACCURACY", oldSettingsModel.MIN_ACCURACY.ToString()); //saves the old value to the db so we can get the latest update when navigating through the settings
                     }
-                    if (settingsUpdate.MAX_DIST_BETWEEN_POINTS > 2.00 && configurationPath.Printer2 == TelenavSelection.NotSelected)
+                    if (settingsUpdate.MAX_DIST_BETWEEN_POINTS > 2.00 && configurationPath.Printer2 == TelenavSelection.Selected)
                     {
                         //The max distance between points should not be greater than 2 meters when using the an external receiver due to known GPS drift. Set a value between (0.2 - 2.00) and restart the Operation Tracker.
                         allGood = false;
-                        settingsUpdate.UpdateValue("MAX_DIST_BETWEEN_POINTS", ((int)_maxDistanceBetweenPointsSlider.Value).ToString()); //saves the old value to the db so we can get the latest update when navigating through the settings
+                        settingsUpdate.UpdateValue("MAX_DIST_BETWEEN_POINTS", oldSettingsModel.MAX_DIST_BETWEEN_POINTS.ToString()); //saves the old value to the db so we can get the latest update when navigating through the settings
                     }
                     if (settingsUpdate.MAX_DIST_BETWEEN_POINTS < 0.2)
                     {
                         //The min distance between points is 0.2 meters, but really is only useful at 2m and less if using an external GPS receiver due to intrinsic receiver drift.
                         allGood = false;
-                        settingsUpdate.UpdateValue("MAX_DIST_BETWEEN_POINTS", ((int)_maxDistanceBetweenPointsSlider.Minimum).ToString()); //saves the old value to the db so we can get the latest update when navigating through the settings
+                        settingsUpdate.UpdateValue("MAX_DIST_BETWEEN_POINTS", oldSettingsModel.MAX_DIST_BETWEEN_POINTS.ToString()); //saves the old value to the db so we can get the latest update when navigating through the settings
                     }
-                    allGood = true;
-                    settingsUpdate.UpdateValue("MAX_DIST_BETWEEN_POINTS", _maxDistanceBetweenPointsSlider.Value.ToString()); //saves the old value to the db so we can get the latest update when navigating through the settings
+                    if (allGood)
+                        settingsUpdate.UpdateValue("MAX_DIST_BETWEEN_POINTS", _maxDistanceBetweenPointsSlider.Value.ToString());
                     break;
                 case nameof(settingsUpdate.MIN_ACCURACY):                            
                     if (settingsUpdate.MIN_ACCURACY >= settingsUpdate.MAX_DIST_BETWEEN_POINTS * 1.5)
