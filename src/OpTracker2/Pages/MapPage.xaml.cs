@@ -68,8 +68,8 @@ namespace OpTracker2.Pages
             {
                 sPagesInstanceCount[lPageName] = sPagesInstanceCount[lPageName] - 1;
             }
-            // The finalizer drops the stop-code subscription as well, but only once the page has
-            // been collected.
+            // The finalizer drops the stop-code subscription as well, for a page collected without
+            // having been released in OnDisappearing.
             MessagingCenter.Unsubscribe<TorteVoService, StopCodeGetData>(this, TorteVoService.STOP_CODE_REQUESTED);
             Dispose(false);
         }
@@ -145,17 +145,16 @@ namespace OpTracker2.Pages
 
             // **************************************************************************************
             //  restore the color theme for this device
-            _mapViewModel.CurrentColorTheme=DefinedColorModel.Instance.ColorThemeModels.FirstOrDefault(x => x.Name == AppModel.Instance.Settings.COLOR_THEME);
-            // FirstOrDefault yields null when the saved theme name matches no defined theme, and
-            // this line then throws; the track display mode below guards against that case and
-            // falls back to the first entry.
+            _mapViewModel.CurrentColorTheme=DefinedColorModel.Instance.ColorThemeModels.FirstOrDefault(x => x.Name == AppModel.Instance.Settings.COLOR_THEME) ?? DefinedColorModel.Instance.ColorThemeModels[0];
+            // A saved theme name that matches no defined theme falls back to the first entry, as
+            // the track display mode below does.
             _mapViewModel.CurrentColorTheme.Selected=true;
             // **************************************************************************************
             //  restore the track display modes for this device
             //  (IsSelected property is not 2-way bound...must do it manually)
             _mapViewModel.CurrentTrackDisplayMode = DefinedColorModel.Instance.TrackDisplayModeModels.FirstOrDefault(x => x.DisplayBy == AppModel.Instance.Settings.TRACK_DISPLAY_MODE);
             if (_mapViewModel.CurrentTrackDisplayMode != null) _mapViewModel.CurrentTrackDisplayMode.Selected = true;
-            else _mapViewModel.CurrentTrackDisplayMode = DefinedColorModel.Instance.TrackDisplayModeModels[0];
+            else (_mapViewModel.CurrentTrackDisplayMode = DefinedColorModel.Instance.TrackDisplayModeModels[0]).Selected = true;
             
             // LocationDisplay may not exist yet when the page is built; setup is then postponed
             // until the view raises a change for that property.
@@ -288,8 +287,13 @@ namespace OpTracker2.Pages
 
         protected override void OnDisappearing()
         {
-            // The child views are disposed together with the rest of the page on each
-            // disappearance, not only when the page leaves the stack.
+            // A page pushed over the map only covers it until the map returns, so nothing is
+            // released then; the map popped (or gone while on top) is released below.
+            if (Navigation.ModalStack.Contains(this) && Navigation.ModalStack.Last() != this)
+            {
+                base.OnDisappearing();
+                return;
+            }
             _geoNotesView.Dispose();
             _warningPopUpView.Dispose();
             _mapViewModel.PropertyChanged -= _mapViewModel_PropertyChanged;
@@ -301,9 +305,7 @@ namespace OpTracker2.Pages
             _mapView.LocationDisplay.AutoPanModeChanged -= LocationDisplay_AutoPanModeChanged;
             _mapView.LocationDisplay.LocationChanged -= LocationDisplay_LocationChanged;
             _mapView.GraphicsOverlays.Clear();
-            // The view model is disposed on every disappearance, yet the page keeps its reference;
-            // showing this page again without building a new instance would use a disposed view
-            // model and a null map view.
+            MessagingCenter.Unsubscribe<TorteVoService, StopCodeGetData>(this, TorteVoService.STOP_CODE_REQUESTED);
             _mapViewModel.Dispose();
             // Nulling the view here means any later handler that still dereferences _mapView would
             // throw, so every subscription on the map view and its LocationDisplay must be removed
@@ -383,10 +385,13 @@ namespace OpTracker2.Pages
         private void OnMeasureTapped(Object sender, EventArgs e)
         {
             _infoView.IsVisible = false;
-            // The type and mode are saved before the panel toggles, so closing the panel resets
-            // both to None and reopening restores the saved values.
-            _currentMeasureType = (BindingContext as MapViewModel).MeasuringType;
-            _currentMeasureMode = (BindingContext as MapViewModel).MeasuringMode;
+            // The type and mode in use (not None) are saved before the panel toggles, so closing
+            // the panel resets both to None and reopening restores the saved values.
+            if ((BindingContext as MapViewModel).MeasuringType != MeasureType.None)
+            {
+                _currentMeasureType = (BindingContext as MapViewModel).MeasuringType;
+                _currentMeasureMode = (BindingContext as MapViewModel).MeasuringMode;
+            }
             _measureView.IsVisible = !_measureView.IsVisible;
             _mapViewModel.MeasuringType = _measureView.IsVisible ? _currentMeasureType : MeasureType.None;
             _mapViewModel.MeasuringMode = _measureView.IsVisible ? _currentMeasureMode : MeasureMode.None;
