@@ -207,6 +207,13 @@ namespace OpTracker2.Tests
             }
             Assert.Equal(0, vm.AlarmSnoozeCounter);
             TestApp.WaitFor(host, $"_titleLabel \"{AppResources.AlertMP}\"");
+
+            // Five more minutes keep an indefinite pause indefinite.
+            host.Execute("tap Menu");
+            host.Execute("tap " + AppResources.Alarms);
+            host.Execute("tap " + AppResources.Indefinitely);
+            host.Execute("tap +5 Minutes");
+            Assert.Equal(int.MaxValue, vm.AlarmSnoozeCounter);
         }
 
         [Fact]

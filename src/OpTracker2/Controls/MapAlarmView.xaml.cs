@@ -33,7 +33,8 @@ public partial class MapAlarmView
     private void OnAddFiveTapped(object sender, EventArgs args)
     {
         MapViewModel viewModel = BindingContext as MapViewModel;
-        viewModel.AlarmSnoozeCounter += 5;
+        // A pause that is already indefinite stays so rather than wrapping past Int32.MaxValue.
+        viewModel.AlarmSnoozeCounter = (int)Math.Min((long)viewModel.AlarmSnoozeCounter + 5, Int32.MaxValue);
     }
 
     private void OnIndefinitelyTapped(object sender, EventArgs args)
