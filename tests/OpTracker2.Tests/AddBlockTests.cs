@@ -133,6 +133,28 @@ namespace OpTracker2.Tests
             Assert.Contains($"ALERT \"{AppResources.UserDeactivatedTitle}\"", ShowWhen(host, AppResources.UserDeactivatedTitle));
             host.Execute("answer " + AppResources.OK);
             Assert.Contains($"_statusLabel \"{AppResources.BlockRefreshMsg}\"", host.Execute("show"));
+
+            // A registration that cannot be reached stops Add with its message.
+            _app.Settings.FUNCTIONS_URL = "http://127.0.0.1:9";
+            host.Execute("tap _addBlockButton");
+            Assert.Contains($"ALERT \"{AppResources.DeviceRegistrationTitle}\"", ShowWhen(host, "ALERT"));
+        }
+
+        [Fact]
+        public void AfterAFailedRefreshTheButtonsAndHeadersFindAnEmptyList()
+        {
+            HostConsole host = TestApp.Start(s => (s.AGOL_USERNAME, s.SERVER_REST_URL) = ("forester", "http://127.0.0.1:9/0"));
+            ShowWhen(host, "ALERT");
+            host.Execute("answer " + AppResources.OK);
+            host.Execute("tap Add");
+            ShowWhen(host, AppResources.BlockRefreshFail + "\":");
+            host.Execute("answer " + AppResources.OK);
+            int errors = host.Ui.Errors.Count;
+            foreach (string tap in new[] { "_addBlockButton", "All", "None", "_statusHeader" })
+            {
+                Assert.Equal("", host.Execute("tap " + tap));
+            }
+            Assert.Equal(errors, host.Ui.Errors.Count);
         }
 
         [Fact]

@@ -87,7 +87,7 @@ namespace OpTracker2.Pages
                 }
                 catch (Exception e)
                 {
-                    _availableBlocks = null;
+                    _availableBlocks = new ObservableCollection<BlockDetailsModel>();
                     _availableBlocksListView.ItemsSource = _availableBlocks;
                     _statusLabel.Text = AppResources.BlockRefreshFail;
                     Metrics.TrackError(e);
@@ -140,14 +140,25 @@ namespace OpTracker2.Pages
                 // The organization ID can be empty if blocks are added without completing
                 // first-run login. It is fetched and saved before registration, because
                 // registration needs it.
-                if (string.IsNullOrWhiteSpace(AppModel.Instance.Settings.AGOL_ORGANIZATION_ID))
+                // A failed organization lookup or registration stops the add with its message.
+                RegistrationResponse response;
+                try
                 {
-                    ArcGISPortal tmpPortal = await ArcGISPortal.CreateAsync(new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL + "/sharing/rest"), true);
-                    AppModel.Instance.Settings.AGOL_ORGANIZATION_ID = tmpPortal.PortalInfo.OrganizationId;
-                    AppModel.Instance.Settings.AGOL_ORGANIZATION_NAME = tmpPortal.PortalInfo.OrganizationName;
-                    AppModel.Instance.SaveSettings();
+                    if (string.IsNullOrWhiteSpace(AppModel.Instance.Settings.AGOL_ORGANIZATION_ID))
+                    {
+                        ArcGISPortal tmpPortal = await ArcGISPortal.CreateAsync(new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL + "/sharing/rest"), true);
+                        AppModel.Instance.Settings.AGOL_ORGANIZATION_ID = tmpPortal.PortalInfo.OrganizationId;
+                        AppModel.Instance.Settings.AGOL_ORGANIZATION_NAME = tmpPortal.PortalInfo.OrganizationName;
+                        AppModel.Instance.SaveSettings();
+                    }
+                    response = await DeviceRegistration.RegisterDevice(AppModel.Instance.Settings.AGOL_USERNAME, AppModel.Instance.Settings.AGOL_ORGANIZATION_ID, AppModel.Instance.Settings.AGOL_ORGANIZATION_NAME, true);
                 }
-                var response = await DeviceRegistration.RegisterDevice(AppModel.Instance.Settings.AGOL_USERNAME, AppModel.Instance.Settings.AGOL_ORGANIZATION_ID, AppModel.Instance.Settings.AGOL_ORGANIZATION_NAME, true);
+                catch (Exception ex)
+                {
+                    Metrics.TrackError(ex);
+                    await DisplayAlert(AppResources.DeviceRegistrationTitle, ex.Message, AppResources.OK);
+                    return;
+                }
                 if (response != null)
                 {
                     if (!string.IsNullOrWhiteSpace(response.Message))
@@ -208,8 +219,9 @@ namespace OpTracker2.Pages
                 catch (Exception e)
                 {
                     string displayError = string.Empty;
-                    AggregateException taskException = taskCreateNewBlock.Exception;
-                    taskException.Flatten();
+                    // A cancelled download has no Exception; the caught one stands for it then.
+                    AggregateException taskException = taskCreateNewBlock.Exception ?? new AggregateException(e);
+                    taskException = taskException.Flatten();
                     // Handle marks every inner exception as handled and gathers their
                     // messages, one per line, for the alert.
                     taskException.Handle((ex) => { displayError += ex.Message + "\n"; return true; });
