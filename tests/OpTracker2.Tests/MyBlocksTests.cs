@@ -98,6 +98,20 @@ namespace OpTracker2.Tests
 
             TestApp.WaitFor(host, "_statusLabel \"" + AppResources.SyncSuccessMsg, okAlerts: true);
             Assert.True(ServerHasTrack("VRM-101", "T-button"));
+
+            // A registration that cannot be reached stops the sync with its message.
+            string functions = _app.Settings.FUNCTIONS_URL;
+            try
+            {
+                _app.Settings.FUNCTIONS_URL = "http://127.0.0.1:9";
+                host.Execute("row ListView " + _app.BlockDetails.IndexOf(_app.BlockDetails.First(b => b.BlockID == "VRM-101")));
+                host.Execute("tap _syncBlockButton");
+                Assert.DoesNotContain("ProgressBarOverlay", TestApp.WaitFor(host, $"ALERT \"{AppResources.UserRegistrationTitle}\""));
+            }
+            finally
+            {
+                _app.Settings.FUNCTIONS_URL = functions;
+            }
         }
 
         [Fact]

@@ -190,15 +190,27 @@ namespace OpTracker2.Pages
             _statusLabel.Text = "";
 
             // The organisation id and name are looked up once and cached in settings, so later
-            // syncs skip the portal call.
-            if (String.IsNullOrWhiteSpace(AppModel.Instance.Settings.AGOL_ORGANIZATION_ID) == true)
+            // syncs skip the portal call. A failed lookup or registration stops the sync with its
+            // message.
+            RegistrationResponse regResponse;
+            try
             {
-                ArcGISPortal serverPortal = await ArcGISPortal.CreateAsync(new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL + "/sharing/rest"), true);
-                AppModel.Instance.Settings.AGOL_ORGANIZATION_ID = serverPortal.PortalInfo.OrganizationId;
-                AppModel.Instance.Settings.AGOL_ORGANIZATION_NAME = serverPortal.PortalInfo.OrganizationName;
-                AppModel.Instance.SaveSettings();
+                if (String.IsNullOrWhiteSpace(AppModel.Instance.Settings.AGOL_ORGANIZATION_ID) == true)
+                {
+                    ArcGISPortal serverPortal = await ArcGISPortal.CreateAsync(new Uri(AppModel.Instance.Settings.ARCGIS_PORTAL_URL + "/sharing/rest"), true);
+                    AppModel.Instance.Settings.AGOL_ORGANIZATION_ID = serverPortal.PortalInfo.OrganizationId;
+                    AppModel.Instance.Settings.AGOL_ORGANIZATION_NAME = serverPortal.PortalInfo.OrganizationName;
+                    AppModel.Instance.SaveSettings();
+                }
+                regResponse = await DeviceRegistration.RegisterDevice(AppModel.Instance.Settings.AGOL_USERNAME, AppModel.Instance.Settings.AGOL_ORGANIZATION_ID, AppModel.Instance.Settings.AGOL_ORGANIZATION_NAME, true);
             }
-            RegistrationResponse regResponse = await DeviceRegistration.RegisterDevice(AppModel.Instance.Settings.AGOL_USERNAME, AppModel.Instance.Settings.AGOL_ORGANIZATION_ID, AppModel.Instance.Settings.AGOL_ORGANIZATION_NAME, true);
+            catch (Exception e)
+            {
+                Metrics.TrackError(e);
+                ProgressBarOverlay.IsVisible = false;
+                await DisplayAlert(AppResources.UserRegistrationTitle, e.Message, AppResources.OK);
+                return;
+            }
             // A null response skips the messages, and the sync below still proceeds even when the
             // device reports Deactivated.
             if (regResponse != null)
@@ -229,12 +241,12 @@ namespace OpTracker2.Pages
                         SecondaryProgressMessage.Text = progMessage;
                     };
                     await _appModel.BlockManagementService.SyncBlock(blockDetail, progress);
-                    // Same rule as auto sync: a failed block does not advance the displayed
-                    // position.
                     currentBlockNum++;
                 }
                 catch (Exception e)
                 {
+                    // A failed block advances the displayed position as well.
+                    currentBlockNum++;
                     // Only the last failure survives in result. Earlier failures are reported only
                     // through their own alert.
                     result = AppResources.FailedToSyncBlock + ": " + blockDetail.BlockID;
@@ -243,10 +255,8 @@ namespace OpTracker2.Pages
                 }
             }
 
-            // Manual sync stores UTC shifted back seven hours, while AutoSync compares against
-            // DateTime.UtcNow and stores plain UTC. A manual sync therefore looks seven hours
-            // older to AutoSync, so the next automatic run comes that much sooner.
-            AppModel.Instance.Settings.LAST_SUCCESSFULY_SYNC = DateTime.UtcNow.AddHours(-7).ToBinary();
+            // Stored as plain UTC, as AutoSync stores and compares it.
+            AppModel.Instance.Settings.LAST_SUCCESSFULY_SYNC = DateTime.UtcNow.ToBinary();
             AppModel.Instance.SaveSettings();
 
             _appModel.BlockDetails.ForEach(x => x.Selected = false);
@@ -299,13 +309,12 @@ namespace OpTracker2.Pages
                                     SecondaryProgressMessage.Text = progMessage;
                                 };
                                 await _appModel.BlockManagementService.SyncBlock(blockDetail, progress);
-                                // The counter advances only after a successful sync. After a
-                                // failure, the next block reuses the same number in its progress
-                                // text.
                                 currentBlockNum++;
                             }
                             catch (Exception e)
                             {
+                                // A failed block advances the displayed position as well.
+                                currentBlockNum++;
                                 failedBlocks.Add(blockDetail.BlockID);
                                 Metrics.TrackError(e);
                             }
