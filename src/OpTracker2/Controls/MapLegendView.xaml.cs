@@ -274,12 +274,12 @@ namespace OpTracker2.Controls
             // parts of the symbol blend into the panel. 56x56 pixels at 96 dpi gives a fixed-size
             // icon for every row.
             var symbolImageSource = await legendSymbol.CreateSwatchAsync(56, 56, 96, (System.Drawing.Color)Color.FromHex("#DDDDDD"));
-            var stream = await symbolImageSource.GetEncodedBufferAsync();
+            using var stream = await symbolImageSource.GetEncodedBufferAsync();
             // The bytes are copied out once so the stream factory below can hand Forms a fresh
             // MemoryStream each time it asks, instead of reusing a stream that has already been
             // read to the end.
             var bytes = new byte[stream.Length];
-            stream.Read(bytes, 0, bytes.Length);
+            stream.ReadExactly(bytes, 0, bytes.Length);
             var imageSource = ImageSource.FromStream(() => new System.IO.MemoryStream(bytes));
             image.Source = imageSource;
         }

@@ -32,9 +32,15 @@ namespace OpTracker2.Controls
             _lastAlarm = AlarmStatus.Clear;
         }
 
+        MapViewModel _viewModel;
+
         protected override void OnBindingContextChanged()
         {
             base.OnBindingContextChanged();
+            // The view model bound before lets go of this view.
+            if (_viewModel != null)
+                _viewModel.PropertyChanged -= MapWarningPopupView_PropertyChanged;
+            _viewModel = BindingContext as MapViewModel;
             if (BindingContext != null)
             {
                 (BindingContext as MapViewModel).PropertyChanged += MapWarningPopupView_PropertyChanged;

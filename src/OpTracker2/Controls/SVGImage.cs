@@ -84,6 +84,8 @@ namespace OpTracker2.Controls
                     {
                         svg.Load(stream);
                     }
+                    // Redraw, or a canvas drawn before keeps showing the old picture.
+                    InvalidateSurface();
                 }
             }
         }
