@@ -87,6 +87,12 @@ namespace OpTracker2.Tests
             UnsyncedTrackFeatureModel track = loaded.UnsyncedTracks.Single();
             Assert.Equal(("T-2", 4, 3, 90f, 5, 10f), (track.TrackID, track.HeadingCount, track.VelocityCount, track.MeanHeading, track.AccelerometerXCount, track.MachineSwath));
             Assert.Equal("N-1", loaded.GeoNotes.Single().NoteID);
+
+            // A save whose insert fails keeps the stored block.
+            BlockModel failing = SampleBlock("S-1");
+            failing.Boundary = null;
+            Assert.ThrowsAny<Exception>(() => _app.DatabaseAccessService.SaveBlock(failing));
+            Assert.Equal(2, _app.DatabaseAccessService.LoadBlock(loaded.Details).SyncedTracks.Count);
         }
 
         [Fact]

@@ -158,24 +158,24 @@ namespace OpTracker2.Services
 
             lock (_mapModelDatabaseLocker)
             {
-                // first delete the map model database
-                var blockDatabaseFile = GetBlockModelPath(block.Details.BlockID);
-                // SaveBlock rewrites the whole per-block file rather than merging into it. Any row
-                // not in the given BlockModel is gone afterwards, including buffer areas, which
-                // this method never writes back. Callers must pass a fully loaded block.
-                if (File.Exists(blockDatabaseFile))
-                {
-                    File.Delete(blockDatabaseFile);
-                }
                 var blockDatabase = OpenBlockModelDB(block.Details.BlockID);
-                // All inserts share one transaction, so a failure part way rolls back every row.
-                // The file was already deleted, though, so a failure still leaves an empty
-                // per-block database.
+                // All deletes and inserts share one transaction, so a failure part way rolls back
+                // every change and the stored block stays as it was.
                 blockDatabase.RunInTransaction(() =>
                 {
                     // this code is running in the transaction
 
-
+                    // first delete the map model rows.
+                    // SaveBlock rewrites the whole per-block database rather than merging into it.
+                    // Any row not in the given BlockModel is gone afterwards, including buffer
+                    // areas, which this method never writes back. Callers must pass a fully loaded
+                    // block.
+                    blockDatabase.DeleteAll<FeatureLayerModel>();
+                    blockDatabase.DeleteAll<FeatureModel>();
+                    blockDatabase.DeleteAll<UnsyncedTrackFeatureModel>();
+                    blockDatabase.DeleteAll<SyncedTrackFeatureModel>();
+                    blockDatabase.DeleteAll<BufferAreaModel>();
+                    blockDatabase.DeleteAll<GeoNotesFeatureModel>();
 
                     // save the individual map model features
                     blockDatabase.InsertWithChildren(block.Boundary, true);
@@ -441,7 +441,7 @@ namespace OpTracker2.Services
                 // This second connection opens the same file after the sqlite-net connection has
                 // been closed. It still runs inside the map model lock, so no save can rewrite the
                 // file while rows are streamed. It is not pooled: a pooled connection would keep
-                // reading a file that SaveBlock has since deleted and written anew.
+                // reading a file that DeleteBlock has since deleted and SaveBlock written anew.
                 using (var connection = new SqliteConnection($"Data Source={dbp};Pooling=False"))
                 {
                     connection.Open();
