@@ -70,6 +70,13 @@ namespace OpTracker2.Tests
         {
             HostConsole host = TestApp.Start(s => s.AGOL_USERNAME = "");
 
+            // Leaving the login page by the back button fails the sign-in, and a new one can start.
+            host.Execute("tap Login");
+            ShowWhen(host, "WebView");
+            host.Execute("back");
+            Assert.Contains($"ALERT \"{AppResources.LoginFailTitle}\": \"{AppResources.LoginMsg}\"", ShowWhen(host, "ALERT"));
+            host.Execute("answer " + AppResources.OK);
+
             host.Execute("tap Login");
             ShowWhen(host, "WebView");
             Assert.StartsWith("navigated to https://www.mobileapp.example/", host.Execute("browse"));

@@ -413,6 +413,19 @@ namespace OpTracker2.Services
             };
 
             NavigationPage.SetHasNavigationBar(authPage, false);
+
+            // The system back button pops the page without the cancel icon. The request then fails
+            // as a cancel does, so it does not stay pending and block every later request.
+            TaskCompletionSource<IDictionary<string, string>> taskCompletionSource = _taskCompletionSource;
+            EventHandler<NavigationEventArgs> authPagePopped = null;
+            authPagePopped = (sender, e) =>
+            {
+                if (e.Page == authPage)
+                {
+                    ((NavigationPage)sender).Popped -= authPagePopped;
+                    taskCompletionSource.TrySetException(new Exception("The user denied your request."));
+                }
+            };
             
             // Page changes and window flags must run on the UI thread. Full screen is cleared
             // while the login page shows and is restored in HideLoginInterface.
@@ -420,6 +433,7 @@ namespace OpTracker2.Services
             {
                 // Make the content page shown to present the login page.
                 ((Xamarin.Forms.Forms.Context as Android.App.Activity).Window).ClearFlags(Android.Views.WindowManagerFlags.Fullscreen);
+                ((NavigationPage)Application.Current.MainPage).Popped += authPagePopped;
                 Application.Current.MainPage.Navigation.PushAsync(authPage);
             });
         }
@@ -499,7 +513,6 @@ namespace OpTracker2.Services
                             Metrics.TrackEvent("Login redirect page responce contained invalid state");
                             
                             _taskCompletionSource.TrySetException(new Exception("Invalied state returned."));
-                            HideLoginInterface();
                         }
                         else
                         {
@@ -528,9 +541,8 @@ namespace OpTracker2.Services
                             _taskCompletionSource.SetResult(userDetails);
                         }
                         
-                        // The page closes after both a state mismatch and a successful exchange.
-                        // In the mismatch branch HideLoginInterface has already run once, so it
-                        // runs twice.
+                        // The page closes once, after both a state mismatch and a successful
+                        // exchange.
                         HideLoginInterface();
                     }
                 }
