@@ -92,10 +92,11 @@ namespace OpTracker2.Server
                 ["fields"] = fields,
                 ["features"] = answerFeatures
             };
-            // Present only when more features remain: the app tests for the property, not its value.
-            if (features.Count > count)
+            // A query paged by resultRecordCount always tells whether more features remain (false on the last page);
+            // otherwise the flag is present only when the limit cut the answer short.
+            if (features.Count > count || p["resultRecordCount"] != null)
             {
-                answer["exceededTransferLimit"] = true;
+                answer["exceededTransferLimit"] = features.Count > count;
             }
             return answer;
         }

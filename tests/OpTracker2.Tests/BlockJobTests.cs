@@ -61,6 +61,26 @@ namespace OpTracker2.Tests
         }
 
         [Fact]
+        public void NotesComePageByPageInObjectIdOrderUntilTheServerSaysNoneRemain()
+        {
+            JObject layer = TestServer.Instance.Layer("GeoNotes", 0);
+            var first = (JObject)layer["features"][0]["attributes"];
+            string user = (string)first["UserID"];
+            (layer["maxRecordCount"], first["UserID"]) = (1, "zz");
+            try
+            {
+                Task<System.Collections.Generic.List<GeoNotesFeatureModel>> notes = Blocks.ValidateAndDownloadGeoNotes(_app.Settings.GEONOTES_POINT_URL);
+                Assert.True(notes.Wait(TimeSpan.FromSeconds(20)));
+                Assert.Equal(layer["features"].Select(f => (string)f["attributes"]["NoteID"]), notes.Result.Select(n => n.NoteID));
+            }
+            finally
+            {
+                layer.Remove("maxRecordCount");
+                first["UserID"] = user;
+            }
+        }
+
+        [Fact]
         public async Task SyncUploadsRecordedTracksWithTheirZipAndNewNotesThenHoldsTheServersCopy()
         {
             var server = TestServer.Instance;

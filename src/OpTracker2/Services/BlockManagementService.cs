@@ -430,8 +430,9 @@ namespace OpTracker2.Services
                     // lastObjectID is the paging cursor. The next query asks only for OBJECTID
                     // greater than it, so a retried page repeats the same request.
                     lastObjectID = result.Item2;
-                    // Paging continues only while the server reports exceededTransferLimit. A page
-                    // without that flag ends the loop, whatever totalTracks said.
+                    // Paging continues only while the server reports exceededTransferLimit as true.
+                    // A page without that flag, or with it false, ends the loop, whatever
+                    // totalTracks said.
                     downloadMoreTracks = result.Item3;
                     trackRetry = 0;
                 }
@@ -857,7 +858,7 @@ namespace OpTracker2.Services
                         JsonSerializer serializer = new JsonSerializer();
                         JObject jObjectFeatures = serializer.Deserialize<JObject>(jsonReader);
 
-                        if (jObjectFeatures["exceededTransferLimit"] != null)
+                        if (jObjectFeatures["exceededTransferLimit"]?.Value<bool>() == true)
                         {
                             Metrics.LogEvent("GetTracksFromServer Max Transfer Limit Exceeded");
                             trasnferLimitExceeded = true;
@@ -964,7 +965,7 @@ namespace OpTracker2.Services
             List<GeoNotesFeatureModel> output = new List<GeoNotesFeatureModel>();
 
             string authtoken = await AuthenticationService.Instance.GetAuthenticationToken();
-            Uri url = new Uri(UrlUtility.CheckForSecureURL(geoNotesServiceURL) + "/query?f=json&orderByFields=UserID&where=OBJECTID>" + lastObjectID.ToString() + "&outFields=*&returnGeometry=true&outSR=102100&resultRecordCount=" + maxRecordCount.ToString() + "&token=" + authtoken);
+            Uri url = new Uri(UrlUtility.CheckForSecureURL(geoNotesServiceURL) + "/query?f=json&orderByFields=OBJECTID&where=OBJECTID>" + lastObjectID.ToString() + "&outFields=*&returnGeometry=true&outSR=102100&resultRecordCount=" + maxRecordCount.ToString() + "&token=" + authtoken);
 
             using (Stream stream = await _httpClient.GetStreamAsync(url))
             {
@@ -975,7 +976,7 @@ namespace OpTracker2.Services
                     JObject jsonResult = serializer.Deserialize<JObject>(jsonReader);
 
 
-                    if (jsonResult["exceededTransferLimit"] != null)
+                    if (jsonResult["exceededTransferLimit"]?.Value<bool>() == true)
                     {
                         Metrics.LogEvent("GetTracksFromServer Max Transfer Limit Exceeded");
                         trasnferLimitExceeded = true;
@@ -1187,6 +1188,12 @@ namespace OpTracker2.Services
                         JsonSerializer serializer = new JsonSerializer();
                         JObject jObjectResult = serializer.Deserialize<JObject>(jsonReader);
 
+                        if (jObjectResult["error"] != null)
+                        {
+                            Metrics.LogEvent("GetGeoNotesMaxRecordCountAndValidateFromServer Error", "Error", jObjectResult["error"].ToString());
+                            throw new Exception(AppResources.ErrorQueryGeoNotes + " " + GeoNotesFeatureServiceUrl + ". " + AppResources.ResponseFromServer + "\n" + jObjectResult["error"].ToString());
+                        }
+
                         Dictionary<string, string> expectedFields = new Dictionary<string, string>();
                         expectedFields.Add("OBJECTID", "esriFieldTypeOID");
                         expectedFields.Add("GlobalID", "esriFieldTypeGlobalID");
@@ -1216,11 +1223,6 @@ namespace OpTracker2.Services
                         }
 
                         #region sync check for maxRecordCount
-                        if (jObjectResult["error"] != null)
-                        {
-                            Metrics.LogEvent("GetGeoNotesMaxRecordCountAndValidateFromServer Error", "Error", jObjectResult["error"].ToString());
-                            throw new Exception(AppResources.ErrorQueryGeoNotes + " " + GeoNotesFeatureServiceUrl + ". " + AppResources.ResponseFromServer + "\n" + jObjectResult["error"].ToString());
-                        }
                         if (jObjectResult["maxRecordCount"] == null)
                         {
                             throw new Exception(AppResources.ErrorQueryGeoNotes + " " + GeoNotesFeatureServiceUrl + ". " + AppResources.NoMaxRecordCountInResponse + "\n\n" + AppResources.ContactGISAdministrator);
