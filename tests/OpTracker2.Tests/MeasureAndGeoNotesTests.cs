@@ -78,6 +78,7 @@ namespace OpTracker2.Tests
             GeoNotesFeatureModel Stored() => _app.DatabaseAccessService.LoadBlock(details).GeoNotes.Single(n => n.NoteID != "N-1" && n.NoteID != "N-bo");
 
             MapPage map = TestApp.OpenMap(host, "G-2");
+            host.Ui.Invoke(() => ((MapViewModel)map.BindingContext).GeoNotesViewModel.SaveOrUpdateAttribute());
             host.Execute("tap Menu");
             host.Execute("tap " + AppResources.GeoNotes);
             host.Execute("tap Add");

@@ -422,6 +422,12 @@ namespace OpTracker2.ViewModel
         {
             Beldalor.Utils.Metrics.LogEvent("SaveOrUpdateAttribute Called");
 
+            // With no note graphic there is nothing to save, and the count stays as it is.
+            if (GeoNoteGraphic == null)
+            {
+                return;
+            }
+
             if (GeoNoteGraphic != null)
             {
                 // Keys are removed before they are added again, because Add on a key that already
