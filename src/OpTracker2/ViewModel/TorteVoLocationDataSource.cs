@@ -44,7 +44,16 @@ namespace OpTracker2.ViewModel
 
                 // Position comes from the vehicle message, but heading and speed come from the
                 // device's own location service; this can wait up to 10 seconds per message.
-                var loc = await Xamarin.Essentials.Geolocation.GetLocationAsync(new GeolocationRequest(GeolocationAccuracy.Medium, TimeSpan.FromSeconds(10)));
+                Xamarin.Essentials.Location loc = null;
+                try
+                {
+                    loc = await Xamarin.Essentials.Geolocation.GetLocationAsync(new GeolocationRequest(GeolocationAccuracy.Medium, TimeSpan.FromSeconds(10)));
+                }
+                catch (Exception)
+                {
+                    // Location permission denied or the location service off: the position is
+                    // still shown, without heading and speed.
+                }
                 // A null result from Geolocation gives heading and speed of 0.
                 var heading = loc?.Course ?? 0;
                 var speed = loc?.Speed ?? 0;
