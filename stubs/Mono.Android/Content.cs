@@ -164,6 +164,11 @@ namespace Android.Content.Res
         public Java.IO.FileDescriptor FileDescriptor { get; }
         public long StartOffset { get; }
         public long Length { get; }
+
+        // Nothing is held open here: the descriptor is the asset file's path, read when a player prepares.
+        public void Close()
+        {
+        }
     }
 }
 

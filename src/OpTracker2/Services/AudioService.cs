@@ -40,15 +40,16 @@ namespace OpTracker2.Services
         {
             var player = new MediaPlayer();
             var fd = Android.App.Application.Context.Assets.OpenFd(FileName);
-            // The player is stored only once preparation reports success, so a tone that fails to
-            // prepare is never playable. Loading the same name twice would make Add throw.
-            player.Prepared += (s, e) =>
-                {
-                    _players.Add(FileName, player);
-                };
 
             player.SetDataSource(fd.FileDescriptor, fd.StartOffset, fd.Length);
+            // The player holds its own copy of the descriptor, so the asset's one is closed here.
+            fd.Close();
             player.Prepare();
+            // Prepare returns once the player is ready, so the player is stored right away rather
+            // than in the Prepared callback, which may run after the first Play. A tone that fails
+            // to prepare throws above and is never playable. Loading the same name twice would
+            // make Add throw.
+            _players.Add(FileName, player);
         }
     }
 }
