@@ -101,8 +101,7 @@ namespace OpTracker2.Models
             ColorThemeModels.Add(new ColorThemeModel("Theme 2 Med.", theme2Palette, 5.0));
             ColorThemeModels.Add(new ColorThemeModel("Theme 2 Wide", theme2Palette, 8.0));
 
-            // This palette lists #FF0000FF twice and leaves out #FFFF0000, so adjacent positions
-            // in the sequence can repeat a colour.
+            // Same 22 colours as theme 1 in another order.
             var theme3Palette = new Xamarin.Forms.Color[] { Xamarin.Forms.Color.FromHex("#FF0000FF"),
                                                                 Xamarin.Forms.Color.FromHex("#FF33FFBB"),
                                                                 Xamarin.Forms.Color.FromHex("#ffdcbeff"),
@@ -113,7 +112,7 @@ namespace OpTracker2.Models
                                                                 Xamarin.Forms.Color.FromHex("#ffffd8b1"),
                                                                 Xamarin.Forms.Color.FromHex("#ff000075"),
                                                                 Xamarin.Forms.Color.FromHex("#fff032e6"),
-                                                                Xamarin.Forms.Color.FromHex("#FF0000FF"),
+                                                                Xamarin.Forms.Color.FromHex("#FFFF0000"),
                                                                 Xamarin.Forms.Color.FromHex("#fff58231"),
                                                                 Xamarin.Forms.Color.FromHex("#ff911eb4"),
                                                                 Xamarin.Forms.Color.FromHex("#ff42d4f4"),

@@ -103,7 +103,7 @@ namespace OpTracker2.ViewModel {
 		string _title;
 
 		private void CodeTapped(int code) {
-			Metrics.LogEvent("Code entered, is stopcode:{_isStopCode}", "code", code.ToString());
+			Metrics.LogEvent($"Code entered, is stopcode:{_isStopCode}", "code", code.ToString());
 			if (_isStopCode) {
 				if (!TorteVoService.Instance.SendStopCode(code, StopID)) {
 					// The alert is posted to the main thread and Close runs right after, so the

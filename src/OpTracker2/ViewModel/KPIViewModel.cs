@@ -193,7 +193,8 @@ namespace OpTracker2.ViewModel
             // KPIList changed.
             List<string> kpiList = new List<string>();
 
-            string timeSpanStringFormatHMS = "hh\\:mm\\:ss";
+            // Whole hours are counted past a day, so 90000 s (25 h) shows as 25:00:00.
+            string HoursMinutesSeconds(uint seconds) => $"{seconds / 3600:00}:{TimeSpan.FromSeconds(seconds):mm\\:ss}";
             string fStringFormat = "F3";
             string fStringFormatPosition = "F5";
 
@@ -225,19 +226,17 @@ namespace OpTracker2.ViewModel
 
             if (settingsModel.KPI_LOGGED_IN_TIME)
             {
-                // The "hh" format shows only the hours part (0-23) and drops whole days. 90000 s
-                // (25 h) shows as 01:00:00.
-                kpiList.Add($"{AppResources.LoggedInTime}: {TimeSpan.FromSeconds(kpiData.LogginTimeSec).ToString(timeSpanStringFormatHMS)}");
+                kpiList.Add($"{AppResources.LoggedInTime}: {HoursMinutesSeconds(kpiData.LogginTimeSec)}");
             }
 
             if (settingsModel.KPI_WORKING_TIME)
             {
-                kpiList.Add($"{AppResources.WorkingTime}: {TimeSpan.FromSeconds(kpiData.WorkingTimeSec).ToString(timeSpanStringFormatHMS)}");
+                kpiList.Add($"{AppResources.WorkingTime}: {HoursMinutesSeconds(kpiData.WorkingTimeSec)}");
             }
 
             if (settingsModel.KPI_RECORDER_TIME)
             {
-                kpiList.Add($"{AppResources.RecorderTime}: {TimeSpan.FromSeconds(kpiData.RecorderTimeSec).ToString(timeSpanStringFormatHMS)}");
+                kpiList.Add($"{AppResources.RecorderTime}: {HoursMinutesSeconds(kpiData.RecorderTimeSec)}");
             }
 
             if (settingsModel.KPI_CURRENT_POSITION)
@@ -258,12 +257,12 @@ namespace OpTracker2.ViewModel
 
             if (settingsModel.KPI_ROLLING_TIME)
             {
-                kpiList.Add($"{AppResources.RollingTime}: {TimeSpan.FromSeconds(kpiData.RollingTimerSec).ToString(timeSpanStringFormatHMS)}");
+                kpiList.Add($"{AppResources.RollingTime}: {HoursMinutesSeconds(kpiData.RollingTimerSec)}");
             }
 
             if (settingsModel.KPI_ENGINE_TIME)
             {
-                kpiList.Add($"{AppResources.EngineTime}: {TimeSpan.FromSeconds(kpiData.EngineTimeSec).ToString(timeSpanStringFormatHMS)}");
+                kpiList.Add($"{AppResources.EngineTime}: {HoursMinutesSeconds(kpiData.EngineTimeSec)}");
             }
 
             if (settingsModel.KPI_FUEL_RATE)
