@@ -1572,7 +1572,7 @@ namespace OpTracker2.Services
         {
             // Block databases are looked up as one file per block in the private folder, named by
             // BlockID.
-            return File.Exists(Path.Combine(LocalStorageConstants.PrivateFolderPath, "ellevik_ot_data_" + BlockID + ".db"));           //check if a file exists at the path provided
+            return File.Exists(Path.Combine(LocalStorageConstants.PrivateFolderPath, "ellevik_op_tracker_data_" + BlockID + ".db"));           //check if a file exists at the path provided
         }
         #endregion
 
