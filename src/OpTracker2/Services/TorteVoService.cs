@@ -29,7 +29,7 @@ namespace OpTracker2.Services
         public static TorteVoService Instance => _instance;
         private static readonly TorteVoService _instance = new TorteVoService();
 
-        private string TorteVo_ssid = string.Empty;
+        private string _torteVoSsid = string.Empty;
         private SocketManager _toTesMessageSender;
         private System.Timers.Timer _requestTimer;
         private System.Timers.Timer _reconnectTimer;
@@ -90,7 +90,7 @@ namespace OpTracker2.Services
         {
             Metrics.LogEvent("Called");
 
-            Models.AppModel.Instance.Settings.TORTEVO_II_SSID = this.TorteVo_ssid;
+            Models.AppModel.Instance.Settings.TORTEVO_II_SSID = this._torteVoSsid;
             Models.AppModel.Instance.SaveSettings();
 
             Connected = true;
@@ -106,7 +106,7 @@ namespace OpTracker2.Services
 
             Connected = false;
 
-            if (!string.IsNullOrWhiteSpace(TorteVo_ssid))
+            if (!string.IsNullOrWhiteSpace(_torteVoSsid))
                 _reconnectTimer.Start();
             _requestTimer.Stop();
 
@@ -117,15 +117,15 @@ namespace OpTracker2.Services
         {
             Metrics.LogEvent("Called");
 
-            Connect(TorteVo_ssid);
+            Connect(_torteVoSsid);
         }
 
         public void Reconnect()
         {
             if (!string.IsNullOrWhiteSpace(Models.AppModel.Instance.Settings.TORTEVO_II_SSID))
             {
-                TorteVo_ssid = Models.AppModel.Instance.Settings.TORTEVO_II_SSID;
-                Connect(TorteVo_ssid);
+                _torteVoSsid = Models.AppModel.Instance.Settings.TORTEVO_II_SSID;
+                Connect(_torteVoSsid);
                 _reconnectTimer.Start();
             }
         }
@@ -140,7 +140,7 @@ namespace OpTracker2.Services
                 await Task.Delay(2000);
             }
 
-            TorteVo_ssid = ssid;
+            _torteVoSsid = ssid;
             WifiService.ConnectToNetwork(ssid, GetTorteVoNetworkKey(ssid));
         }
 
@@ -260,7 +260,7 @@ namespace OpTracker2.Services
             Models.AppModel.Instance.Settings.TORTEVO_II_SSID = String.Empty;
             Models.AppModel.Instance.SaveSettings();
 
-            TorteVo_ssid = string.Empty;
+            _torteVoSsid = string.Empty;
             _reconnectTimer.Stop();
 
             if (_toTesMessageSender != null)
