@@ -314,8 +314,7 @@ namespace OpTracker2.Services
 
         public WorkingInfoData SendWorkingInfoRequest()
         {
-            var response = _toTesMessageSender.SendQuery<WorkingInfoData>(TesMessageType.WorkingInfoDataRequest, new byte[0]);
-            return response;
+            return _toTesMessageSender.SendQuery<WorkingInfoData>(TesMessageType.WorkingInfoDataRequest, new byte[0]);
         }
 
         public List<CodesInfo> RetreiveStopCodeList()

@@ -41,10 +41,9 @@ namespace VALNENO.TorteVo.Communication.Data
         {
             // Time is rounded to whole seconds, halves to even, so 2.5 s is sent as 2; negative or
             // oversized spans throw OverflowException.
-            var data = ByteArrayHelper.Combine(
+            return ByteArrayHelper.Combine(
                 TorteVoByteConverter.GetBytes(Distance),
                 TorteVoByteConverter.GetBytes(Convert.ToUInt32(Time.TotalSeconds)));
-            return data;
         }
 
         #endregion Serializer
