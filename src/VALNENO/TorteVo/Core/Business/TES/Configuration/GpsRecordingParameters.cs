@@ -18,20 +18,13 @@ namespace VALNENO.TorteVo.Core.Business.TES.Configuration
         private const byte EnableDistanceRecIndex = 3;
         private const byte DistanceBetweenRecIndex = 4;
         private const byte EnabledTimeRecIndex = 8;
-        /// <summary>
-        /// Holds the offset of the time value, even though the name lacks the Index suffix used by
-        /// the others.
-        /// </summary>
-        private const byte ElapsedTimeRec = 9;
+        private const byte ElapsedTimeRecIndex = 9;
         private const byte EnabledHighPrecisionIndex = 13;
         private const byte MaxSpeedIndex = 14;
         private const byte EnableSpeedRecIndex = 18;
         private const byte EnableVarSpeedIndex = 19;
         private const byte SpeedVarThresholdIndex = 20;
-        /// <summary>
-        /// Offset of the time based speed recording flag, not of a time value.
-        /// </summary>
-        private const byte TimeBasedSpeedRec = 24;
+        private const byte EnableTimeBasedSpeedRecIndex = 24;
         private const byte TimeBetweenSpeedRecIndex = 25;
 
         [XmlAttribute]
@@ -75,13 +68,13 @@ namespace VALNENO.TorteVo.Core.Business.TES.Configuration
             EnableDistanceBasedRecording = TorteVoByteConverter.ToBoolean(data, EnableDistanceRecIndex);
             DistanceBetweenRecordings = TorteVoByteConverter.ToSingle(data, DistanceBetweenRecIndex);
             EnableTimeBasedRecording = TorteVoByteConverter.ToBoolean(data, EnabledTimeRecIndex);
-            ElapsedTimeBetweenRecordings = TorteVoByteConverter.ToUInt32(data, ElapsedTimeRec);
+            ElapsedTimeBetweenRecordings = TorteVoByteConverter.ToUInt32(data, ElapsedTimeRecIndex);
             EnableHighPrecision = TorteVoByteConverter.ToBoolean(data, EnabledHighPrecisionIndex);
             VehicleMaxSpeed = TorteVoByteConverter.ToSingle(data, MaxSpeedIndex);
             EnabledSpeedRecording = TorteVoByteConverter.ToBoolean(data, EnableSpeedRecIndex);
             EnableVariationBasedSpeedRecording = TorteVoByteConverter.ToBoolean(data, EnableVarSpeedIndex);
             SpeedVariationThreshold = TorteVoByteConverter.ToSingle(data, SpeedVarThresholdIndex);
-            EnableTimeBasedSpeedRecording = TorteVoByteConverter.ToBoolean(data, TimeBasedSpeedRec);
+            EnableTimeBasedSpeedRecording = TorteVoByteConverter.ToBoolean(data, EnableTimeBasedSpeedRecIndex);
             ElapsedTimeBetweenSpeedRecordings = TorteVoByteConverter.ToUInt32(data, TimeBetweenSpeedRecIndex);
         }
 
