@@ -59,7 +59,7 @@ namespace VALNENO.TorteVo.Core.Business.Navigation
         /// </summary>
         public override bool Equals(object obj)
         {
-            if (obj == null || base.GetType() != obj.GetType())
+            if (obj == null || GetType() != obj.GetType())
             {
                 return false;
             }
