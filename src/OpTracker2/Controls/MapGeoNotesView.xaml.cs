@@ -217,14 +217,14 @@ namespace OpTracker2.Controls
                 bool onlyReturnPopups = false; // don't return only popups   
                 // Overlays are searched points first, then lines, then polygons, and the first hit
                 // wins, so a point lying over a polygon is picked instead of the polygon.
-                IdentifyGraphicsOverlayResult identifyResult = await MapView.IdentifyGraphicsOverlayAsync(_geoNotesViewModel.GeoNotesPointGraphicsOverlay, e.Position, tolerance, onlyReturnPopups, (long)maximumResults);
+                IdentifyGraphicsOverlayResult identifyResult = await MapView.IdentifyGraphicsOverlayAsync(_geoNotesViewModel.GeoNotesPointGraphicsOverlay, e.Position, tolerance, onlyReturnPopups, maximumResults);
                 if (identifyResult.Graphics.Count <= 0)
                 {
-                    identifyResult = await MapView.IdentifyGraphicsOverlayAsync(_geoNotesViewModel.GeoNotesLineGraphicsOverlay, e.Position, tolerance, onlyReturnPopups, (long)maximumResults);
+                    identifyResult = await MapView.IdentifyGraphicsOverlayAsync(_geoNotesViewModel.GeoNotesLineGraphicsOverlay, e.Position, tolerance, onlyReturnPopups, maximumResults);
                 }
                 if (identifyResult.Graphics.Count <= 0)
                 {
-                    identifyResult = await MapView.IdentifyGraphicsOverlayAsync(_geoNotesViewModel.GeoNotesPolygonGraphicsOverlay, e.Position, tolerance, onlyReturnPopups, (long)maximumResults);
+                    identifyResult = await MapView.IdentifyGraphicsOverlayAsync(_geoNotesViewModel.GeoNotesPolygonGraphicsOverlay, e.Position, tolerance, onlyReturnPopups, maximumResults);
                 }
                 if (identifyResult.Graphics.Count > 0)
                 {
@@ -305,7 +305,7 @@ namespace OpTracker2.Controls
                             // A note that has a GlobalID gets status 1. One without a GlobalID
                             // keeps its current status, which is 0 for a note drawn in this
                             // session.
-                            if ((_geoNotesViewModel.GeoNoteGraphic.Attributes as IDictionary<string, object>)["GlobalID"] != null)
+                            if (_geoNotesViewModel.GeoNoteGraphic.Attributes["GlobalID"] != null)
                             {
                                 _geoNotesViewModel.GeoNotesCurrentStatus = 1;
                             }
@@ -315,7 +315,7 @@ namespace OpTracker2.Controls
                         case GeoNotesMode.EditPoint:
                         case GeoNotesMode.EditLine:
                         case GeoNotesMode.EditPolygon:
-                            if ((_geoNotesViewModel.GeoNoteGraphic.Attributes as IDictionary<string, object>)["GlobalID"] != null)
+                            if (_geoNotesViewModel.GeoNoteGraphic.Attributes["GlobalID"] != null)
                             {
                                 _geoNotesViewModel.GeoNotesCurrentStatus = 1;
                             }
@@ -425,8 +425,8 @@ namespace OpTracker2.Controls
                 MapView.SketchEditor.CompleteCommand.CanExecuteChanged += CompleteCommand_CanExecuteChanged;
                 // The finished geometry is kept in NewNoteGeometry and also assigned to the
                 // selected graphic.
-                var geometry = _geoNotesViewModel.NewNoteGeometry = await MapView.SketchEditor.StartAsync(arcGisMode, true);
-                (_geoNotesViewModel.GeoNoteGraphic as Graphic).Geometry = _geoNotesViewModel.NewNoteGeometry;
+                _geoNotesViewModel.NewNoteGeometry = await MapView.SketchEditor.StartAsync(arcGisMode, true);
+                _geoNotesViewModel.GeoNoteGraphic.Geometry = _geoNotesViewModel.NewNoteGeometry;
                 _geoNotesViewModel.SaveOrUpdateAttribute();
             }
             catch (TaskCanceledException)
@@ -539,21 +539,20 @@ namespace OpTracker2.Controls
         {
             _geoNotesViewModel.GeoNoteGraphic.IsVisible = false;
             
-            var x = _geoNotesViewModel.GeoNoteGraphic.Attributes as IDictionary<string, object>;
             // The key is removed first because Add rejects a key that already exists. The value is
             // stored as a short 1.
-            x.Remove("Deleted");
+            _geoNotesViewModel.GeoNoteGraphic.Attributes.Remove("Deleted");
             
-            (_geoNotesViewModel.GeoNoteGraphic.Attributes as IDictionary<string, object>).Add(new KeyValuePair<string, object>("Deleted",(short)1));
+            _geoNotesViewModel.GeoNoteGraphic.Attributes.Add(new KeyValuePair<string, object>("Deleted",(short)1));
             _geoNotesViewModel.GeoNotesInfoIsShowing = false;
 
             var updatedFeature= new GeoNotesFeatureModel(_geoNotesViewModel.GeoNoteGraphic, _geoNotesViewModel.GeoNotesCurrentStatus);
             // The server's ids are kept when both OBJECTID and GlobalID are set. OBJECTID must be a
             // long and GlobalID a string. Otherwise the note keeps -1 and no GlobalID, as a new
             // note does.
-            if ((_geoNotesViewModel.GeoNoteGraphic.Attributes as IDictionary<string, object>)["OBJECTID"] != null && (_geoNotesViewModel.GeoNoteGraphic.Attributes as IDictionary<string, object>)["GlobalID"] != null)
+            if (_geoNotesViewModel.GeoNoteGraphic.Attributes["OBJECTID"] != null && _geoNotesViewModel.GeoNoteGraphic.Attributes["GlobalID"] != null)
             {
-                updatedFeature = new GeoNotesFeatureModel(_geoNotesViewModel.GeoNoteGraphic, _geoNotesViewModel.GeoNotesCurrentStatus, (long)(_geoNotesViewModel.GeoNoteGraphic.Attributes as IDictionary<string, object>)["OBJECTID"], (string)(_geoNotesViewModel.GeoNoteGraphic.Attributes as IDictionary<string, object>)["GlobalID"]);
+                updatedFeature = new GeoNotesFeatureModel(_geoNotesViewModel.GeoNoteGraphic, _geoNotesViewModel.GeoNotesCurrentStatus, (long)_geoNotesViewModel.GeoNoteGraphic.Attributes["OBJECTID"], (string)_geoNotesViewModel.GeoNoteGraphic.Attributes["GlobalID"]);
             }
             AppModel.Instance.BlockManagementService.SaveGeoNotesToLocalDB(_geoNotesViewModel.BlockDetails,updatedFeature);
             _geoNotesViewModel.BlockDetails.UnsyncedGeoNotesCount++;
