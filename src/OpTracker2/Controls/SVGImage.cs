@@ -32,8 +32,8 @@ namespace OpTracker2.Controls
                 return;
 
             // calculate the scaling need to fit to screen
-            var scaleX = (float)e.Info.Width / svg.Picture.CullRect.Width;
-            var scaleY = (float)e.Info.Height / svg.Picture.CullRect.Height;
+            var scaleX = e.Info.Width / svg.Picture.CullRect.Width;
+            var scaleY = e.Info.Height / svg.Picture.CullRect.Height;
 
             // keep aspect scaling
             var minScale = Math.Min(scaleX, scaleY);

@@ -277,7 +277,7 @@ namespace OpTracker2.Pages
                 // AUTOSYNC_FOREGROUND_TIMEOUT hours old. With a timeout of 24 and a last sync ten
                 // hours ago it skips; at twenty-five hours it runs. A stored value of zero decodes
                 // to year 1, so a device that has never synced always qualifies.
-                if (DateTime.UtcNow > DateTime.FromBinary((long)AppModel.Instance.Settings.LAST_SUCCESSFULY_SYNC).AddHours((int)AppModel.Instance.Settings.AUTOSYNC_FOREGROUND_TIMEOUT))
+                if (DateTime.UtcNow > DateTime.FromBinary(AppModel.Instance.Settings.LAST_SUCCESSFULY_SYNC).AddHours((int)AppModel.Instance.Settings.AUTOSYNC_FOREGROUND_TIMEOUT))
                 {
                     ProgressBarOverlay.IsVisible = true;
                     _statusLabel.Text = "";
