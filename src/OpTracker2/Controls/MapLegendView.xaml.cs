@@ -103,7 +103,7 @@ namespace OpTracker2.Controls
                         UniqueValueRenderer uniqueValueRenderer = layer.Value.Renderer as UniqueValueRenderer;
 
                         // Edge case where Date mode multiple sources, default symbol shows "Unsynced tracks" for confusion with layer name
-                        if (currentTrackDisplayMode.Name == "By Operator" && layer.Key == "Unsynced Tracks")
+                        if (currentTrackDisplayMode.Name == "By Operator" && layer.Key == MapViewModel.UnsyncedTracksLayerName)
                         {
                             continue;
                         }
@@ -160,7 +160,7 @@ namespace OpTracker2.Controls
                         ClassBreaksRenderer breaksRenderer = layer.Value.Renderer as ClassBreaksRenderer;
 
                         // Edge case where Date mode multiple sources, default symbol shows "Unsynced tracks" for confusion with layer name
-                        if (currentTrackDisplayMode.Name == "By Date" && layer.Key == "Unsynced Tracks")
+                        if (currentTrackDisplayMode.Name == "By Date" && layer.Key == MapViewModel.UnsyncedTracksLayerName)
                         {
                             continue;
                         }
@@ -185,18 +185,18 @@ namespace OpTracker2.Controls
                             position++;
                         }
 
-                        foreach (var uniqueValue in breaksRenderer.ClassBreaks)
+                        foreach (var classBreak in breaksRenderer.ClassBreaks)
                         {
-                            var label = uniqueValue.Label;
-                            var properties = uniqueValue.Symbol.ToJson();
+                            var label = classBreak.Label;
+                            var properties = classBreak.Symbol.ToJson();
 
-                            var uniqueValuePair = new KeyValuePair<object, object>(uniqueValue.Label, properties);
+                            var uniqueValuePair = new KeyValuePair<object, object>(classBreak.Label, properties);
 
 
                             // Clear unwanted hexidecimal colors with same properties copies
                             if (!_uniqueValueDist.Contains(uniqueValuePair))
                             {
-                                AddLegendToView(uniqueValue.Symbol, label, position);
+                                AddLegendToView(classBreak.Symbol, label, position);
                                 position++;
                                 _uniqueValueDist.Add(uniqueValuePair);
                             }
@@ -235,7 +235,6 @@ namespace OpTracker2.Controls
         }
 
 
-        // Define fields here instead
         private Symbol _legendSymbol;
         /// <summary>
         /// These fields hold the symbol and label for the row currently being added. They are
@@ -280,8 +279,7 @@ namespace OpTracker2.Controls
             // read to the end.
             var bytes = new byte[stream.Length];
             stream.ReadExactly(bytes, 0, bytes.Length);
-            var imageSource = ImageSource.FromStream(() => new System.IO.MemoryStream(bytes));
-            image.Source = imageSource;
+            image.Source = ImageSource.FromStream(() => new System.IO.MemoryStream(bytes));
         }
 
     }
