@@ -27,8 +27,8 @@ namespace OpTracker2.Controls
         public MapWarningPopupView()
         {
             InitializeComponent();
-            // Created stopped (-1, -1); it starts only when a warning or alert is shown.
-            _audioTimer = new Timer(AudioTimerTick, null, -1, -1);
+            // Created stopped; it starts only when a warning or alert is shown.
+            _audioTimer = new Timer(AudioTimerTick, null, Timeout.Infinite, Timeout.Infinite);
             _lastAlarm = AlarmStatus.Clear;
         }
 
@@ -98,7 +98,7 @@ namespace OpTracker2.Controls
                 {
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        _audioTimer.Change(-1, -1);
+                        _audioTimer.Change(Timeout.Infinite, Timeout.Infinite);
                         this.IsVisible = false;
                         _hasBeenClosed = false;
                     });
@@ -107,7 +107,7 @@ namespace OpTracker2.Controls
                 {
                     Device.BeginInvokeOnMainThread(() =>
                     {
-                        _audioTimer.Change(-1, -1);
+                        _audioTimer.Change(Timeout.Infinite, Timeout.Infinite);
                         this.IsVisible = false;
                     });
                 }
@@ -129,7 +129,7 @@ namespace OpTracker2.Controls
             // Muting stops a sound that is already repeating.
             if (AppModel.Instance.Settings.ALARM_MUTE)
             {
-                _audioTimer.Change(-1, -1);
+                _audioTimer.Change(Timeout.Infinite, Timeout.Infinite);
                 return;
             }
 
@@ -137,19 +137,19 @@ namespace OpTracker2.Controls
             {
                 AudioService.Instance.Play("audio-warning.mp3");
                 if (AppModel.Instance.Settings.ALARM_REPEAT_WARNING == false)
-                    _audioTimer.Change(-1, -1);
+                    _audioTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
             else if (viewModel.AlarmStatus == AlarmStatus.Alert)
             {
                 AudioService.Instance.Play("audio-alert.mp3");
                 if (AppModel.Instance.Settings.ALARM_REPEAT_BOUNDARY == false)
-                    _audioTimer.Change(-1, -1);
+                    _audioTimer.Change(Timeout.Infinite, Timeout.Infinite);
             }
         }
 
         void OnCloseTapped(object sender, EventArgs e)
         {
-            _audioTimer.Change(-1, -1);
+            _audioTimer.Change(Timeout.Infinite, Timeout.Infinite);
             _hasBeenClosed = true;
             IsVisible = false;
         }
@@ -158,7 +158,7 @@ namespace OpTracker2.Controls
         {
             // Snooze stops the sound and adds 5 to the counter; the popup stays hidden until the
             // counter falls back to 0 or below.
-            _audioTimer.Change(-1, -1);
+            _audioTimer.Change(Timeout.Infinite, Timeout.Infinite);
             (BindingContext as MapViewModel).AlarmSnoozeCounter += 5;
         }
 
