@@ -310,7 +310,7 @@ namespace OpTracker2.Pages
                 foreach (var item in _availableBlockBoundaryServices.Results)
                 {
                     serviceOwner = item.Owner;
-                    serviceFeature = item.Name; ;
+                    serviceFeature = item.Name;
                     // The match uses the display text built in the login handler ("Name by:
                     // Owner"). Both places must build it the same way, or no service URL is set.
                     if (item.Name + " by: " + item.Owner == _blockBoundaryEntry.Items[_blockBoundaryEntry.SelectedIndex])
@@ -681,8 +681,7 @@ namespace OpTracker2.Pages
 			// resources; a missing key in both throws when indexing Application.Current.Resources.
 			if (!Resources.TryGetValue ("StringCaseConverter", out stringCaseConverter))
 				stringCaseConverter = Application.Current.Resources ["StringCaseConverter"];
-			// Parameter "T" is passed to the converter as is; the status shows in capitals only if
-			// that converter maps "T" to upper case.
+			// Parameter "T" has StringCaseConverter show the status in title case, e.g. "On Device".
 			statusLabel.SetBinding (Label.TextProperty, new Binding ("Status", converter: (IValueConverter)stringCaseConverter, converterParameter: "T"));
 			rowGrid.Children.Add (statusLabel);
 
