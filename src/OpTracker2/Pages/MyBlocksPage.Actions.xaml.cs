@@ -36,8 +36,7 @@ namespace OpTracker2.Pages
                 // if the block had any work in in_progress state when it was last synced, notify the user
                 if (blockToLoad.IncompleteUploadingTracks)
                 {
-                    var result = await DisplayAlert(Internationalization.Resources.AppResources.IncompleteSyncTitle, Internationalization.Resources.AppResources.IncompleteSyncFirstMsg + " " + blockToLoad.BlockID + " " + Internationalization.Resources.AppResources.IncompleteSyncLastMsg + "\n\n" + Internationalization.Resources.AppResources.LoadBlockWithExistingTracks + "\n\n" + Internationalization.Resources.AppResources.WantToLoadBlock, Internationalization.Resources.AppResources.Yes, Internationalization.Resources.AppResources.No);
-                    proceedWithLoad = result;
+                    proceedWithLoad = await DisplayAlert(Internationalization.Resources.AppResources.IncompleteSyncTitle, Internationalization.Resources.AppResources.IncompleteSyncFirstMsg + " " + blockToLoad.BlockID + " " + Internationalization.Resources.AppResources.IncompleteSyncLastMsg + "\n\n" + Internationalization.Resources.AppResources.LoadBlockWithExistingTracks + "\n\n" + Internationalization.Resources.AppResources.WantToLoadBlock, Internationalization.Resources.AppResources.Yes, Internationalization.Resources.AppResources.No);
                 }
 
                 if (proceedWithLoad)
