@@ -95,7 +95,7 @@ namespace OpTracker2.Controls
 			// unit.
 			if (propertyName == ValueProperty.PropertyName || propertyName == UnitProperty.PropertyName)
 			{
-				DisableButtons(Value);
+				UpdateButtonColors(Value);
 				// This raises OnSliderValueChanged, which sets Value again; the cycle stops once
 				// the value no longer changes.
 				_internalSlider.Value = Value;
@@ -122,12 +122,12 @@ namespace OpTracker2.Controls
 			}
 			else if (propertyName == MinimumProperty.PropertyName)
 			{
-				DisableButtons(Value);
+				UpdateButtonColors(Value);
 				_internalSlider.Minimum = Minimum;
 			}
 			else if (propertyName == MaximumProperty.PropertyName)
 			{
-				DisableButtons(Value);
+				UpdateButtonColors(Value);
 				_internalSlider.Maximum = Maximum;
 			}
 		}
@@ -154,7 +154,7 @@ namespace OpTracker2.Controls
 		/// Changes only the button colours. Taps are still handled, and the tap handlers compare
 		/// against the limits themselves.
 		/// </summary>
-		void DisableButtons(double input)
+		void UpdateButtonColors(double input)
 		{
 			if (input <= Minimum)
 			{
