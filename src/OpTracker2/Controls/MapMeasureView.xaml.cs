@@ -15,7 +15,7 @@ namespace OpTracker2.Controls
                 // Every handler here casts BindingContext to MapViewModel and uses it straight
                 // away, so the context must be a MapViewModel. This call shows the line colour
                 // already chosen in the view model.
-                UpdateSelectedLocationMarker((BindingContext as MapViewModel).MeasuringLineColor);
+                UpdateSelectedLineColorMarker((BindingContext as MapViewModel).MeasuringLineColor);
             }
         }
 
@@ -108,7 +108,7 @@ namespace OpTracker2.Controls
         /// Colours are compared exactly. A colour that is not one of the four leaves every marker
         /// unhighlighted.
         /// </summary>
-        private void UpdateSelectedLocationMarker(Color selectedColor)
+        private void UpdateSelectedLineColorMarker(Color selectedColor)
         {
             if (selectedColor == Color.Black)
             {
@@ -184,7 +184,7 @@ namespace OpTracker2.Controls
         {
             // The tapped icon's Color becomes the line colour, so each marker icon's colour must
             // be Black, White, Yellow or Red for its highlight to show.
-            UpdateSelectedLocationMarker((sender as IronIcon).Color);
+            UpdateSelectedLineColorMarker((sender as IronIcon).Color);
             (BindingContext as MapViewModel).MeasuringLineColor = (sender as IronIcon).Color;
         }
 
