@@ -19,7 +19,7 @@ namespace OpTracker2.Services
             var crc = checkSumIN;
             ushort vi;
             for (int i=offset; i<offset+count;i++){
-                vi=(ushort)buffer[i];
+                vi=buffer[i];
                 ushort temp=Swap(crc);
                 crc=(ushort)(temp ^ vi);
                 temp=crc;
@@ -54,16 +54,16 @@ namespace OpTracker2.Services
         private void CRC_CCITT16(ref ushort pdx, ushort data)
         {
             pdx = (ushort)((Swap(pdx)) ^ data);
-            pdx =(ushort)((ushort)pdx ^ LowByte(pdx) >> 4);
-            pdx =(ushort)((ushort)pdx ^ (Swap(LowByte(pdx)) << 4) ^ (LowByte(pdx) << 5));
+            pdx =(ushort)(pdx ^ LowByte(pdx) >> 4);
+            pdx =(ushort)(pdx ^ (Swap(LowByte(pdx)) << 4) ^ (LowByte(pdx) << 5));
         }
 
         private void InitCRCArray()
         {
-            for (ushort tln_var = 0; tln_var < 256; tln_var++)
+            for (ushort i = 0; i < 256; i++)
             {
-                _crcArray[tln_var] = 0;
-                CRC_CCITT16(ref _crcArray[tln_var], (tln_var));
+                _crcArray[i] = 0;
+                CRC_CCITT16(ref _crcArray[i], i);
             }
         }
     }
