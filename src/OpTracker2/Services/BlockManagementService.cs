@@ -395,7 +395,7 @@ namespace OpTracker2.Services
             long maxRecordCount = await GetTrackMaxRecordCountAndValidateFromServer(block.Details);
             // Page size is the smaller of the server's maxRecordCount and 500. A server limit of
             // 2000 gives pages of 500; a limit of 200 gives pages of 200.
-            maxRecordCount = maxRecordCount < 500 ? maxRecordCount : (long)500;
+            maxRecordCount = maxRecordCount < 500 ? maxRecordCount : 500;
             long tracksReceived = 0;
 
             int trackRetry = 0;
@@ -550,7 +550,7 @@ namespace OpTracker2.Services
                 // Starting at -1 makes the first query OBJECTID > -1, which covers every note.
                 long lastObjectID = -1;
                 long geoNotesMaxRecordCount = await GetGeoNotesMaxRecordCountAndValidateFromServer(GeoNotesUrl);
-                geoNotesMaxRecordCount = geoNotesMaxRecordCount < 500 ? geoNotesMaxRecordCount : (long)500;
+                geoNotesMaxRecordCount = geoNotesMaxRecordCount < 500 ? geoNotesMaxRecordCount : 500;
 
                 bool downloadMorePointGeoNotes = geoNotesCount > 0;
                 long geoNotesReceived = 0;
