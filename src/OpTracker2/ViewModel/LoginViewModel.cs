@@ -31,7 +31,7 @@ namespace OpTracker2.ViewModel
         /// </summary>
         private readonly string _userCode = AppResources.EnterCode;
         private INavigation _navigation;
-        private BlockDetailsModel _blockModel;
+        private BlockDetailsModel _blockDetails;
 
         private string _primaryProgressMessage;
         private string _secondaryProgressMessage;
@@ -109,10 +109,10 @@ namespace OpTracker2.ViewModel
         }
 
         #region Constructors
-        public LoginViewModel(INavigation navigation, BlockDetailsModel blockModel)
+        public LoginViewModel(INavigation navigation, BlockDetailsModel blockDetails)
         {
             _navigation = navigation;
-            _blockModel = blockModel;
+            _blockDetails = blockDetails;
 
             ShowProgressBar = false;
             OperatorCode = string.Empty;
@@ -157,9 +157,9 @@ namespace OpTracker2.ViewModel
 
         private async Task DisplayMap(string operatorCode)
         {
-            Beldalor.Utils.Metrics.TrackEvent("Displaying the map.", "BlockID", _blockModel.BlockID);
+            Beldalor.Utils.Metrics.TrackEvent("Displaying the map.", "BlockID", _blockDetails.BlockID);
             ShowProgressBar = true;
-            PrimaryProgressMessage = AppResources.LoadingBlock + ": " + _blockModel.BlockID;
+            PrimaryProgressMessage = AppResources.LoadingBlock + ": " + _blockDetails.BlockID;
             SecondaryProgressMessage = AppResources.Initializing;
 
             // The answer is passed on as the new-shift flag, true for Yes.
@@ -176,7 +176,7 @@ namespace OpTracker2.ViewModel
             {
                 SecondaryProgressMessage = progMessage;
             };
-            var blockModel = await AppModel.Instance.BlockManagementService.LoadBlockModel(_blockModel, progress);
+            var blockModel = await AppModel.Instance.BlockManagementService.LoadBlockModel(_blockDetails, progress);
 
             var mapPage = new MapPage(blockModel);
 
