@@ -27,7 +27,7 @@ namespace OpTracker2.Models
 
             // Reading Instance runs AudioService's static setup during startup; the value itself
             // is unused.
-            var temp = AudioService.Instance;
+            _ = AudioService.Instance;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;
@@ -79,8 +79,7 @@ namespace OpTracker2.Models
         {
             get
             {
-                var version = "Version: " + typeof(AppModel).GetTypeInfo().Assembly.GetCustomAttribute<System.Reflection.AssemblyFileVersionAttribute>().Version;
-                return (version);
+                return "Version: " + typeof(AppModel).GetTypeInfo().Assembly.GetCustomAttribute<System.Reflection.AssemblyFileVersionAttribute>().Version;
             }
         }
 

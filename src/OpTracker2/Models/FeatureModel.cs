@@ -84,9 +84,7 @@ namespace OpTracker2.Models
             // The stored geometry is the clipped part in Web Mercator, not the feature's original
             // spatial reference. A feature lying fully outside gives an empty geometry, not a
             // skipped feature.
-            Geometry tempGeom = GeometryEngine.Intersection(GeometryEngine.Project(feat.Geometry, spatialReference), envelope);
-
-            GeometryJson = tempGeom.ToJson();
+            GeometryJson = GeometryEngine.Intersection(GeometryEngine.Project(feat.Geometry, spatialReference), envelope).ToJson();
             AttributeJson = JsonConvert.SerializeObject(feat.Attributes);
         }
 

@@ -194,8 +194,7 @@ namespace OpTracker2.ViewModel
             {
                 return;
             }
-            var length = _operatorCode.Length;
-            if (length >= 3)
+            if (_operatorCode.Length >= 3)
             {
                 return;
             }
