@@ -1,4 +1,5 @@
 using Android.App;
+using Android.Content;
 using Android.Runtime;
 using Android.Views;
 using OpTracker2.Enums;
@@ -30,7 +31,7 @@ namespace OpTracker2.Services
             {
                 // Uses the application context, so the answer never depends on an activity being
                 // alive; each read queries the system afresh rather than caching.
-                IWindowManager winManager = Application.Context.GetSystemService("window").JavaCast<IWindowManager>();
+                IWindowManager winManager = Application.Context.GetSystemService(Context.WindowService).JavaCast<IWindowManager>();
                 SurfaceOrientation orientation = winManager.DefaultDisplay.Rotation;
                 DeviceOrientations result;
                 // Rotation is relative to the display's natural orientation, so on devices whose
