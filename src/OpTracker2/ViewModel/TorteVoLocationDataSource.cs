@@ -60,8 +60,8 @@ namespace OpTracker2.ViewModel
 
                 // The same precision radius is used for horizontal and vertical accuracy; false
                 // marks the fix as not last-known.
-                var location = new Location(gpsDate, esriPoint, Convert.ToDouble(cs.PrecisionRadius),
-                    Convert.ToDouble(cs.PrecisionRadius), speed, heading, false);
+                var location = new Location(gpsDate, esriPoint, cs.PrecisionRadius,
+                    cs.PrecisionRadius, speed, heading, false);
 
                 UpdateHeading(heading);
                 // Tell the map (through the AGS API) the updated GPS position information
