@@ -366,12 +366,12 @@ namespace OpTracker2.Services
             lock (_mapModelDatabaseLocker)
             {
                 var db = OpenBlockModelDB(blockDetails.BlockID);
-                var res = db.Table<UnsyncedTrackFeatureModel>().Count();
+                var unsyncedTrackCount = db.Table<UnsyncedTrackFeatureModel>().Count();
                 // Only geo-notes whose IsSyned is not 2 count as pending. All unsynced track rows
                 // count, so a block with 5 track points and 2 such notes shows 7.
-                var res2 = db.Table<GeoNotesFeatureModel>().Where(x => x.IsSyned != 2).Count();
+                var unsyncedGeoNotesCount = db.Table<GeoNotesFeatureModel>().Where(x => x.IsSyned != 2).Count();
                 db.Close();
-                return res + res2;
+                return unsyncedTrackCount + unsyncedGeoNotesCount;
             }
         }
 
