@@ -361,17 +361,17 @@ namespace OpTracker2.ViewModel
         {
             // A null list throws. Every note builds a Graphic, but only notes that are not deleted
             // are added to an overlay.
-            foreach (GeoNotesFeatureModel _geoNote in geoNotes)
+            foreach (GeoNotesFeatureModel geoNote in geoNotes)
             {
-                Geometry geonoteGeometry = _geoNote.GetGeometryAsGeometry();
-                Dictionary<string, object> geonoteDictionary = _geoNote.GetAttributesAsKeyValuePair();
+                Geometry geonoteGeometry = geoNote.GetGeometryAsGeometry();
+                Dictionary<string, object> geonoteDictionary = geoNote.GetAttributesAsKeyValuePair();
                 // Dictionary.Add throws if the attributes already hold "NoteGeometryType".
-                geonoteDictionary.Add("NoteGeometryType", _geoNote.NoteGeometryType); // Special case because of the way DB/Client/Server works.
+                geonoteDictionary.Add("NoteGeometryType", geoNote.NoteGeometryType); // Special case because of the way DB/Client/Server works.
 
                 Graphic geonoteGraphic = new Graphic(geonoteGeometry, geonoteDictionary);
 
                 // Only zero counts as live; any other Deleted value is skipped.
-                if (_geoNote.Deleted == 0)
+                if (geoNote.Deleted == 0)
                 {
                     // Geometry types other than point, polyline or polygon match no overlay and
                     // are left out without any notice.
