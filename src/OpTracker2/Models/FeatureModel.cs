@@ -107,15 +107,15 @@ namespace OpTracker2.Models
             // the cast below yield null, and reading .Value then throws.
             JObject jsonObject = JsonConvert.DeserializeObject<JObject>(AttributeJson);
 
-            List<KeyValuePair<string, object>> blockKVPList = new List<KeyValuePair<string, object>>();
+            List<KeyValuePair<string, object>> attributeList = new List<KeyValuePair<string, object>>();
 
             foreach (var kvp in jsonObject)
             {
                 // Unwraps each JValue to its plain CLR value so callers get primitives rather than
                 // Json.NET tokens.
-                blockKVPList.Add(new KeyValuePair<string, object>(kvp.Key, (kvp.Value as JValue).Value));
+                attributeList.Add(new KeyValuePair<string, object>(kvp.Key, (kvp.Value as JValue).Value));
             }
-            return blockKVPList;
+            return attributeList;
         }
 
         /// <summary>
