@@ -50,7 +50,7 @@ namespace OpTracker2.Models
             {
                 //Compute the Average      
                 double Avg = dataList.Average();
-                //Perform the Sum of (value-avg)_2_2      
+                //Perform the Sum of (value-avg)^2      
                 double sum = dataList.Sum(d => Math.Pow(d - Avg, 2));
 
                 //Put it all together      
