@@ -155,27 +155,27 @@ namespace OpTracker2.Services
                                 throw new Exception(AppResources.AttibutesMissing);
                             }
 
-                            JToken trackAttributes = item["attributes"];
+                            JToken blockAttributes = item["attributes"];
 
                             #region Loop Atrributes
-                            if (string.IsNullOrEmpty(trackAttributes["Status"].Value<string>()))
+                            if (string.IsNullOrEmpty(blockAttributes["Status"].Value<string>()))
                             {
                                 throw new Exception(AppResources.StatusEmpty);
                             }
 
-                            string Status = trackAttributes["Status"].Value<string>();
+                            string Status = blockAttributes["Status"].Value<string>();
 
                             if (Status.ToLower() == "ready")
                             {
                                 BlockDetailsModel blockDetailsModel = new BlockDetailsModel();
 
                                 #region BlockID
-                                if (!trackAttributes.GetAndCheckValue("Block_ID", typeof(string)))
+                                if (!blockAttributes.GetAndCheckValue("Block_ID", typeof(string)))
                                 {
                                     throw new Exception(AppResources.BlockIdEmpty);
                                 }
 
-                                string BlockID = trackAttributes["Block_ID"].Value<string>();
+                                string BlockID = blockAttributes["Block_ID"].Value<string>();
                                 // Block IDs may contain only letters, digits, hyphen, underscore
                                 // and space, and must not be empty.
                                 Regex rg = new Regex("^[a-zA-Z0-9-_ ]+$");
@@ -199,37 +199,37 @@ namespace OpTracker2.Services
                                 #endregion
 
                                 #region Forest & Percent Complete
-                                if (!trackAttributes.GetAndCheckValue("Forest", typeof(string)))
+                                if (!blockAttributes.GetAndCheckValue("Forest", typeof(string)))
                                 {
                                     throw new Exception(AppResources.BBFeatureService + " {Forest} " + AppResources.BBFieldInBlockID + BlockID + AppResources.BBInvalidEmptyDataErrorMsg);
                                 }
 
-                                if (!trackAttributes.GetAndCheckValue("PercentComplete", typeof(double)))
+                                if (!blockAttributes.GetAndCheckValue("PercentComplete", typeof(double)))
                                 {
                                     throw new Exception(AppResources.BBFeatureService + " {PercentComplete} " + AppResources.BBFieldInBlockID + BlockID + AppResources.BBInvalidEmptyDataErrorMsg);
                                 }
 
-                                if (!trackAttributes.GetAndCheckValue("BlockPreparedDate", typeof(long)))
+                                if (!blockAttributes.GetAndCheckValue("BlockPreparedDate", typeof(long)))
                                 {
                                     throw new Exception(AppResources.BBFeatureService + " {BlockPreparedDate} " + AppResources.BBFieldInBlockID + BlockID + AppResources.BBInvalidEmptyDataErrorMsg);
                                 }
 
-                                if (!trackAttributes.GetAndCheckValue("ServiceURL", typeof(string)))
+                                if (!blockAttributes.GetAndCheckValue("ServiceURL", typeof(string)))
                                 {
                                     throw new Exception(AppResources.BBFeatureService + " {ServiceURL} " + AppResources.BBFieldInBlockID + BlockID + AppResources.BBInvalidEmptyDataErrorMsg);
                                 }
 
                                 blockDetailsModel.BlockID = BlockID;
-                                blockDetailsModel.Forest = trackAttributes["Forest"].Value<string>();
-                                blockDetailsModel.PercentComplete = trackAttributes["PercentComplete"].Value<double>();
+                                blockDetailsModel.Forest = blockAttributes["Forest"].Value<string>();
+                                blockDetailsModel.PercentComplete = blockAttributes["PercentComplete"].Value<double>();
                                 // BlockPreparedDate is Unix epoch milliseconds, kept as UTC.
-                                blockDetailsModel.BlockPreparedDate = DateTimeOffset.FromUnixTimeMilliseconds(trackAttributes["BlockPreparedDate"].Value<long>()).UtcDateTime;
+                                blockDetailsModel.BlockPreparedDate = DateTimeOffset.FromUnixTimeMilliseconds(blockAttributes["BlockPreparedDate"].Value<long>()).UtcDateTime;
 
                                 #endregion
 
                                 #region Service URL
 
-                                blockDetailsModel.TracksURL = trackAttributes["ServiceURL"].Value<string>();
+                                blockDetailsModel.TracksURL = blockAttributes["ServiceURL"].Value<string>();
                                 // ListIndex counts only accepted "ready" rows, so indexes stay
                                 // contiguous.
                                 blockDetailsModel.ListIndex = listIndex;
