@@ -552,13 +552,13 @@ namespace OpTracker2.Services
                 long geoNotesMaxRecordCount = await GetGeoNotesMaxRecordCountAndValidateFromServer(GeoNotesUrl);
                 geoNotesMaxRecordCount = geoNotesMaxRecordCount < 500 ? geoNotesMaxRecordCount : 500;
 
-                bool downloadMorePointGeoNotes = geoNotesCount > 0;
+                bool downloadMoreGeoNotes = geoNotesCount > 0;
                 long geoNotesReceived = 0;
 
                 int geoNotesRetry = 0;
                 int geoNotesMaxRetry = 3;
 
-                while (downloadMorePointGeoNotes)
+                while (downloadMoreGeoNotes)
                 {
                     try
                     {
@@ -573,7 +573,7 @@ namespace OpTracker2.Services
                         geoNotesRetry = 0;
 
                         syncedGeoNotes.AddRange(result.Item1);
-                        downloadMorePointGeoNotes = result.Item3;
+                        downloadMoreGeoNotes = result.Item3;
                         lastObjectID = result.Item2;
 
 
