@@ -84,9 +84,7 @@ namespace OpTracker2.Models
             // The stored geometry is the clipped part in Web Mercator, not the feature's original
             // spatial reference. A feature lying fully outside gives an empty geometry, not a
             // skipped feature.
-            Geometry tempGeom = GeometryEngine.Intersection(GeometryEngine.Project(feat.Geometry, spatialReference), envelope);
-
-            GeometryJson = tempGeom.ToJson();
+            GeometryJson = GeometryEngine.Intersection(GeometryEngine.Project(feat.Geometry, spatialReference), envelope).ToJson();
             AttributeJson = JsonConvert.SerializeObject(feat.Attributes);
         }
 
@@ -109,15 +107,15 @@ namespace OpTracker2.Models
             // the cast below yield null, and reading .Value then throws.
             JObject jsonObject = JsonConvert.DeserializeObject<JObject>(AttributeJson);
 
-            List<KeyValuePair<string, object>> blockKVPList = new List<KeyValuePair<string, object>>();
+            List<KeyValuePair<string, object>> attributeList = new List<KeyValuePair<string, object>>();
 
             foreach (var kvp in jsonObject)
             {
                 // Unwraps each JValue to its plain CLR value so callers get primitives rather than
                 // Json.NET tokens.
-                blockKVPList.Add(new KeyValuePair<string, object>(kvp.Key, (kvp.Value as JValue).Value));
+                attributeList.Add(new KeyValuePair<string, object>(kvp.Key, (kvp.Value as JValue).Value));
             }
-            return blockKVPList;
+            return attributeList;
         }
 
         /// <summary>

@@ -155,27 +155,27 @@ namespace OpTracker2.Services
                                 throw new Exception(AppResources.AttibutesMissing);
                             }
 
-                            JToken trackAttributes = item["attributes"];
+                            JToken blockAttributes = item["attributes"];
 
                             #region Loop Atrributes
-                            if (string.IsNullOrEmpty(trackAttributes["Status"].Value<string>()))
+                            if (string.IsNullOrEmpty(blockAttributes["Status"].Value<string>()))
                             {
                                 throw new Exception(AppResources.StatusEmpty);
                             }
 
-                            string Status = trackAttributes["Status"].Value<string>();
+                            string Status = blockAttributes["Status"].Value<string>();
 
                             if (Status.ToLower() == "ready")
                             {
                                 BlockDetailsModel blockDetailsModel = new BlockDetailsModel();
 
                                 #region BlockID
-                                if (!trackAttributes.GetAndCheckValue("Block_ID", typeof(string)))
+                                if (!blockAttributes.GetAndCheckValue("Block_ID", typeof(string)))
                                 {
                                     throw new Exception(AppResources.BlockIdEmpty);
                                 }
 
-                                string BlockID = trackAttributes["Block_ID"].Value<string>();
+                                string BlockID = blockAttributes["Block_ID"].Value<string>();
                                 // Block IDs may contain only letters, digits, hyphen, underscore
                                 // and space, and must not be empty.
                                 Regex rg = new Regex("^[a-zA-Z0-9-_ ]+$");
@@ -199,37 +199,37 @@ namespace OpTracker2.Services
                                 #endregion
 
                                 #region Forest & Percent Complete
-                                if (!trackAttributes.GetAndCheckValue("Forest", typeof(string)))
+                                if (!blockAttributes.GetAndCheckValue("Forest", typeof(string)))
                                 {
                                     throw new Exception(AppResources.BBFeatureService + " {Forest} " + AppResources.BBFieldInBlockID + BlockID + AppResources.BBInvalidEmptyDataErrorMsg);
                                 }
 
-                                if (!trackAttributes.GetAndCheckValue("PercentComplete", typeof(double)))
+                                if (!blockAttributes.GetAndCheckValue("PercentComplete", typeof(double)))
                                 {
                                     throw new Exception(AppResources.BBFeatureService + " {PercentComplete} " + AppResources.BBFieldInBlockID + BlockID + AppResources.BBInvalidEmptyDataErrorMsg);
                                 }
 
-                                if (!trackAttributes.GetAndCheckValue("BlockPreparedDate", typeof(long)))
+                                if (!blockAttributes.GetAndCheckValue("BlockPreparedDate", typeof(long)))
                                 {
                                     throw new Exception(AppResources.BBFeatureService + " {BlockPreparedDate} " + AppResources.BBFieldInBlockID + BlockID + AppResources.BBInvalidEmptyDataErrorMsg);
                                 }
 
-                                if (!trackAttributes.GetAndCheckValue("ServiceURL", typeof(string)))
+                                if (!blockAttributes.GetAndCheckValue("ServiceURL", typeof(string)))
                                 {
                                     throw new Exception(AppResources.BBFeatureService + " {ServiceURL} " + AppResources.BBFieldInBlockID + BlockID + AppResources.BBInvalidEmptyDataErrorMsg);
                                 }
 
                                 blockDetailsModel.BlockID = BlockID;
-                                blockDetailsModel.Forest = trackAttributes["Forest"].Value<string>();
-                                blockDetailsModel.PercentComplete = trackAttributes["PercentComplete"].Value<double>();
+                                blockDetailsModel.Forest = blockAttributes["Forest"].Value<string>();
+                                blockDetailsModel.PercentComplete = blockAttributes["PercentComplete"].Value<double>();
                                 // BlockPreparedDate is Unix epoch milliseconds, kept as UTC.
-                                blockDetailsModel.BlockPreparedDate = DateTimeOffset.FromUnixTimeMilliseconds(trackAttributes["BlockPreparedDate"].Value<long>()).UtcDateTime;
+                                blockDetailsModel.BlockPreparedDate = DateTimeOffset.FromUnixTimeMilliseconds(blockAttributes["BlockPreparedDate"].Value<long>()).UtcDateTime;
 
                                 #endregion
 
                                 #region Service URL
 
-                                blockDetailsModel.TracksURL = trackAttributes["ServiceURL"].Value<string>();
+                                blockDetailsModel.TracksURL = blockAttributes["ServiceURL"].Value<string>();
                                 // ListIndex counts only accepted "ready" rows, so indexes stay
                                 // contiguous.
                                 blockDetailsModel.ListIndex = listIndex;
@@ -395,7 +395,7 @@ namespace OpTracker2.Services
             long maxRecordCount = await GetTrackMaxRecordCountAndValidateFromServer(block.Details);
             // Page size is the smaller of the server's maxRecordCount and 500. A server limit of
             // 2000 gives pages of 500; a limit of 200 gives pages of 200.
-            maxRecordCount = maxRecordCount < 500 ? maxRecordCount : (long)500;
+            maxRecordCount = maxRecordCount < 500 ? maxRecordCount : 500;
             long tracksReceived = 0;
 
             int trackRetry = 0;
@@ -550,15 +550,15 @@ namespace OpTracker2.Services
                 // Starting at -1 makes the first query OBJECTID > -1, which covers every note.
                 long lastObjectID = -1;
                 long geoNotesMaxRecordCount = await GetGeoNotesMaxRecordCountAndValidateFromServer(GeoNotesUrl);
-                geoNotesMaxRecordCount = geoNotesMaxRecordCount < 500 ? geoNotesMaxRecordCount : (long)500;
+                geoNotesMaxRecordCount = geoNotesMaxRecordCount < 500 ? geoNotesMaxRecordCount : 500;
 
-                bool downloadMorePointGeoNotes = geoNotesCount > 0;
+                bool downloadMoreGeoNotes = geoNotesCount > 0;
                 long geoNotesReceived = 0;
 
                 int geoNotesRetry = 0;
                 int geoNotesMaxRetry = 3;
 
-                while (downloadMorePointGeoNotes)
+                while (downloadMoreGeoNotes)
                 {
                     try
                     {
@@ -573,7 +573,7 @@ namespace OpTracker2.Services
                         geoNotesRetry = 0;
 
                         syncedGeoNotes.AddRange(result.Item1);
-                        downloadMorePointGeoNotes = result.Item3;
+                        downloadMoreGeoNotes = result.Item3;
                         lastObjectID = result.Item2;
 
 
