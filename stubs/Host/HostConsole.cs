@@ -118,6 +118,10 @@ namespace OpTracker2.Host
             string[] parts = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
             try
             {
+                if (words[0] == "wait")
+                {
+                    Thread.Sleep(TimeSpan.FromSeconds(Number(parts[0])));
+                }
                 string result = Ui.Invoke(() => Command(words[0], rest, parts));
                 Settle();
                 return result;
@@ -199,8 +203,6 @@ namespace OpTracker2.Host
                 case "browse":
                     return Browse();
                 case "wait":
-                    Ui.Post(_ => { }, null);
-                    Thread.Sleep(TimeSpan.FromSeconds(Number(parts[0])));
                     return "";
                 case "sleep":
                     App.SendSleep();
